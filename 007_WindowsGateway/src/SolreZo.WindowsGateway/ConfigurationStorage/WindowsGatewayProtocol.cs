@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SolreZo.WindowsGateway
+{
+    public abstract class WindowsGatewayProtocol
+    {
+        protected WindowsGatewayChannel _channel;
+        protected ProtocolConfiguration _actualConfiguration;
+
+        public WindowsGatewayProtocol(WindowsGatewayChannel channel)
+        {
+            _channel = channel;
+        }
+
+        public Guid Guid { get; internal set; }
+
+        public bool IsInitialized { get; set; }
+
+        public Logger Logger { get; set; }
+
+        public EWindowsGatewayProtocol ProtocolType { get => _actualConfiguration.ProtocolType; }
+
+        public abstract IEnumerable<DataValueDescription> GetDataValues();
+
+        public abstract void OnDataValueChanged(object sender, EventArgs e);
+
+        public abstract void UpdateConfiguration(ProtocolConfiguration protocolConfig);
+
+        public abstract void StartRead();
+
+        public abstract void DoFinalize();
+
+        public abstract void HandleNotification(WindowsGatewayNotification notification);
+
+        public abstract void CreateStandardPattern(WindowsGatewaySettings settings);
+
+        public abstract Object ReadSingleDataValue(string identifier);
+
+        public abstract Dictionary<string, Dictionary<string, string>> GetCommunicationStatistic();
+
+        public abstract void ResetCOVCounter(string identifier);
+
+        public abstract void AddDevicesFromConfiguration(List<DeviceConfiguration> newDevices);
+
+        public abstract void RemoveDevicesFromConfiguration(List<DeviceConfiguration> deletedDevices);
+
+        public abstract void AddObjectsFromConfiguration(List<ObjectConfiguration> newObjects);
+
+        public abstract void RemoveObjectsFromConfiguration(List<ObjectConfiguration> deletedObjects);
+
+        public abstract void AddDataValuesFromConfiguration(List<DataValueConfiguration> newDataValues);
+
+        public abstract void ChangeDataValuesFromConfiguration(List<DataValueConfiguration> changedDataValues);
+
+        public abstract void RemoveDataValuesFromConfiguration(List<DataValueConfiguration> deletedDataValues);
+
+        public abstract void UpdateProtocolSettings(List<KeyValuePair<string, string>> settings);
+
+        public CompareResults CompareConfigurations(ProtocolConfiguration otherConfiguration)
+        {
+            return _actualConfiguration.CompareConfigurations(otherConfiguration);
+        }
+
+        public void StartForceValue(string dataValueIdentifier, object value, EDataValueState state)
+        {
+            DataValueDescription resultDataValue = this.GetDataValues()
+                ?.FirstOrDefault(d => d.Identifier.Equals(dataValueIdentifier));
+
+            resultDataValue?.StartForceValue(value, state);
+        }
+
+        public void StopForceValue(string dataValueIdentifier)
+        {
+            DataValueDescription resultDataValue = this.GetDataValues()
+                ?.FirstOrDefault(d => d.Identifier.Equals(dataValueIdentifier));
+
+            resultDataValue?.StopForceValue();
+        }
+    }
+}
