@@ -92,7 +92,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary {
 		}
 
 		public override int GetHashCode() {
-			return base.GetHashCode();
+			return (Net << 8) ^ Len;
 		}
 
 		public static explicit operator IPAddress(BACnetAddress bacNetAddress) {

@@ -97,7 +97,7 @@ namespace WindowsGatewayAdmin
                 case "DeviceSearchIntervalInMinutes":
                 case "DeviceSearchLengthInSeconds":
                     break;
-                case "DataLinksLayers":
+                case "DataLinkLayers":
                     btnRemoveDataLink.IsEnabled = model.DataLinkLayers.Count > 1;
                     break;
             }

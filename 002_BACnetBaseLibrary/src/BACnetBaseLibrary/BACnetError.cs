@@ -21,7 +21,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
 
         public override bool IsTimeoutError
         {
-            get { return (base.IsTimeoutError || (ErrorCode == eBACnetErrorCode.Timeout)); }
+            get { return (base.IsTimeoutError || (ErrorCode == eBACnetErrorCode.TIMEOUT)); }
         }
 
         public override String ToShortString()

@@ -130,7 +130,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Real;
+                Tag = eBACnetDataType.BACNET_REAL;
             }
         }
 
@@ -140,7 +140,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Signed;
+                Tag = eBACnetDataType.BACNET_SIGNED_INTEGER;
             }
         }
 
@@ -150,7 +150,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Unsigned;
+                Tag = eBACnetDataType.BACNET_UNSIGNED_INTEGER;
             }
         }
 
@@ -160,7 +160,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Boolean;
+                Tag = eBACnetDataType.BACNET_BOOLEAN;
             }
         }
 
@@ -170,7 +170,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Double;
+                Tag = eBACnetDataType.BACNET_DOUBLE;
             }
         }
 
@@ -180,7 +180,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.OctetString;
+                Tag = eBACnetDataType.BACNET_OCTET_STRING;
             }
         }
 
@@ -190,7 +190,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.BitString;
+                Tag = eBACnetDataType.BACNET_BIT_STRING;
             }
         }
 
@@ -200,7 +200,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.CharString;
+                Tag = eBACnetDataType.BACNET_CHARACTER_STRING;
             }
         }
 
@@ -210,7 +210,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Enumerated;
+                Tag = eBACnetDataType.BACNET_ENUMERATED;
             }
         }
 
@@ -220,7 +220,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Date;
+                Tag = eBACnetDataType.BACNET_DATE;
             }
         }
 
@@ -230,7 +230,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Time;
+                Tag = eBACnetDataType.BACNET_TIME;
             }
         }
 
@@ -240,7 +240,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.ObjectIdentifier;
+                Tag = eBACnetDataType.BACNET_OBJECT_IDENTIFIER;
             }
         }
 
@@ -250,7 +250,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.DevObjPropReference;
+                Tag = eBACnetDataType.BACNET_DEV_OBJ_PROP_REFERENCE;
             }
         }
     }
@@ -283,7 +283,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
 
     public class BACnetUnsignedOutOfRangeEventParameter : BACnetTimeDelayEventParameter
     {
-        public BACnetUnsignedOutOfRangeEventParameter() : base(eBACnetEventType.UnsignedRange)
+        public BACnetUnsignedOutOfRangeEventParameter() : base(eBACnetEventType.UnsignedOutOfRange)
         {
         }
 

@@ -41,7 +41,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Real;
+                Tag = eBACnetDataType.BACNET_REAL;
             }
         }
 
@@ -51,7 +51,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Signed;
+                Tag = eBACnetDataType.BACNET_SIGNED_INTEGER;
             }
         }
 
@@ -61,7 +61,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Unsigned;
+                Tag = eBACnetDataType.BACNET_UNSIGNED_INTEGER;
             }
         }
 
@@ -71,7 +71,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Boolean;
+                Tag = eBACnetDataType.BACNET_BOOLEAN;
             }
         }
 
@@ -81,7 +81,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Double;
+                Tag = eBACnetDataType.BACNET_DOUBLE;
             }
         }
 
@@ -91,7 +91,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.OctetString;
+                Tag = eBACnetDataType.BACNET_OCTET_STRING;
             }
         }
 
@@ -101,7 +101,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.BitString;
+                Tag = eBACnetDataType.BACNET_BIT_STRING;
             }
         }
 
@@ -111,7 +111,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.CharString;
+                Tag = eBACnetDataType.BACNET_CHARACTER_STRING;
             }
         }
 
@@ -121,7 +121,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Enumerated;
+                Tag = eBACnetDataType.BACNET_ENUMERATED;
             }
         }
 
@@ -131,7 +131,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Date;
+                Tag = eBACnetDataType.BACNET_DATE;
             }
         }
 
@@ -141,7 +141,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.Time;
+                Tag = eBACnetDataType.BACNET_TIME;
             }
         }
 
@@ -151,7 +151,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.ObjectIdentifier;
+                Tag = eBACnetDataType.BACNET_OBJECT_IDENTIFIER;
             }
         }
 
@@ -161,7 +161,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             set
             {
                 Value = value;
-                Tag = eBACnetDataType.DevObjPropReference;
+                Tag = eBACnetDataType.BACNET_DEV_OBJ_PROP_REFERENCE;
             }
         }
     }

@@ -80,7 +80,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
     public class BACnetVirtualLinkControlMessageResult : BACnetVirtualLinkControlMessage
     {
         public BACnetVirtualLinkControlMessageResult(eBACnetVirtualLinkControlMessageResultCode resultCode) :
-            base(eBACnetVirtualLinkLayerMessageType.Result)
+            base(eBACnetVirtualLinkLayerMessageType.BVLC_RESULT)
         {
             ResultCode = resultCode;
         }
@@ -91,7 +91,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
     public class BACnetReadBroadcastDistributenTableMessage : BACnetVirtualLinkControlMessage
     {
         public BACnetReadBroadcastDistributenTableMessage()
-            : base(eBACnetVirtualLinkLayerMessageType.ReadBDT)
+            : base(eBACnetVirtualLinkLayerMessageType.BVLC_READ_BROADCAST_DISTRIBUTION_TABLE)
         {
         }
     }
@@ -109,7 +109,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
 
     public class BACnetReadBroadcastDistributenTableAckMessage : BACnetReadWriteBroadcastDistributenTableMessage
     {
-        public BACnetReadBroadcastDistributenTableAckMessage(IEnumerable<BACnetBroadcastDistributionTableEntry> entries) : base(entries, eBACnetVirtualLinkLayerMessageType.ReadBDTAck)
+        public BACnetReadBroadcastDistributenTableAckMessage(IEnumerable<BACnetBroadcastDistributionTableEntry> entries) : base(entries, eBACnetVirtualLinkLayerMessageType.BVLC_READ_BROADCAST_DISTRIBUTION_TABLE_ACK)
         {
         }
     }
@@ -117,7 +117,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
     public class BACnetWriteBroadcastDistributenTableMessage : BACnetReadWriteBroadcastDistributenTableMessage
     {
         public BACnetWriteBroadcastDistributenTableMessage(IEnumerable<BACnetBroadcastDistributionTableEntry> entries) :
-            base(entries, eBACnetVirtualLinkLayerMessageType.WriteBDT)
+            base(entries, eBACnetVirtualLinkLayerMessageType.BVLC_WRITE_BROADCAST_DISTRIBUTION_TABLE)
         {
 
         }
@@ -125,14 +125,14 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
 
     public class BACnetReadForeignDeviceTableMessage : BACnetVirtualLinkControlMessage
     {
-        public BACnetReadForeignDeviceTableMessage() : base(eBACnetVirtualLinkLayerMessageType.ReadFDT)
+        public BACnetReadForeignDeviceTableMessage() : base(eBACnetVirtualLinkLayerMessageType.BVLC_READ_FOREIGN_DEVICE_TABLE)
         {
         }
     }
 
     public class BACnetReadForeignDeviceTableAckMessage : BACnetVirtualLinkControlMessage
     {
-        public BACnetReadForeignDeviceTableAckMessage(IEnumerable<BACnetForeignDeviceTableEntry> entries) : base(eBACnetVirtualLinkLayerMessageType.ReadFDTAck)
+        public BACnetReadForeignDeviceTableAckMessage(IEnumerable<BACnetForeignDeviceTableEntry> entries) : base(eBACnetVirtualLinkLayerMessageType.BVLC_READ_FOREIGN_DEVICE_TABLE_ACK)
         {
             Entries = entries.ToList();
         }
@@ -146,7 +146,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
         {
         }
 
-        public BACnetDeleteForeignDeviceTableEntryMessage(IPAddress ipAddress, ushort udpPort) : base(eBACnetVirtualLinkLayerMessageType.DeleteFDT)
+        public BACnetDeleteForeignDeviceTableEntryMessage(IPAddress ipAddress, ushort udpPort) : base(eBACnetVirtualLinkLayerMessageType.BVLC_DELETE_FOREIGN_DEVICE_TABLE_ENTRY)
         {
             IpAddress = ipAddress;
             UdpPort = udpPort;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using SolreZo.BACnet.ToolsCommon;
 #if NETFX_CORE
 using Windows.UI.Popups;
 #endif

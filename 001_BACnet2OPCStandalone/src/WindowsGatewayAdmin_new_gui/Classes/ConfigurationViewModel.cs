@@ -74,7 +74,7 @@ namespace WindowsGatewayAdmin
             set
             {
                 this._devices = value;
-                this.OnPropertyChanged("DeviceViewModel");
+                this.OnPropertyChanged("Devices");
             }
         }
 
@@ -231,7 +231,7 @@ namespace WindowsGatewayAdmin
         {
             DeviceViewModel retDVM = null;
 
-            foreach (XmlNode xmlChildNode in this.XMLNode.ChildNodes[1].ChildNodes)
+            foreach (XmlNode xmlChildNode in this.XMLNode.SelectSingleNode("*").ChildNodes)
             {
                 if (xmlChildNode.Name.Equals("SourceProtocols"))
                 {
@@ -242,17 +242,16 @@ namespace WindowsGatewayAdmin
                             if (protocolConfigChild.Name.Equals("Devices"))
                             {
                                 var deviceConfigNode = rootDocument.CreateElement("DeviceConfiguration");
-                                var deviceConfigNodeImported = protocolConfigChild.OwnerDocument.ImportNode(deviceConfigNode, true);
-                                protocolConfigChild.AppendChild(deviceConfigNodeImported);
-
                                 var identiferNode = rootDocument.CreateElement("Identifier");
                                 identiferNode.InnerText = identifier;
                                 deviceConfigNode.AppendChild(identiferNode);
 
                                 var objectsNode = rootDocument.CreateElement("Objects");
                                 deviceConfigNode.AppendChild(objectsNode);
+                                var deviceConfigNodeImported = protocolConfigChild.OwnerDocument.ImportNode(deviceConfigNode, true);
+                                protocolConfigChild.AppendChild(deviceConfigNodeImported);
 
-                                retDVM = new DeviceViewModel(deviceConfigNode, this);
+                                retDVM = new DeviceViewModel(deviceConfigNodeImported, this);
                                 retDVM.DisplayName = identifier;
 
                                 this._devices.Insert(0, retDVM);
@@ -270,15 +269,14 @@ namespace WindowsGatewayAdmin
                             if (protocolConfigChild.Name.Equals("Devices"))
                             {
                                 var deviceConfigNode = rootDocument.CreateElement("DeviceConfiguration");
-                                var deviceConfigNodeImported = protocolConfigChild.OwnerDocument.ImportNode(deviceConfigNode, true);
-                                protocolConfigChild.AppendChild(deviceConfigNodeImported);
-
                                 var identiferNode = rootDocument.CreateElement("Identifier");
                                 identiferNode.InnerText = identifier;
                                 deviceConfigNode.AppendChild(identiferNode);
 
                                 var objectsNode = rootDocument.CreateElement("Objects");
                                 deviceConfigNode.AppendChild(objectsNode);
+                                var deviceConfigNodeImported = protocolConfigChild.OwnerDocument.ImportNode(deviceConfigNode, true);
+                                protocolConfigChild.AppendChild(deviceConfigNodeImported);
                             }
                         }
                     }
@@ -490,7 +488,7 @@ namespace WindowsGatewayAdmin
                 {
                     if (this.XMLNode.ChildNodes.Count > 0)
                     {
-                        foreach (XmlNode xmlChildNode in this.XMLNode?.ChildNodes[1]?.ChildNodes)
+                        foreach (XmlNode xmlChildNode in this.XMLNode?.SelectSingleNode("*")?.ChildNodes)
                         {
                             if (xmlChildNode.Name.Equals(xmlNodeName))
                             {

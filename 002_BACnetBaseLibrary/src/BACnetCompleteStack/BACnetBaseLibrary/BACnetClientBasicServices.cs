@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using SolreZo.BACnet.BACnetBaseLibrary;
+using SolreZo.BACnet.ToolsCommon;
 
 namespace  SolreZo.BACnet.BACnetBaseLibrary
 {
@@ -381,8 +382,6 @@ namespace  SolreZo.BACnet.BACnetBaseLibrary
                     if (!replace)
                     {
                         dup = _objects.ContainsKey(id);
-                        if (dup)
-                            RemoveObject(obj);
                     }
                     if (!dup)
                     {

@@ -154,7 +154,7 @@ namespace WindowsGatewayAdmin
             if (xml != null)
             {
                 var xmlDoc = (XmlDocument)xml;
-                foreach (XmlNode node in xml.ChildNodes[1].ChildNodes)
+                foreach (XmlNode node in xml.SelectSingleNode("*").ChildNodes)
                     if (node.Name.Equals("DestinationProtocols"))
                     {
                         var prot = xmlDoc.CreateNode(XmlNodeType.Element, "ProtocolConfiguration", null);
@@ -177,7 +177,7 @@ namespace WindowsGatewayAdmin
             if (xml != null)
             {
                 XmlNode deleteNode = null;
-                foreach (XmlNode node in xml.ChildNodes[1].ChildNodes)
+                foreach (XmlNode node in xml.SelectSingleNode("*").ChildNodes)
                     if (node.Name.Equals("DestinationProtocols"))
                     {
                         foreach (XmlNode prot in node.ChildNodes)
@@ -204,7 +204,7 @@ namespace WindowsGatewayAdmin
                     {
                         foreach (var config in viewModel.ConfigViewModels)
                             foreach (var d in config.Devices)
-                                if (d.State.Equals(EItemState.Normal) && config.IsActiveConfiguration)
+                                if (d.State.Equals(EItemState.Actual) && config.IsActiveConfiguration)
                                 {
                                     d.StateIcon = "Resources/GreenBall.png";
                                     d.StateText = null;
