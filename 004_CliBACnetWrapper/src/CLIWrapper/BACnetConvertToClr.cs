@@ -258,7 +258,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
-                    byte* value = (byte*)pContents->pvValue + i;
+                    byte* value = (byte*)pContents->value + i;
                     bool dummy = *value == 1 ? true : false;
                     retVal.Add(dummy);
                 }
@@ -281,7 +281,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
-                    int* value = (int*)pContents->pvValue + i;
+                    int* value = (int*)pContents->value + i;
                     int dummy = *value;
                     retVal.Add(dummy);
                 }
@@ -304,7 +304,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
-                    uint* value = (uint*)pContents->pvValue + i;
+                    uint* value = (uint*)pContents->value + i;
                     uint dummy = (uint)*value;
                     retVal.Add(dummy);
                 }
@@ -327,7 +327,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
-                    int* value = (int*)pContents->pvValue + i;
+                    int* value = (int*)pContents->value + i;
                     int dummy = *value;
                     retVal.Add(dummy);
                 }
@@ -350,7 +350,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
-                    float* value = (float*)pContents->pvValue + i;
+                    float* value = (float*)pContents->value + i;
                     float dummy = *value;
                     retVal.Add(dummy);
                 }
@@ -373,7 +373,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
-                    double* value = (double*)pContents->pvValue + i;
+                    double* value = (double*)pContents->value + i;
                     double dummy = *value;
                     retVal.Add(dummy);
                 }
@@ -397,7 +397,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_OCTET_STRING*)pContents->pvValue;
+                values = (tagBACNET_OCTET_STRING*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -422,7 +422,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             {
                 retVal = new List<object>();
                 BACnetString dummy;
-                tagBACNET_STRING* values = (tagBACNET_STRING*)pContents->pvValue;
+                tagBACNET_STRING* values = (tagBACNET_STRING*)pContents->value;
                 tagBACNET_STRING* value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
@@ -450,7 +450,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                dateValues = (tagBACNET_DATE*)pContents->pvValue;
+                dateValues = (tagBACNET_DATE*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     dateValue = dateValues + i;
@@ -476,7 +476,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                timeValues = (tagBACNET_TIME*)pContents->pvValue;
+                timeValues = (tagBACNET_TIME*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     timeValue = timeValues + i;
@@ -503,7 +503,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                dateTimeValues = (tagBACNET_DATE_TIME*)pContents->pvValue;
+                dateTimeValues = (tagBACNET_DATE_TIME*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     dateTimeValue = dateTimeValues + i;
@@ -529,7 +529,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                dateTimeValues = (tagBACNET_TIME_STAMP*)pContents->pvValue;
+                dateTimeValues = (tagBACNET_TIME_STAMP*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     dateTimeValue = dateTimeValues + i;
@@ -556,7 +556,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_DATE_RANGE*)pContents->pvValue;
+                values = (tagBACNET_DATE_RANGE*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -582,7 +582,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_OBJECT_ID*)pContents->pvValue;
+                values = (tagBACNET_OBJECT_ID*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -608,7 +608,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_CALENDAR_ENTRY*)pContents->pvValue;
+                values = (tagBACNET_CALENDAR_ENTRY*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -634,7 +634,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_DAILY_SCHEDULE*)pContents->pvValue;
+                values = (tagBACNET_DAILY_SCHEDULE*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -660,7 +660,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_SPECIAL_EVENT*)pContents->pvValue;
+                values = (tagBACNET_SPECIAL_EVENT*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -688,7 +688,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_RECIPIENT*)pContents->pvValue;
+                values = (tagBACNET_RECIPIENT*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -714,7 +714,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_ADDRESS_BINDING*)pContents->pvValue;
+                values = (tagBACNET_ADDRESS_BINDING*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -740,7 +740,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_VT_SESSION*)pContents->pvValue;
+                values = (tagBACNET_VT_SESSION*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -768,7 +768,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_DESTINATION*)pContents->pvValue;
+                values = (tagBACNET_DESTINATION*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -794,7 +794,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_PRIORITY_ARRAY_ITEM*)pContents->pvValue;
+                values = (tagBACNET_PRIORITY_ARRAY_ITEM*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -820,7 +820,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_ACTION_LIST*)pContents->pvValue;
+                values = (tagBACNET_ACTION_LIST*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -846,7 +846,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_DEV_OBJ_PROP_REFERENCE*)pContents->pvValue;
+                values = (tagBACNET_DEV_OBJ_PROP_REFERENCE*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -872,7 +872,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_DEV_OBJ_REFERENCE*)pContents->pvValue;
+                values = (tagBACNET_DEV_OBJ_REFERENCE*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -899,7 +899,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             else
             {
                 retVal = new List<object>();
-                values = (tagBACNET_BIT_STRING*)pContents->pvValue;
+                values = (tagBACNET_BIT_STRING*)pContents->value;
                 for (uint i = 0; i < pContents->lValues; ++i)
                 {
                     value = values + i;
@@ -999,7 +999,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
             retVal = new BACnetString();
             retVal.Encoding = (int)pStr->encoding;
-            retVal.Codepage = (int)pStr->codepage;
+            retVal.Codepage = (int)pStr->codePage;
             raw = new byte[pStr->length];
             rawBuf = pStr->value;
             for (j = 0; j < pStr->length; j++)
@@ -1018,10 +1018,10 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             BACnetOctetString retVal = null;
 
             retVal = new BACnetOctetString();
-            retVal.OctetCount = pOctetString->size;
-            retVal.OctetValue = new byte[pOctetString->length];
+            retVal.OctetCount = pOctetString->length;
+            retVal.OctetValue = new byte[pOctetString->value_length];
 
-            for (j = 0; j < pOctetString->length; ++j)
+            for (j = 0; j < pOctetString->value_length; ++j)
             {
                 retVal.OctetValue[j] = pOctetString->value[j];
             }
@@ -1061,7 +1061,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
             retVal = new BACnetDateTime();
             retVal.Date = BACnetConvertToClr.ConvertBACnetDate((tagBACNET_DATE*)pDateTime);
-            retVal.Time = ConvertBACnetTime((tagBACNET_TIME*)&pDateTime->tm);
+            retVal.Time = ConvertBACnetTime((tagBACNET_TIME*)&pDateTime->time);
 
             return retVal;
         }
@@ -1125,15 +1125,15 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             switch (pCalendarEntry->tag)
             {
                 case BACnetCalendarEntryTag.DATE:
-                    date = ConvertBACnetDate((tagBACNET_DATE*)&pCalendarEntry->calendarValue.date);
+                    date = ConvertBACnetDate((tagBACNET_DATE*)&pCalendarEntry->value.date);
                     retVal.Entry = date;
                     break;
                 case BACnetCalendarEntryTag.DATERANGE:
-                    dateRange = ConvertBACnetDateRange((tagBACNET_DATE_RANGE*)&pCalendarEntry->calendarValue.dateRange);
+                    dateRange = ConvertBACnetDateRange((tagBACNET_DATE_RANGE*)&pCalendarEntry->value.dateRange);
                     retVal.Entry = dateRange;
                     break;
                 case BACnetCalendarEntryTag.WEEKNDAY:
-                    weekNDay = ConvertBACnetWeekNDay((tagBACNET_WEEK_AND_DAY*)&pCalendarEntry->calendarValue.weeknday);
+                    weekNDay = ConvertBACnetWeekNDay((tagBACNET_WEEK_AND_DAY*)&pCalendarEntry->value.weekNDay);
                     retVal.Entry = weekNDay;
                     break;
             }
@@ -1149,10 +1149,10 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             BACnetTimeValueObject value = null;
 
             retVal = new BACnetDailySchedule();
-            values = new List<BACnetTimeValueObject>((int)pDailySchedule->TVCount);
+            values = new List<BACnetTimeValueObject>((int)pDailySchedule->entries_length);
 
-            nativeValues = pDailySchedule->TimeValues;
-            for (uint i = 0; i < pDailySchedule->TVCount; i++)
+            nativeValues = pDailySchedule->entries;
+            for (uint i = 0; i < pDailySchedule->entries_length; i++)
             {
                 tagBACNET_TIME_VALUE *tv = nativeValues + i;
                 value = BACnetConvertToClr.ConvertBACnetTimeValue(tv);
@@ -1230,9 +1230,9 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
             retVal = new BACnetActionList();
             
-            for (uint i = 0; i < pActionList->ActionCount; i++)
+            for (uint i = 0; i < pActionList->commands_length; i++)
             {
-                tagBACNET_ACTION_COMMAND* cmd = pActionList->Actions + i;
+                tagBACNET_ACTION_COMMAND* cmd = pActionList->commands + i;
                 listItem = BACnetConvertToClr.ConvertBACnetActionCommand(cmd);
                 retVal.Add((BACnetActionCommand)listItem);
             }
@@ -1245,14 +1245,14 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             BACnetDestination retVal = null;
 
             retVal = new BACnetDestination();
-            retVal.FromTime = ConvertBACnetTime((tagBACNET_TIME*)&pDestination->FromTime);
-            retVal.ToTime = ConvertBACnetTime((tagBACNET_TIME*)&pDestination->ToTime);
-            retVal.ValidDaysRaw = ConvertBACnetBitString((tagBACNET_BIT_STRING*)&pDestination->ValidDays);
-            retVal.Transitions = ConvertBACnetBitString((tagBACNET_BIT_STRING*)&pDestination->Transitions);
-            retVal.IssueConfNotification = pDestination->IssueConfNotification != 0 ? true : false;
-            retVal.ProcessId = pDestination->ProcessId;
+            retVal.FromTime = ConvertBACnetTime((tagBACNET_TIME*)&pDestination->fromTime);
+            retVal.ToTime = ConvertBACnetTime((tagBACNET_TIME*)&pDestination->toTime);
+            retVal.ValidDaysRaw = ConvertBACnetBitString((tagBACNET_BIT_STRING*)&pDestination->validDays);
+            retVal.Transitions = ConvertBACnetBitString((tagBACNET_BIT_STRING*)&pDestination->transitions);
+            retVal.IssueConfNotification = pDestination->issueConfNotifications;
+            retVal.ProcessId = (uint)pDestination->subscriberProcessIdentifier;
 
-            BACnetRecipient recipient = ConvertBACnetRecipient((tagBACNET_RECIPIENT*)&pDestination->Recipient);
+            BACnetRecipient recipient = ConvertBACnetRecipient((tagBACNET_RECIPIENT*)&pDestination->recipient);
             retVal.Recipient = recipient;
 
             return retVal;
@@ -1338,7 +1338,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             List<BACnetBroadcastDistributionTableEntry> bdtentries = null;
             List<BACnetForeignDeviceTableEntry> fdtentries = null;
 
-            if (pNMM->successfullDecode != 0)
+            if (pNMM->successfullDecode == 0)
             {
                 return retVal;
             }
@@ -1405,7 +1405,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
         {
             BACnetPropertyDescription retVal = new BACnetPropertyDescription();
 
-            retVal = CreatePropertyDescription(CliHelper.BACnetGetDatabaseObjectPropertyDescription((tagBACNET_OBJECT_TYPE)(int)objType.Value, (tagBACNET_PROPERTY_ID)(int)propId.Value, 0));
+            retVal = CreatePropertyDescription(Module1.BACnetGetDatabaseObjectPropertyDescription((tagBACNET_OBJECT_TYPE)(int)objType.Value, (tagBACNET_PROPERTY_ID)(int)propId.Value, 0));
             if (retVal.PropertyId == BACnetPropertyId.Undefined)
             {
                 retVal.PropertyId = (BACnetPropertyId)(uint)propId;
@@ -1427,7 +1427,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             propDescrs = null;
             retVal = null;
 
-            descrList = CliHelper.BACnetGetDatabaseObjectDescription((tagBACNET_OBJECT_TYPE)(int)objType.Value);
+            descrList = Module1.BACnetGetDatabaseObjectDescription((tagBACNET_OBJECT_TYPE)(int)objType.Value);
             if (descrList != null)
             {
                 propDescrs = new List<BACnetPropertyDescription>((int)descrList->length);

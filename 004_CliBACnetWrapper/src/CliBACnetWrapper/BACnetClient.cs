@@ -40,7 +40,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 					_theClient._customerHandle = new IntPtr(Module1.BACnetOpenClientCustomer((byte)iReportOnlyOnValuesChanges)); //dwReportOnlyOnValuesChanges
 					BACnetClientGlobalCommTimingParameters tmp = ClientGlobalTimingParameters;
 					_theClient.SetGlobalTimingParameters(tmp);
-					Module1.BACnetRegisterClientCommunicationStateCallback(_theClient._customerHandle.ToPointer(), Module1.gt->readWriteCommManagement.communicationStateReportInterval, 0);
+					Module1.BACnetRegisterClientCommunicationStateCallback(_theClient._customerHandle.ToPointer(), _pCliInit->readWriteCommManagement.communicationStateReportInterval, 0);
 					_theClient._isClosing = false;
 				}
 			}
@@ -134,7 +134,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				_registeredTargets = null;
 				CleanupInvokes();
 			}
-			Module1.jq(Module1.gt,null);
+			BindCallbacks(gt, null);
 		}
 		#endregion Constructor management
 
@@ -229,7 +229,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			if (registeredTargets != null)
 			{
 				instObj = new BACnetDeviceInstanceBase();
-				instObj.InstNumber = (uint)pIam->deviceIdentifier.seq.instance;
+				instObj.InstNumber = (uint)pIam->deviceIdentifier.instance;
 				instObj.MaxApduLengthAccepted = (uint)pIam->maxApdu;
 				instObj.VendorId = pIam->vendorId;
 				uint uiSegmentationSupported = (uint)pIam->segmentationSupported.seg;
@@ -269,15 +269,15 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				BACnetAddress sourceAddress = BACnetConvertToClr.ConvertBACnetAddress(pSrcAddr);
 				BACnetObjectId objId = BACnetConvertToClr.ConvertBACnetObjectId(&pIhave->objId);
 				BACnetString objName = BACnetConvertToClr.ConvertBACnetString(&pIhave->objName);
-				Module1.BACnetFreeStackAllocatedMemory(pIhave->objName.ms);
-				pIhave->objName.ms = 0;
+				Module1.BACnetFreeStackAllocatedMemory(pIhave->objName.value);
+				pIhave->objName.value = null;
 				objToIdentify = new BACnetObjectBase(objId, objName);
 
 				foreach (IBACnetClientCaller caller in registeredTargets)
 				{
 					try
 					{
-						caller.ReceiveIHave(sourceAddress, pIhave->deviceIdentifier.seq.instance, objToIdentify);
+						caller.ReceiveIHave(sourceAddress, (uint)pIhave->deviceIdentifier.instance, objToIdentify);
 					}
 					catch (Exception)
 					{
@@ -367,14 +367,14 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			int i, j, k = 0;
 			WritePropertyResult writePropResult = null;
 			BACnetPropertyBase retProp = null;
-			for (j = 0; j < writeMultipleInfo->itemCount; ++j)
+			for (j = 0; j < writeMultipleInfo->lItems; ++j)
 			{
-				pWrLst = writeMultipleInfo->pWriteList + j;
-				for (i = 0; i < pWrLst->itemCount; ++i)
+				pWrLst = writeMultipleInfo->pItemList + j;
+				for (i = 0; i < pWrLst->lItems; ++i)
 				{
-					pWriteItem = pWrLst->items + i;
+					pWriteItem = pWrLst->pItemList + i;
 					writePropResult = writePropResults[k++];
-					if (pFirstFailed != null && pWrLst->objId == pFirstFailed->objName && pWrLst->devInstance == pFirstFailed->devInstance && pWriteItem->propId == pFirstFailed->propertyIdentifier)
+					if (pFirstFailed != null && pWrLst->objId.type == pFirstFailed->objectIdentifier.type && pWrLst->objId.instance == pFirstFailed->objectIdentifier.instance && pWriteItem->propId == pFirstFailed->propertyIdentifier)
 					{
 						writePropResult.Error = errorReply;
 						return;
@@ -383,7 +383,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 					{
 						BACnetPropertyId propId = (BACnetPropertyId) pWriteItem->propId;
 						retProp = BACnetConvertToClr.InitializeBACnetPropertyBase((BACnetObjectType) pWrLst->objId.type, propId);
-						BACnetConvertToClr.SetPropertyData(pWriteItem->propId, &pWriteItem->pProperty, pWriteItem->errorCode, retProp);
+						BACnetConvertToClr.SetPropertyData((tagBACNET_PROPERTY_ID)pWriteItem->propId, &pWriteItem->value, pWriteItem->arrayIndex, retProp);
 						writePropResult.Result = retProp;
 					}
 
@@ -526,7 +526,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 						{
 							InvokeHelper* hlp2 = (InvokeHelper*) hlp;
 							if (hlp2 != null)
-								Module1.ka(hlp2, 1);
+								FreeInvokeHelper(hlp2);
 							hlp2 = null;
 						}
 					}
@@ -573,7 +573,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 		{
 			InvokeHelper* invLoc = (InvokeHelper*) invokeId.ToPointer();
 			if (invLoc != null)
-				Module1.ka(invLoc, 1);
+				FreeInvokeHelper(invLoc);
 		}
 
 		public static unsafe void ReleaseFileIOInvokeId(IntPtr invokeId, [MarshalAs(UnmanagedType.U1)]bool readFile)
@@ -608,7 +608,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			LastDirectError = null;
 			if (hlp != null)
 			{
-				switch (hlp->FiIoData.prevInvokeId)
+				switch (hlp->FiIoData.fileAccessMethod)
 				{
 					case (int)eBACnetFileAccessMethod.eBACnetFileAccessStreamMethod:
 						{
@@ -649,10 +649,10 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 								tagBACNET_OCTET_STRING* tmpRecData = hlp->FiIoData.readWriteFileData.recordData.recData;
 								for (uint i = 0; i < hlp->FiIoData.readWriteFileData.recordData.recordCount; ++i)
 								{
-									if (*(uint*)(tmpRecData + i) != 0)
+									if (tmpRecData[i].value != null)
 									{
-										Module1.rn((void*)*(uint*)(tmpRecData + i));
-										*(uint*)(tmpRecData + i) = 0;
+										Module1.rn(tmpRecData[i].value);
+										tmpRecData[i].value = null;
 									}
 								}
 								Module1.rn(tmpRecData);
@@ -667,7 +667,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 					Module1.fclose(hlp->FiIoData.readFile);
 					hlp->FiIoData.readFile = null;
 				}
-				Module1.ka(hlp, 1);
+				FreeInvokeHelper(hlp);
 			}
 		}
 
@@ -705,7 +705,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 					Module1.fclose(hlp->FiIoData.readFile);
 					hlp->FiIoData.readFile = null;
 				}
-				Module1.ka(hlp, 1);
+				FreeInvokeHelper(hlp);
 			}
 		}
 

@@ -38,9 +38,9 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
         private static void InitPropertyContents(tagBACNET_PROPERTY_CONTENTS* pPropCont, tagBACNET_DATA_TYPE tag, int sizeOf, uint elements)
         {
-            pPropCont->elements = (int)elements;
+            pPropCont->lValues = (int)elements;
             pPropCont->tag = (int)tag;
-            pPropCont->length = sizeOf * pPropCont->elements;
+            pPropCont->length = sizeOf * pPropCont->lValues;
 
             pPropCont->value = Module1.malloc((uint)pPropCont->length);
             Module1.memset(pPropCont->value, 0, (uint)pPropCont->length);
@@ -636,8 +636,8 @@ namespace SolreZo.BACnet.CliBACnetWrapper
         internal static void ConvertBACnetWeekNDay(BACnetWeekNDay weekNDay, tagBACNET_WEEK_AND_DAY* pBACnetWeekNDay)
         {
             pBACnetWeekNDay->month = (int)weekNDay.Month;
-            pBACnetWeekNDay->weakOfMonth = (int)weekNDay.WeekOfMonth;
-            pBACnetWeekNDay->dayOfWeek = (int)weekNDay.DayOfWeek;
+            pBACnetWeekNDay->week_of_month = (int)weekNDay.WeekOfMonth;
+            pBACnetWeekNDay->weekday = (int)weekNDay.DayOfWeek;
         }
 
         internal static void ConvertBACnetDevObjReference(BACnetDevObjReference devObjReference, tagBACNET_DEV_OBJ_REFERENCE* pBACnetDevObjReference)
@@ -743,7 +743,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
         internal static void SetReadRangeSequenceNumber(BACnetObjectType objType, BACnetPropertyId propId, tagBACNET_PROPERTY_CONTENTS* pContents, uint firstSequenceNumber)
         {
-            if (pContents->value != null && objType.EnumValue == eBACnetObjectType.OBJECT_TREND_LOG && propId.EnumValue == eBACnetPropertyId.PROP_LOG_BUFFER && pContents->elements > 0)
+            if (pContents->value != null && objType.EnumValue == eBACnetObjectType.OBJECT_TRENDLOG && propId.EnumValue == eBACnetPropertyId.PROP_LOG_BUFFER && pContents->lValues > 0)
             {
                 tagBACNET_LOG_RECORD* pRecords = (tagBACNET_LOG_RECORD*)pContents->value;
                 // the sequence number is the first member of the first log record
@@ -778,7 +778,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             Module1.memset((void*)pBDT_Entry, 0, 10);
 
             ConvertByteArray(entry.IpAddress.GetAddressBytes(), (byte*)pBDT_Entry, 4);
-            pBDT_Entry->BVLC_Port = entry.UdpPort;
+            pBDT_Entry->port = entry.UdpPort;
             ConvertByteArray(entry.DistributionMask.GetAddressBytes(), (byte*)pBDT_Entry + 6, 4);
         }
 
@@ -786,8 +786,8 @@ namespace SolreZo.BACnet.CliBACnetWrapper
         {
             if (pNMM->type == 0)
             {
-                tagBACNET_NMM_BVLL* nmmbcvll = (tagBACNET_NMM_BVLL*)&pNMM->messageData;
-                if (nmmbcvll->func == 1)
+                tagBACNET_NMM_BVLL* nmmbcvll = (tagBACNET_NMM_BVLL*)&pNMM->data.bvllMsg;
+                if (nmmbcvll->serviceType == 1)
                 {
                     tagBACNET_BVLL_WRITE_BDT* writeBDT = &(nmmbcvll->writeBDT);
                     if (writeBDT->entries != null)
@@ -806,7 +806,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
             if ((pPropertyDescription != null) && (cont != null))
             {
                 cont->tag = (int)pPropertyDescription->tag;
-                cont->elements = 0;
+                cont->lValues = 0;
                 cont->length = 0;
                 cont->value = null;
                 cont->unknown = null;
@@ -818,7 +818,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
                 if (cont != null)
                 {
                     cont->tag = -1;
-                    cont->elements = 0;
+                    cont->lValues = 0;
                     cont->length = 0;
                     cont->value = null;
                     cont->unknown = null;
@@ -839,10 +839,10 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
         internal static void ClearReadRawResultList(tagBACNET_READ_RAW_RESULT_LIST* rrrl)
         {
-            if (rrrl != null && rrrl->list != null)
+            if (rrrl != null && rrrl->lstResults != null)
             {
-                Module1.BACnetFreeStackAllocatedMemory(rrrl->list);
-                rrrl->list = null;
+                Module1.BACnetFreeStackAllocatedMemory(rrrl->lstResults);
+                rrrl->lstResults = null;
             }
         }
     }

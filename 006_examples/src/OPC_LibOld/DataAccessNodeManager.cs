@@ -44,7 +44,7 @@ namespace SolreZo.OPCLib
         #region Constructor
 
         public DataAccessNodeManager(IServerInternal server, ApplicationConfiguration configuration, List<FolderInformationModel> folders, List<VariableInformationModel> states,bool nodeIDsNumeric) :
-           base(server, configuration, new string[] { "http://sellario.example/UAServer" })
+           base(server, configuration, new string[] { Namespaces.UAServer })
         {
             SystemContext.NodeIdFactory = this;
             this._folderInfos = folders;
@@ -60,7 +60,7 @@ namespace SolreZo.OPCLib
         protected override void OnMonitoredItemCreated(ServerSystemContext context, NodeHandle handle, MonitoredItem monitoredItem)
         {
             base.OnMonitoredItemCreated(context, handle, monitoredItem);
-            this.UpdateDataItemValue(handle.Node.DisplayName.ToString(), null, StatusCodes.Uncertain);
+            this.UpdateDataItemValue(handle.Node.BrowseName.Name, null, StatusCodes.Uncertain);
             this.OnMonitoredItemCreatedEvent(new MonitoredItemsEventArgs(handle.Node.BrowseName.Name));
         }
 
@@ -205,7 +205,7 @@ namespace SolreZo.OPCLib
             }
             else
             {
-                return new NodeId(++this._nextNodeId, this.NamespaceIndex);              
+                return this.New(this.SystemContext, null);              
             }
         }
 

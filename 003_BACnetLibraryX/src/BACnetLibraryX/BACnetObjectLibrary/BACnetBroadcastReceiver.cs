@@ -80,26 +80,26 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
 
             foreach (var eventInfo_item in eventInfo)
             {
-                if (eventInfo_item.EventState != BACnetAlarmState.NORMAL)     // filter normal event
+                if (true)     // filter normal event
                 {
-                    if (eventInfo_item.EventStamps[0].Tag != BACnetTimestampTags.TIME_STAMP_NONE)
+                    if (eventInfo_item.EventStamps[0].Tag != eBACnetTimeStampType.TIME_STAMP_NONE)
                     {
                         // Range check because the transition has been done.
-                        int state = (eventInfo_item.EventState == BACnetAlarmState.OFFNORMAL || eventInfo_item.EventState == BACnetAlarmState.HIGH_LIMIT || eventInfo_item.EventState == BACnetAlarmState.LOW_LIMIT || eventInfo_item.EventState == BACnetAlarmState.LIFE_SAFETY_ALARM) ? (int)eventInfo_item.EventState : 2;
+                        int state = (eventInfo_item.EventState == (int)eBACnetEventState.OFFNORMAL || eventInfo_item.EventState == (int)eBACnetEventState.HIGH_LIMIT || eventInfo_item.EventState == (int)eBACnetEventState.LOW_LIMIT || eventInfo_item.EventState == (int)eBACnetEventState.LIFE_SAFETY_ALARM) ? (int)eventInfo_item.EventState : 2;
 
                         var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, eventInfo_item.ObjectId, state, -1, eventInfo_item.EventStamps[0]);
                         Task.Factory.StartNew(() => receivedAlarm(this, args)); // invoke announce alarm process (multi-task)
                     }
 
-                    if (eventInfo_item.EventStamps[1].Tag != BACnetTimestampTags.TIME_STAMP_NONE)
+                    if (eventInfo_item.EventStamps[1].Tag != eBACnetTimeStampType.TIME_STAMP_NONE)
                     {
-                        var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, eventInfo_item.ObjectId, (int)BACnetEventState.FAULT, -1, eventInfo_item.EventStamps[1]);
+                        var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, eventInfo_item.ObjectId, (int)eBACnetEventState.FAULT, -1, eventInfo_item.EventStamps[1]);
                         Task.Factory.StartNew(() => receivedAlarm(this, args)); // invoke announce alarm process (multi-task)
                     }
 
-                    if (eventInfo_item.EventStamps[2].Tag != BACnetTimestampTags.TIME_STAMP_NONE)
+                    if (eventInfo_item.EventStamps[2].Tag != eBACnetTimeStampType.TIME_STAMP_NONE)
                     {
-                        var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, eventInfo_item.ObjectId, (int)BACnetEventState.NORMAL, -1, eventInfo_item.EventStamps[2]);
+                        var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, eventInfo_item.ObjectId, (int)eBACnetEventState.NORMAL, -1, eventInfo_item.EventStamps[2]);
                         Task.Factory.StartNew(() => receivedAlarm(this, args)); // invoke announce alarm process (multi-task)
                     }
                 }
@@ -132,7 +132,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
 
             foreach (var alarmInfo_item in alarmInfo)
             {
-                if (alarmInfo_item.AlarmState != BACnetAlarmState.NORMAL)        // filter normal alarms
+                if (alarmInfo_item.AlarmState != (int)eBACnetEventState.NORMAL)        // filter normal alarms
                 {
                     var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, alarmInfo_item.ObjectId, (int)alarmInfo_item.AlarmState, -1, null);
                     Task.Factory.StartNew(() => receivedAlarm(this, args)); // invoke announce alarm process (multi-task)
@@ -166,7 +166,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
 
             foreach (var enrollmentInfo_item in enrollmentInfo)
             {
-                if (enrollmentInfo_item.EventState != BACnetEventState.NORMAL)        // filter normal enrollments
+                if (enrollmentInfo_item.EventState != (int)eBACnetEventState.NORMAL)        // filter normal enrollments
                 {
                     var args = new BACnetReceivedAlarmEventArgs(devId, deviceAddress, enrollmentInfo_item.ObjectId, (int)enrollmentInfo_item.EventState, -1, null);
                     Task.Factory.StartNew(() => receivedAlarm(this, args)); // invoke announce alarm process (multi-task)

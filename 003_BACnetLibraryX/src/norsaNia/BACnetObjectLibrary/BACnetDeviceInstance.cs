@@ -246,6 +246,9 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                 if (invokeId == invokeReadObjIdArray.InvokeId) {
                     if (!invokeReadObjIdArray.Wait()) {
                         isCanceled = invokeReadObjIdArray.IsCanceled;
+                        if (BACnetInvoke.RemoveInvoke(invokeReadObjIdArray)) {
+                            lastError = BACnetObjectFactory.CreateTimeoutError($"BACnetObject.ReadObjIdArray({propId})");
+                        }
                     }
                     else {
                         if (invokeReadObjIdArray.Error != null) {
@@ -300,7 +303,10 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                 var invokeId = BACnetClient.ReadProperty(invokeReadObjIdArray.InvokeId, this, Addr, DeviceObjectId,
                     propId, 0);
                 if (invokeId == invokeReadObjIdArray.InvokeId) {
-                    invokeReadObjIdArray.Wait();
+                    if (!invokeReadObjIdArray.Wait()) {
+                        BACnetInvoke.RemoveInvoke(invokeReadObjIdArray);
+                        retError = BACnetObjectFactory.CreateTimeoutError($"BACnetObject.ReadObjIdArray({propId}, 0)");
+                    }
                 } else {
                     retError = BACnetObjectFactory.LastDirectError;
                 }
@@ -339,7 +345,10 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                 var invokeId = BACnetClient.ReadProperty(invokeReadObjIdArray.InvokeId, this, Addr, DeviceObjectId,
                     propId, idx);
                 if (invokeId == invokeReadObjIdArray.InvokeId) {
-                    invokeReadObjIdArray.Wait();
+                    if (!invokeReadObjIdArray.Wait()) {
+                        BACnetInvoke.RemoveInvoke(invokeReadObjIdArray);
+                        return BACnetObjectFactory.CreateTimeoutError($"BACnetObject.ReadObjIdArray({propId}, {idx})");
+                    }
                 } else {
                     return BACnetObjectFactory.LastDirectError;
                 }
@@ -722,23 +731,23 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                     switch (bacProp.PropertyId.EnumValue) {
                         case eBACnetPropertyId.PROP_APDU_TIMEOUT:
                             apduProperties.Timeout = bacProp.DataToUInt;
-                            tmpEValidApduProperties |= eValidApduProperties.TIMEOUT;
+                            tmpEValidApduProperties |= eValidApduProperties.Timeout;
                             break;
                         case eBACnetPropertyId.PROP_APDU_SEGMENT_TIMEOUT:
                             apduProperties.SegmentTimeout = bacProp.DataToUInt;
-                            tmpEValidApduProperties |= eValidApduProperties.SEGMENT_TIMEOUT;
+                            tmpEValidApduProperties |= eValidApduProperties.SegmentTimeout;
                             break;
                         case eBACnetPropertyId.PROP_MAX_APDU_LENGTH_ACCEPTED:
                             apduProperties.MaxLength = bacProp.DataToUInt;
-                            tmpEValidApduProperties |= eValidApduProperties.MAX_APDU_LENGTH_ACCEPTED;
+                            tmpEValidApduProperties |= eValidApduProperties.MaxLength;
                             break;
                         case eBACnetPropertyId.PROP_NUMBER_OF_APDU_RETRIES:
                             apduProperties.RetryCount = bacProp.DataToUInt;
-                            tmpEValidApduProperties |= eValidApduProperties.APDU_RETRIES;
+                            tmpEValidApduProperties |= eValidApduProperties.RetryCount;
                             break;
                         case eBACnetPropertyId.PROP_MAX_SEGMENTS_ACCEPTED:
                             apduProperties.MaxSegments = bacProp.DataToUInt;
-                            tmpEValidApduProperties |= eValidApduProperties.MAX_SEGMENTS_ACCEPTED;
+                            tmpEValidApduProperties |= eValidApduProperties.MaxSegments;
                             break;
                     }
                     apduProperties.Mask = (uint)tmpEValidApduProperties;
@@ -862,6 +871,10 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                         return false;
                     }
                     var waitResult = invoke.Wait();
+                    if (!waitResult) {
+                        BACnetInvoke.RemoveInvoke(invoke);
+                        CurrentBackupRestoreInvoke = null;
+                    }
                     ret = waitResult && (!invoke.IsAborted) && (invoke.Error == null);
                     LastError = invoke.Error;
                 }
@@ -953,6 +966,10 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                         return false;
                     }
                     var waitResult = invoke.Wait();
+                    if (!waitResult) {
+                        BACnetInvoke.RemoveInvoke(invoke);
+                        CurrentBackupRestoreInvoke = null;
+                    }
                     ret = waitResult && (!invoke.IsAborted) && (invoke.Error == null);
                     LastError = invoke.Error;
                 }
@@ -2504,7 +2521,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                                 break;
                         }
                         if (equalType) {
-                            if ((vlc4 is BACnetVirtualLinkControlMessageResult vlcr) && vlcr.ResultCode != eBACnetManagementMessageResult.SUCCESS) {
+                            if ((vlc4 is BACnetVirtualLinkControlMessageResult vlcr) && vlcr.ResultCode != eBACnetVirtualLinkControlMessageResultCode.SUCCESS) {
                                 LastError = new BACnetRejectError($"ReceiveNetworkEvent({vlc.BaseType},{vlc.Type})", eBACnetStatus.ERROR_RESPONSE, eBACnetRejectReason.OTHER);
                             }
                         }

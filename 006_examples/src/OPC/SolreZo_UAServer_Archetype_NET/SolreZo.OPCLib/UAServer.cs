@@ -76,15 +76,15 @@ namespace SolreZo.OPCLib
         {
             ClientSimpleReadEvent?.Invoke(this, e);
         }
-        public async void Start(int serverInstanceID)
+        public void Start(int serverInstanceID)
         {
-            if (!Calrito.Opc.Ua.Server.Private.License.ActivateLicense(Calrito.Opc.Ua.Server.Private.LicenseFeature.UaServer, "YOUR-LICENSE-KEY"))
+            if (!Calrito.Opc.Ua.Server.Private.License.ActivateLicense(Calrito.Opc.Ua.Server.Private.LicenseFeature.Server, "YOUR-LICENSE-KEY"))
                 throw new ApplicationException("License Error in UA Server");
 
             var configPath = Path.Combine(
                 Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "UAServer.Config.xml");
 
-            await _serverInstance.Start(configPath);
+            _serverInstance.Start(configPath).GetAwaiter().GetResult();
 
             // attach handlers after _serverInstance.Start() to be sure that _nodeManager is not null
             if (_nodeManager != null)

@@ -293,7 +293,7 @@ namespace SolreZo.OPCLib
                 var nodeInfo = _nodeInfos.FirstOrDefault(f => f.Identifier.Equals(identifier));
                 _nodeInfos.Remove(nodeInfo);
                 var rootNode = _adressSpaceElements.FirstOrDefault(e => e.Name.Equals(cRootName));
-                var deviceNode = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Contains(identifier));
+                var deviceNode = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Equals(identifier));
                 rootNode.RemoveChild(deviceNode);
             }
             catch (Exception ex)
@@ -320,7 +320,7 @@ namespace SolreZo.OPCLib
         {
             try
             {
-                var objectNode = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Contains(identifier));
+                var objectNode = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Equals(identifier));
                 objectNode.Name = identifier;
             }
             catch (Exception ex)
@@ -342,7 +342,7 @@ namespace SolreZo.OPCLib
                 Identifier = identifier
             };
 
-            AddNode(nodeInfo, _adressSpaceElements.FirstOrDefault(e => e.ItemId.Contains(parentNodeId)), name, identifier);
+            AddNode(nodeInfo, _adressSpaceElements.FirstOrDefault(e => e.ItemId.Equals(parentNodeId)), name, identifier);
 
             return nodeInfo;
         }
@@ -351,7 +351,7 @@ namespace SolreZo.OPCLib
         {
             try
             {
-                var variableNode = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Contains(identifier));
+                var variableNode = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Equals(identifier));
                 variableNode.Name = identifier;
             }
             catch (Exception ex)
@@ -374,8 +374,8 @@ namespace SolreZo.OPCLib
             };
 
             DaAddressSpaceElement parentNode = !String.IsNullOrWhiteSpace(parentNodeId)
-                ? _adressSpaceElements.FirstOrDefault(e => e.ItemId.Contains(parentNodeId))
-                : _adressSpaceElements.FirstOrDefault(e => e.ItemId.Contains(cRootName));
+                ? _adressSpaceElements.FirstOrDefault(e => e.ItemId.Equals(parentNodeId))
+                : _adressSpaceElements.FirstOrDefault(e => e.ItemId.Equals(cRootName));
             AddNode(nodeInfo, parentNode, name, identifier);
 
             return nodeInfo;
@@ -385,7 +385,7 @@ namespace SolreZo.OPCLib
         {
             try
             {
-                DaAddressSpaceElement element = _adressSpaceElements.FirstOrDefault(e => e.ItemId.Contains(identifier));
+                DaAddressSpaceElement element = _adressSpaceElements.FirstOrDefault(e => e.ItemId.Equals(identifier));
                 if (element != null)
                 {
                     ValueQT val = new ValueQT(value, EnumQuality.GOOD, DateTime.Now);
@@ -463,7 +463,7 @@ namespace SolreZo.OPCLib
         {
             try
             {
-                DaAddressSpaceElement element = _adressSpaceElements.FirstOrDefault(e => e.ItemId.Contains(identifier));
+                DaAddressSpaceElement element = _adressSpaceElements.FirstOrDefault(e => e.ItemId.Equals(identifier));
                 var stateValue = stateCode != 0 ? (EnumQuality)(ushort)stateCode : EnumQuality.GOOD;
                 if (element != null)
                 {
@@ -505,7 +505,7 @@ namespace SolreZo.OPCLib
             for (int i = 0; i < identifiers.Count; i++)
             {
                 var id = identifiers[i];
-                var statusCode = GlobalDA.Cache.FirstOrDefault(x => x.Key.Contains(id));
+                var statusCode = GlobalDA.Cache.FirstOrDefault(x => x.Key.Equals(id));
                 returnValue.Add(new KeyValuePair<string, string>(id, statusCode.Value?.Quality.ToString()));
             }
 

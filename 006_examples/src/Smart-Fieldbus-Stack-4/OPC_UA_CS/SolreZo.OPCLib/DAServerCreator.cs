@@ -102,5 +102,10 @@ namespace SolreZo.OPCLib
         {
             return new DAServerSession(aType, aHandle);
         }
+
+        public override AeAddressSpaceElement CreateAeAddressSpaceElement()
+        {
+            return new AEAddressSpaceElement();
+        }
     }
 }

@@ -126,8 +126,8 @@ namespace SolreZo.OPCLib
 
         public void Connect(string sessionName, string serverUrl, string securityModeStr, string securityPolicyStr, string messageEncodingStr, string username, string password)
         {
-            MessageSecurityMode securityMode = (MessageSecurityMode)Enum.Parse(typeof(MessageSecurityMode), securityModeStr);
-            SecurityPolicy securityPolicy = (SecurityPolicy)Enum.Parse(typeof(SecurityPolicy), securityPolicyStr);
+            Opc.Ua.MessageSecurityMode securityMode = (Opc.Ua.MessageSecurityMode)Enum.Parse(typeof(Opc.Ua.MessageSecurityMode), securityModeStr);
+            Calrito.Opc.Ua.Client.SecurityPolicy securityPolicy = (Calrito.Opc.Ua.Client.SecurityPolicy)Enum.Parse(typeof(Calrito.Opc.Ua.Client.SecurityPolicy), securityPolicyStr);
             MessageEncoding messageEncoding = (MessageEncoding)Enum.Parse(typeof(MessageEncoding), messageEncodingStr);
             UserIdentity userIdentity = (string.IsNullOrWhiteSpace(username) && string.IsNullOrWhiteSpace(password)) ? new UserIdentity() : new UserIdentity(username, password);              
             try
@@ -199,7 +199,7 @@ namespace SolreZo.OPCLib
             {
                 nodeId = FindNodeIdForBrowseName(serverUrl, nodeName);
             }
-            if (_monitoredItems.FirstOrDefault(i => i.NodeId.Equals(nodeId)) == null)
+            if (_monitoredItems.FirstOrDefault(i => i.NodeId.ToString().Equals(nodeId)) == null)
             {
                 try
                 {
@@ -233,7 +233,8 @@ namespace SolreZo.OPCLib
 
         public void DeleteMonitoredItem(string nodeId)
         {
-            ClientMonitoredItem monitoredItem = _monitoredItems.FirstOrDefault(i => i.NodeId.Equals(nodeId));
+            nodeId = _monitoredVariables.FirstOrDefault(v => v.Identifier.Equals(nodeId))?.NodeName ?? nodeId;
+            ClientMonitoredItem monitoredItem = _monitoredItems.FirstOrDefault(i => i.NodeId.ToString().Equals(nodeId));
             if (monitoredItem != null)
             {
                 try
@@ -259,7 +260,7 @@ namespace SolreZo.OPCLib
             {
                 throw new ApplicationException("Need to create subscription before reading monitored item.");
             }
-            ClientMonitoredItem monitoredItem = _monitoredItems.FirstOrDefault(i => i.NodeId.Equals(nodeId));
+            ClientMonitoredItem monitoredItem = _monitoredItems.FirstOrDefault(i => i.NodeId.ToString().Equals(nodeId));
             if (monitoredItem == null)
             {
                 monitoredItem = new ClientMonitoredItem(session.Subscriptions[0], new NodeId(nodeId), nodeId, Attributes.Value, null);

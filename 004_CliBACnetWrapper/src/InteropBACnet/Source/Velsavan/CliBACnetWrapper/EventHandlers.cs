@@ -22,13 +22,13 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			{
 				switch (*((int*)pErr)) {
 					case (int)tagBACNET_ERROR_TYPE.BACNET_ERR_ABORT_TYPE:
-						errInfo = (new BACnetAbortError(function_str, status, ((eBACnetAbortReason)(*((int*)(((long)pErr) + 4))))));
+						errInfo = (new BACnetAbortError(function_str, (eBACnetStatus)status, ((eBACnetAbortReason)(*((int*)(((long)pErr) + 4))))));
 						break;
 					case (int)tagBACNET_ERROR_TYPE.BACNET_ERR_REJECT_TYPE:
-						errInfo = (new BACnetRejectError(function_str, status, ((eBACnetRejectReason)(*((int*)(((long)pErr) + 4))))));
+						errInfo = (new BACnetRejectError(function_str, (eBACnetStatus)status, ((eBACnetRejectReason)(*((int*)(((long)pErr) + 4))))));
 						break;
 					case (int)tagBACNET_ERROR_TYPE.BACNET_ERR_BACNET_TYPE:
-						errInfo = (new BACnetError(function_str, status, ((eBACnetErrorCode)(*((int*)(((long)pErr) + 8)))), ((eBACnetErrorClass)(*((int*)(((long)pErr) + 4))))));
+						errInfo = (new BACnetError(function_str, (eBACnetStatus)status, ((eBACnetErrorCode)(*((int*)(((long)pErr) + 8)))), ((eBACnetErrorClass)(*((int*)(((long)pErr) + 4))))));
 						break;
 					default:
 						break;
@@ -37,7 +37,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			}
 			else
 			{
-				errInfo = (new BACnetErrorReply(function_str, status));
+				errInfo = (new BACnetErrorReply(function_str, (eBACnetStatus)status));
 			};
 			return errInfo;
 		}
@@ -87,7 +87,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 		internal static string PrintPropertyId(BACnetPropertyId propId) {
 			string propName = null;
 			propName = null;
-			propName = (new string(NativeMethods.BACnetPropertyIdToText(propId.Value)) );
+			propName = (new string(Module1.BACnetPropertyIdToText(propId.Value)) );
 			if (propName == string.Empty) {
 				propName = string.Format("{0}", propId.Value);
 			}

@@ -1,0 +1,11 @@
+using Calrito.OPCToolbox.Server;
+
+namespace SolreZo.OPCLib
+{
+    /// <summary>
+    /// Root of the DA server's address space.
+    /// </summary>
+    public class DAAddressSpaceRoot : DaAddressSpaceRoot
+    {
+    }
+}
