@@ -12,6 +12,7 @@ namespace SolreZo.WindowsGateway
     public static class HTTPServer
     {
         public static Logger Logger;
+        private static IDisposable _webApp;
 
         public static void Start(int port, out string errors)
         {
@@ -35,12 +36,18 @@ namespace SolreZo.WindowsGateway
             // Start OWIN host 
             try
             {
-                WebApp.Start<Startup>(options);
+                _webApp = WebApp.Start<Startup>(options);
             }
             catch (Exception ex)
             {
                 errors = ex.ToString();
             }
+        }
+
+        public static void Stop()
+        {
+            _webApp?.Dispose();
+            _webApp = null;
         }
     }
 }

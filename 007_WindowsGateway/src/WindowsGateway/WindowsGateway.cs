@@ -6,9 +6,6 @@ using System.Web.Http;
 using System.Web.Http.Filters;
 using System.Web.Http.ModelBinding.Binders;
 using System.Xml;
-using SolreZo.Communication.PluginFramework;
-using SolreZo.Communication.PluginFramework.Abstract;
-using SolreZo.Communication.PluginFramework.DataAcquisition.PollingAbstract;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -52,6 +49,8 @@ namespace SolreZo.WindowsGateway
                 errors += "Source Protocol not defined; ";
             if (destinationProtocols.Count == 0)
                 errors += "Destination Protocol not defined; ";
+            if (!string.IsNullOrWhiteSpace(errors))
+                return new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest) { ReasonPhrase = errors };
             #endregion
 
             #region [Execute]
@@ -115,6 +114,8 @@ namespace SolreZo.WindowsGateway
                 errors += "Configuration not defined; ";
             if (parentDeviceID == string.Empty)
                 errors += "Parent device not defined; ";
+            if (!string.IsNullOrWhiteSpace(errors))
+                return new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest) { ReasonPhrase = errors };
             #endregion
 
             #region [Execute]
@@ -184,11 +185,16 @@ namespace SolreZo.WindowsGateway
             #region [Execute]
             WindowsGatewayChannel workingConfig = _gateway.Channels.FirstOrDefault(c => c.Guid == channelGuid);
             if (workingConfig != null)
-                workingConfig.SaveConfiguration(workingConfig.ConfigFile);
+            {
+                if (!workingConfig.SaveConfiguration(workingConfig.ConfigFile))
+                    errors = "Configuration could not be saved to " + workingConfig.ConfigFile;
+            }
             else
             { 
                 ChannelConfiguration config = _gateway.WorkingConfigurations.FirstOrDefault(c => c.Guid == channelGuid);
-                if (config != null && !string.IsNullOrWhiteSpace(filePath))
+                if (config == null)
+                    errors = "Configuration not found for GUID " + channelGuid;
+                else if (!string.IsNullOrWhiteSpace(filePath))
                     _gateway.SaveConfiguration(config, filePath, out errors);
             }
             #endregion
@@ -397,6 +403,7 @@ namespace SolreZo.WindowsGateway
                     HttpResponseMessage responseMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Accepted) { Content = new StringContent(resultJson, System.Text.Encoding.UTF8, "application/json") };
                     return responseMsg;
                 }
+                return new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest) { ReasonPhrase = "Configuration not found" };
             }
             catch (Exception ex)
             { 

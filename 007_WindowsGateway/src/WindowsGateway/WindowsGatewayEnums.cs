@@ -42,7 +42,9 @@ namespace SolreZo.WindowsGateway
 
     public enum EAvailableFeatures
     {
-        BACnet2OPC = 2
+        BACnet2OPC = 2,
+        Settings = 2,
+        SettingsTwoChannels = 3
     }
 
     public enum EWindowsGatewayDataType

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace SolreZo.WindowsGateway
 {
-    public class WindowsGatewayBACnetServer : WindowsGatewayProtocol
+    public partial class WindowsGatewayBACnetServer : WindowsGatewayProtocol
     {
         private HashSet<DataValueDescription> _dataValueLookup = new HashSet<DataValueDescription>();
 
@@ -31,6 +31,7 @@ namespace SolreZo.WindowsGateway
         public override void UpdateConfiguration(ProtocolConfiguration protocolConfig)
         {
             _actualConfiguration = protocolConfig;
+            Guid = _actualConfiguration.Guid;
         }
     }
 }

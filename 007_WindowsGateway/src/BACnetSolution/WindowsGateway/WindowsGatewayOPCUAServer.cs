@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolreZo.OPCLib;
-using SolreZo.WindowsGateway.Settings;
 
 namespace SolreZo.WindowsGateway
 {
-    public class WindowsGatewayOPCUAServer : WindowsGatewayProtocol
+    public partial class WindowsGatewayOPCUAServer : WindowsGatewayProtocol
     {
         private UAServer _uaServer = null;
         public int InstanceId { get; private set; }
@@ -23,7 +22,7 @@ namespace SolreZo.WindowsGateway
             MonitoredItemsRemoved = monitoredItemsDeleted;
             ReadSingleValue = readSingleValue;
             Guid = _actualConfiguration.Guid;
-            _uaServer = new UAServer(BACnetClientSettings.OPCNodeIDsNumeric);
+            _uaServer = new UAServer(WindowsGateway.Settings.BACnetClientSettings.OPCNodeIDsNumeric);
             _uaServer.MonitoredItemCreatedEvent += MonitoredItemCreatedEvent;
             _uaServer.MonitoredItemDeletedEvent += MonitoredItemDeletedEvent;
             _uaServer.ClientSimpleReadEvent += ClientSimpleReadEvent;
@@ -140,7 +139,7 @@ namespace SolreZo.WindowsGateway
 
                 DataValueDescription dvd = new DataValueDescription(configItem);
                 var identifierSegments = dvd.Identifier.Split(';');
-                var nodeName = BACnetClientSettings.OPCNodeNamesFromObjectNames && identifierSegments.Length == 3 ? identifierSegments[2] : dvd.Identifier;
+                var nodeName = WindowsGateway.Settings.BACnetClientSettings.OPCNodeNamesFromObjectNames && identifierSegments.Length == 3 ? identifierSegments[2] : dvd.Identifier;
 
                 NodeInformationModel nim = _uaServer.AddVariableNode(parentNodeIdentifier, nodeName, dvd.Identifier);
 
@@ -317,7 +316,7 @@ namespace SolreZo.WindowsGateway
             foreach (DeviceConfiguration device in newDevices)
             {
                 WindowsGateway.GlobalProgressInformation = "Adding UA Device node for " + device.Identifier + String.Format(" ({0}/{1})", counter, newDevices.Count);
-                AddDeviceNode( BACnetClientSettings.OPCNodeNamesFromObjectNames ? device.Name : device.Identifier, device.Identifier);
+                AddDeviceNode( WindowsGateway.Settings.BACnetClientSettings.OPCNodeNamesFromObjectNames ? device.Name : device.Identifier, device.Identifier);
                 AddObjectsFromConfiguration(device.Objects);
                 counter++;
             }
@@ -351,7 +350,7 @@ namespace SolreZo.WindowsGateway
                 if (identifierSegments?.Length == 2)
                 { //UA loves rigid structures, therefore the additional object node in case of an array object
                     WindowsGateway.GlobalProgressInformation = "Adding UA Object node for " + obj.Identifier + String.Format(" ({0}/{1})", counter, newObjects.Count);
-                    AddObjectNode(identifierSegments[0], BACnetClientSettings.OPCNodeNamesFromObjectNames ? obj.Name : obj.Identifier, obj.Identifier);
+                    AddObjectNode(identifierSegments[0], WindowsGateway.Settings.BACnetClientSettings.OPCNodeNamesFromObjectNames ? obj.Name : obj.Identifier, obj.Identifier);
                 }
                 AddDataValuesFromConfiguration(obj.DataValues);
                 counter++;

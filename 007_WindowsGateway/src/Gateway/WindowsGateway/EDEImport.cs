@@ -102,7 +102,7 @@ namespace SolreZo.WindowsGateway
                 WindowsGateway.AddDeviceDefaultSettings(deviceConf, EWindowsGatewayProtocol.BACnetClient);
 
                 #region Find Device
-                var device = deviceCol.ToList().FirstOrDefault(x => x.ObjType == (int)eBACnetObjectType.Device);
+                var device = deviceCol.ToList().FirstOrDefault(x => x.ObjType == (int)eBACnetObjectType.OBJECT_DEVICE);
                 if (null != device)
                 {
                     deviceConf.Name = device.ObjectName;

@@ -71,6 +71,20 @@ namespace SolreZo.WindowsGateway
             resultDataValue?.StartForceValue(value, state);
         }
 
+        protected void SetProtocolSettings(List<KeyValuePair<string, string>> settings)
+        {
+            foreach (var kvp in settings)
+            {
+                var setting = _actualConfiguration.ProtocolSettings.FirstOrDefault(s => s.Key.Equals(kvp.Key));
+                if (setting == null)
+                {
+                    setting = new ProtocolSetting() { Key = kvp.Key };
+                    _actualConfiguration.ProtocolSettings.Add(setting);
+                }
+                setting.Value = ProtocolSetting.TypeOfSetting(kvp.Key) == typeof(Int32) ? (object)Convert.ToInt32(kvp.Value) : kvp.Value;
+            }
+        }
+
         public void StopForceValue(string dataValueIdentifier)
         {
             DataValueDescription resultDataValue = this.GetDataValues()

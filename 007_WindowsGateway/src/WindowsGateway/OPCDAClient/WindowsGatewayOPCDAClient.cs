@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace SolreZo.WindowsGateway
 {
-    public class WindowsGatewayOPCDAClient : WindowsGatewayProtocol
+    public partial class WindowsGatewayOPCDAClient : WindowsGatewayProtocol
     {
         private DAClient _daClient;
 

@@ -2,14 +2,13 @@ using SolreZo.OPCLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WindowsGateway.Settings;
 
 namespace SolreZo.WindowsGateway
 {
     /// <summary>
     /// The WindowsGateway OPC DA Server protocol.
     /// </summary>
-    public class WindowsGatewayOPCDAServer : WindowsGatewayProtocol
+    public partial class WindowsGatewayOPCDAServer : WindowsGatewayProtocol
     {
         private DAServer _daServer;
         private Func<string, bool> MonitoredItemsAdded;
@@ -162,7 +161,7 @@ namespace SolreZo.WindowsGateway
                 DataValueDescription info = new DataValueDescription(configItem);
 
                 var identifiers = info.Identifier.Split(';');
-                var name = BACnetClientSettings.OPCNodeNamesFromObjectNames && identifiers.Length == 3 ? identifiers[2] : info.Identifier;
+                var name = WindowsGateway.Settings.BACnetClientSettings.OPCNodeNamesFromObjectNames && identifiers.Length == 3 ? identifiers[2] : info.Identifier;
 
                 NodeInformationModel variableNodeModel = _daServer.AddVariableNode(parentNodeName, name, info.Identifier);
                 _dataValueLookup.Add(variableNodeModel, info);
@@ -351,9 +350,9 @@ namespace SolreZo.WindowsGateway
             int count = 1;
             foreach (var device in newDevices)
             {
-                GlobalProgressInformation = "Adding DA device node for " + device.Identifier + string.Format(" ({0}/{1})", count, newDevices.Count());
+                WindowsGateway.GlobalProgressInformation = "Adding DA device node for " + device.Identifier + string.Format(" ({0}/{1})", count, newDevices.Count());
 
-                var name = BACnetClientSettings.OPCNodeNamesFromObjectNames ? device.Name : device.Identifier;
+                var name = WindowsGateway.Settings.BACnetClientSettings.OPCNodeNamesFromObjectNames ? device.Name : device.Identifier;
                 AddDeviceNode(name, device.Identifier);
                 AddObjectsFromConfiguration(device.Objects);
                 count++;
@@ -365,7 +364,7 @@ namespace SolreZo.WindowsGateway
             int count = 1;
             foreach (var deviceConfig in deletedDevices)
             {
-                GlobalProgressInformation = string.Format("Removing device {0} from {1} ({2}/{3})", deviceConfig.Identifier, this.ProtocolType, count, deletedDevices.Count());
+                WindowsGateway.GlobalProgressInformation = string.Format("Removing device {0} from {1} ({2}/{3})", deviceConfig.Identifier, this.ProtocolType, count, deletedDevices.Count());
 
                 var device = _actualConfiguration.Devices.FirstOrDefault(d => d.Identifier.Equals(deviceConfig.Identifier));
                 if (device != null)
@@ -384,12 +383,12 @@ namespace SolreZo.WindowsGateway
             {
                 if (obj.Identifier != null)
                 {
-                    GlobalProgressInformation = "Adding DA object node for " + obj.Identifier + string.Format(" ({0}/{1})", count, newObjects.Count());
+                    WindowsGateway.GlobalProgressInformation = "Adding DA object node for " + obj.Identifier + string.Format(" ({0}/{1})", count, newObjects.Count());
 
                     var identifiers = obj.Identifier.Split(';');
                     if (identifiers.Length == 2)
                     {
-                        AddObjectNode(identifiers[0], BACnetClientSettings.OPCNodeNamesFromObjectNames ? obj.Name : obj.Identifier, obj.Identifier);
+                        AddObjectNode(identifiers[0], WindowsGateway.Settings.BACnetClientSettings.OPCNodeNamesFromObjectNames ? obj.Name : obj.Identifier, obj.Identifier);
                         AddDataValuesFromConfiguration(obj.DataValues);
                     }
                 }
@@ -402,7 +401,7 @@ namespace SolreZo.WindowsGateway
             int count = 1;
             foreach (var objectConfig in deletedObjects)
             {
-                GlobalProgressInformation = string.Format("Removing object {0} from {1} ({2}/{3})", objectConfig.Identifier, this.ProtocolType, count, deletedObjects.Count());
+                WindowsGateway.GlobalProgressInformation = string.Format("Removing object {0} from {1} ({2}/{3})", objectConfig.Identifier, this.ProtocolType, count, deletedObjects.Count());
 
                 var identifiers = objectConfig.Identifier.Split(';');
                 if (identifiers.Length == 2)
@@ -427,7 +426,7 @@ namespace SolreZo.WindowsGateway
             int count = 1;
             foreach (var dvConfig in newDataValues)
             {
-                GlobalProgressInformation = "Adding DA data value node for " + dvConfig.Identifier + string.Format(" ({0}/{1})", count, newDataValues.Count());
+                WindowsGateway.GlobalProgressInformation = "Adding DA data value node for " + dvConfig.Identifier + string.Format(" ({0}/{1})", count, newDataValues.Count());
 
                 var identifiers = dvConfig.Identifier.Split(';');
                 if (identifiers.Length == 3)
@@ -451,7 +450,7 @@ namespace SolreZo.WindowsGateway
             int count = 1;
             foreach (var dvConfig in deletedDataValues)
             {
-                GlobalProgressInformation = string.Format("Removing datavalue {0} from {1} ({2}/{3})", dvConfig.Identifier, this.ProtocolType, count, deletedDataValues.Count());
+                WindowsGateway.GlobalProgressInformation = string.Format("Removing datavalue {0} from {1} ({2}/{3})", dvConfig.Identifier, this.ProtocolType, count, deletedDataValues.Count());
 
                 var identifiers = dvConfig.Identifier.Split(';');
                 if (identifiers.Length == 3)

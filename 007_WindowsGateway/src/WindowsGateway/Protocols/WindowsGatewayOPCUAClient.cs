@@ -8,7 +8,7 @@ namespace SolreZo.WindowsGateway
     /// <summary>
     /// The WindowsGateway OPC UA Client protocol.
     /// </summary>
-    public class WindowsGatewayOPCUAClient : WindowsGatewayProtocol
+    public partial class WindowsGatewayOPCUAClient : WindowsGatewayProtocol
     {
         private UAClient _uaClient;
         public ProtocolConfiguration CorrespondingConfiguration { get { return _actualConfiguration; } }

@@ -1,4 +1,3 @@
-using BACnet;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

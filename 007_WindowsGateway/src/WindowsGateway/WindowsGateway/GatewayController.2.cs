@@ -1,12 +1,7 @@
-using BACnet.Addressing;
-using BACnet.Extensions;
-using BACnet.Serialize;
-using BACnetBaseLibrary;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.IO.BACnet;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -287,6 +282,8 @@ namespace SolreZo.WindowsGateway
                     ChannelConfiguration activeConfiguration = _gateway.WorkingConfigurations.FirstOrDefault(c => c.Guid == configurationguid);
                     if (activeConfiguration == null)
                         errorMessage += "No working configuration found. ";
+                    if (!string.IsNullOrWhiteSpace(errorMessage))
+                        return new HttpResponseMessage(HttpStatusCode.BadRequest) { ReasonPhrase = errorMessage };
 
                     WindowsGatewayChannel existingConfiguration = _gateway.Channels.FirstOrDefault(c => c.ChannelConfiguration?.Guid == activeConfigToReplaceGuid);
                     if (existingConfiguration != null && WindowsGateway.Settings.ActiveConfigurations.Contains(existingConfiguration.ConfigFile))

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Text;
 using System.Web.Http;
 using System.Xml;
-using BACnet;
 using System.IO;
 
 namespace SolreZo.WindowsGateway
@@ -46,7 +45,7 @@ namespace SolreZo.WindowsGateway
                     channel.StartCommunication();
 
                     // Initial license check after communicaton start
-                    _gateway.PerformLicenseCheck(Global.LicenseType == ELicenseType.SentinelHardkey ? -1 : 2);
+                    _gateway.PerformLicenseCheck(Global.LicenseType == LicenseType.Sentinel ? -1 : 2);
                 }
             }
             catch (Exception ex)
@@ -138,7 +137,7 @@ namespace SolreZo.WindowsGateway
                 if (sourceProtocol != null)
                 {
                     WindowsGatewayBACNetClient bacnetClient = (WindowsGatewayBACNetClient)sourceProtocol;
-                    result = bacnetClient.GetFoundDevicesWithDescription();
+                    result = bacnetClient.GetFoundDevicesWithDescription(null, null, true);
                 }
             }
             return result;

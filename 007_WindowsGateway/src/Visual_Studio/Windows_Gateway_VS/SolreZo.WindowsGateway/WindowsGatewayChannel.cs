@@ -1,6 +1,3 @@
-using SolreZo.WindowsGateway.BACnet;
-using SolreZo.WindowsGateway.OPCDA;
-using SolreZo.WindowsGateway.OPCUA;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -255,7 +252,7 @@ namespace SolreZo.WindowsGateway
                     WindowsGateway.GlobalProgressInformation = string.Empty;
                     CopyUACertificateToDiscoveryServer();
 
-                    string[] endpointUrlArray = ((WindowsGatewayOPCUAServer)prot).GetEndpoints();
+                    var endpointUrlArray = ((WindowsGatewayOPCUAServer)prot).GetEndpoints();
                     foreach (var endpoint in endpointUrlArray)
                         _logger.Log("Server - Endpunkt:" + endpoint, LogLevel.Debug);
                 }

@@ -433,7 +433,8 @@ namespace SolreZo.WindowsGateway
 			{
                 Identifier = Identifier,
                 Name = Name,
-                Number = Number
+                Number = Number,
+                DeviceSettings = new List<DeviceSetting>(DeviceSettings)
 			};
 
 			return device;

@@ -111,7 +111,7 @@ namespace SolreZo.WindowsGateway
 
             while (model != null)
             {
-                _ = model.Object?.StopAlarmEventListening();
+                model.Object?.StopAlarmEventListening();
                 _ = _objects.Devices.Remove(model);
                 model = _objects.Devices.FirstOrDefault(d => d.Identifier.Equals(deviceID));
             }
@@ -1185,7 +1185,7 @@ namespace SolreZo.WindowsGateway
                     DataValueConfigurationPattern dsSetting = WindowsGateway.Settings.DataValueConfigurationPatterns
                         .FirstOrDefault(p => p.DataValueType.Equals(property.PropertyId.EnumValue.ToString()));
 
-                    if (obj.ObjectType.EnumValue == eBACnetObjectType.OBJECT_MULTI_STATE_VALUE)
+                    if (obj.ObjectType.EnumValue == eBACnetObjectType.OBJECT_MULTISTATE_VALUE)
                     {
                         if (property.DataType.EnumValue == eBACnetDataType.BACNET_UNSIGNED_INTEGER)
                         {

@@ -99,10 +99,10 @@ namespace SolreZo.WindowsGateway
                 case eBACnetObjectType.OBJECT_CREDENTIAL_DATA_INPUT:
                     this.AddCredentialDataInputProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_DATE_PATTERN_VALUE:
+                case eBACnetObjectType.OBJECT_DATEPATTERN_VALUE:
                     this.AddDatePatternValueProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_DATETIME_PATTERN_VALUE:
+                case eBACnetObjectType.OBJECT_DATETIMEPATTERN_VALUE:
                     this.AddDateTimePatternValueProperties(ids);
                     break;
                 case eBACnetObjectType.OBJECT_DATETIME_VALUE:
@@ -114,7 +114,7 @@ namespace SolreZo.WindowsGateway
                 case eBACnetObjectType.OBJECT_DEVICE:
                     this.AddDeviceProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_EVENTLOG:
+                case eBACnetObjectType.OBJECT_EVENT_LOG:
                     this.AddEventlogProperties(ids);
                     break;
                 case eBACnetObjectType.OBJECT_EVENT_ENROLLMENT:
@@ -150,13 +150,13 @@ namespace SolreZo.WindowsGateway
                 case eBACnetObjectType.OBJECT_LOOP:
                     this.AddLoopProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_MULTI_STATE_INPUT:
+                case eBACnetObjectType.OBJECT_MULTISTATE_INPUT:
                     this.AddMultistateInputProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_MULTI_STATE_OUTPUT:
+                case eBACnetObjectType.OBJECT_MULTISTATE_OUTPUT:
                     this.AddMultistateOutputProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_MULTI_STATE_VALUE:
+                case eBACnetObjectType.OBJECT_MULTISTATE_VALUE:
                     this.AddNMultistateValueProperties(ids);
                     break;
                 case eBACnetObjectType.OBJECT_NETWORK_SECURITY:
@@ -195,7 +195,7 @@ namespace SolreZo.WindowsGateway
                 case eBACnetObjectType.OBJECT_TRENDLOG:
                     this.AddTrendlogProperties(ids);
                     break;
-                case eBACnetObjectType.OBJECT_TREND_LOG_MULTIPLE:
+                case eBACnetObjectType.OBJECT_TRENDLOG_MULTIPLE:
                     this.AddTrendlogMultipleProperties(ids);
                     break;
             }

@@ -108,7 +108,7 @@ namespace SolreZo.WindowsGateway
             new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_MULTISTATE_VALUE       , eBACnetPropertyId.PROP_PROPERTY_LIST),
             new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_NETWORK_SECURITY       , eBACnetPropertyId.PROP_DISTRIBUTION_KEY_REVISION),
             new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_NETWORK_SECURITY       , eBACnetPropertyId.PROP_KEY_SETS),
-            new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_NETWORK_SECURITY       , eBACnetPropertyId.PROP_SUPPORTED_SECURITY_ALGORITHM),
+            new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_NETWORK_SECURITY       , eBACnetPropertyId.PROP_SUPPORTED_SECURITY_ALGORITHMS),
             new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_NETWORK_SECURITY       , eBACnetPropertyId.PROP_PROPERTY_LIST),
             new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_NOTIFICATION_CLASS     , eBACnetPropertyId.PROP_PROPERTY_LIST),
             new KeyValuePair<eBACnetObjectType, eBACnetPropertyId>(eBACnetObjectType.OBJECT_PROGRAM                , eBACnetPropertyId.PROP_PROGRAM_STATE),

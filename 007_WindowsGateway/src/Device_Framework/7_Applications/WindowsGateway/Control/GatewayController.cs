@@ -588,7 +588,7 @@ namespace SolreZo.WindowsGateway
                 _gateway.RemoveDataValue(channelGuid, dataValueConfiguration, sourceProtocolGuids, destinationProtocolGuids, out errorMsg);
             }
 
-            var msg = new HttpResponseMessage(HttpStatusCode.Accepted);
+            var msg = new HttpResponseMessage(string.IsNullOrWhiteSpace(errorMsg) ? HttpStatusCode.Accepted : HttpStatusCode.InternalServerError);
             msg.ReasonPhrase = errorMsg.Replace(Environment.NewLine, string.Empty);
             return msg;
         }

@@ -1,5 +1,3 @@
-using BACnetBaseLibrary;
-using BACnetObjectLibrary;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -686,7 +686,7 @@ namespace SolreZo.WindowsGateway
         {
             if (protocol.ProtocolType == EWindowsGatewayProtocol.BACnetClient || protocol.ProtocolType == EWindowsGatewayProtocol.BACnetServer)
             {
-                protocol.ProtocolSettings.Add(new ProtocolSetting() { Key = ProtocolSetting.BACnetClientDeviceId, Value = "" });
+                protocol.ProtocolSettings.Add(new ProtocolSetting() { Key = ProtocolSetting.BACnetClientDeviceId, Value = 999 });
                 protocol.ProtocolSettings.Add(new ProtocolSetting() { Key = ProtocolSetting.ObjectName, Value = "WindowsGateway" });
                 protocol.ProtocolSettings.Add(new ProtocolSetting() { Key = ProtocolSetting.ObjectType, Value = "Device" });
                 protocol.ProtocolSettings.Add(new ProtocolSetting() { Key = ProtocolSetting.ObjectDescription, Value = "WindowsGateway" });
@@ -708,7 +708,7 @@ namespace SolreZo.WindowsGateway
             {
                 device.DeviceSettings.Add(new DeviceSetting() { Key = DeviceSetting.BACnetClientPoll, Value = true });
                 device.DeviceSettings.Add(new DeviceSetting() { Key = DeviceSetting.BACnetClientPollInterval, Value = 60 });
-                device.DeviceSettings.Add(new DeviceSetting() { Key = DeviceSetting.BACnetClientCovResubscrInterval, Value = eBACnetPropertyId.PROP_COV_RESUBSCRIPTION_INTERVAL });
+                device.DeviceSettings.Add(new DeviceSetting() { Key = DeviceSetting.BACnetClientCovResubscrInterval, Value = (int)eBACnetPropertyId.PROP_COV_RESUBSCRIPTION_INTERVAL });
                 device.DeviceSettings.Add(new DeviceSetting() { Key = DeviceSetting.BACnetClientUseFixResubscrTime, Value = "false" });
                 device.DeviceSettings.Add(new DeviceSetting() { Key = DeviceSetting.BACnetClientFixResubscrTime, Value = "00:00:00" });
             }
