@@ -80,7 +80,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
 
             foreach (var eventInfo_item in eventInfo)
             {
-                if (true)     // filter normal event
+                if (eventInfo_item.EventState != (int)eBACnetEventState.NORMAL)     // filter normal event
                 {
                     if (eventInfo_item.EventStamps[0].Tag != eBACnetTimeStampType.TIME_STAMP_NONE)
                     {
