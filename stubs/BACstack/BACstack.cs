@@ -175,6 +175,7 @@ public static unsafe partial class Module1
             _init = *pInit;
             _initialized = true;
         }
+        AddStationEventRecipients();
         return Net != null ? tagBACNET_STATUS.BACNET_STATUS_OK : tagBACNET_STATUS.BACNET_STATUS_NOT_INITIALIZED;
     }
 

@@ -844,8 +844,34 @@ public static unsafe partial class Module1
         return tagBACNET_STATUS.BACNET_STATUS_OK;
     }
 
+    static readonly object _station = new object();
+
+    /// <summary>The devices' notification classes list this station as an unconfirmed recipient, as a site configures them.</summary>
+    static void AddStationEventRecipients()
+    {
+        foreach (DeviceInfo d in Net.AllDevices())
+        {
+            uint instance = d.Instance;
+            Net.AddEventRecipient(instance, _station, 0, false, n => Guard(delegate { DeliverStationEvent(instance, n); }));
+        }
+    }
+
+    static void DeliverStationEvent(uint deviceInstance, EventNotification n)
+    {
+        DeviceInfo dev = Net.FindDevice(deviceInstance);
+        if (!_initialized || dev == null)
+            return;
+        Pending p = new Pending();
+        tagBACNET_EVENT_NOTIF_INFO info = new tagBACNET_EVENT_NOTIF_INFO();
+        SetEventInfo(p, &info, n);
+        Hook(_init.pfnUnconfEvent, &info, dev.Mac);
+        FreeArena(p);
+    }
+
     static void RemoveEventRecipients()
     {
+        foreach (DeviceInfo d in Net.AllDevices())
+            Net.RemoveEventRecipient(d.Instance, _station, 0);
         List<string> keys;
         lock (_lock)
             keys = new List<string>(_eventRecipients.Keys);

@@ -332,7 +332,7 @@ namespace Opc.Ua.Configuration
         public Task<bool> CheckApplicationInstanceCertificate(bool silent, ushort minimumKeySize, ushort lifeTimeInMonths)
         {
             if (ApplicationConfiguration == null)
-                throw ServiceResultException.Create(StatusCodes.BadConfigurationError, "The application configuration is not loaded.");
+                return Task.FromException<bool>(ServiceResultException.Create(StatusCodes.BadConfigurationError, "The application configuration is not loaded."));
             return Task.FromResult(true);
         }
 

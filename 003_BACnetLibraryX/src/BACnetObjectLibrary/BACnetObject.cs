@@ -281,6 +281,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
                 {
                     BACnetObjectFactory.ReportError(this, "BACnetObject.ReceiveReadPropertyMultipleComplete", err);
                 }
+                ReceivedReadPropertyMultipleComplete?.Invoke(this, new BACnetReadPropertyMultipleCompleteEventArgs(readProps, err));
                 tmpInvoke?.SignalReply(err);
             }
             finally
@@ -290,7 +291,6 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
                     Monitor.Exit(tmpInvoke);
                 }
             }
-            ReceivedReadPropertyMultipleComplete?.Invoke(this, new BACnetReadPropertyMultipleCompleteEventArgs(readProps, err));
             BACnetClient.ReleaseInvokeId(invokeId);
         }
 

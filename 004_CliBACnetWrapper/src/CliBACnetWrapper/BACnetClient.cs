@@ -350,7 +350,20 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			for (int j = 0; j < readPropertyCalls.Count; ++j)
 			{
 				readPropertyCall = readPropertyCalls[j];
-				if (readPropertyCall != null)
+				if (readPropertyCall != null && (int)readPropertyCall.PropertyId.Value == (int)tagBACNET_PROPERTY_ID.PROP_ALL)
+				{
+					readPropertyCalls.RemoveAt(j--);
+					for (uint i = 0; i < pRequestInfo->lstCount; ++i)
+						if (pRequestInfo->lstResults[i].objectID.type == (int)readPropertyCall.ObjectId.Type.Value && pRequestInfo->lstResults[i].objectID.instance == (int)readPropertyCall.ObjectId.InstNumber)
+							for (int k = 0; k < pRequestInfo->lstResults[i].itemCount; ++k)
+								if (pRequestInfo->lstResults[i].items[k].opResult != 0)
+								{
+									BACnetPropertyBase result = BACnetConvertToClr.InitializeBACnetPropertyBase(readPropertyCall.ObjectId.Type, (BACnetPropertyId)pRequestInfo->lstResults[i].items[k].propertyID);
+									BACnetConvertToClr.SetPropertyData((tagBACNET_PROPERTY_ID)pRequestInfo->lstResults[i].items[k].propertyID, &pRequestInfo->lstResults[i].items[k].property, uint.MaxValue, result);
+									readPropertyCalls.Insert(++j, new ReadPropertyCall(readPropertyCall.ObjectId, result.PropertyId, result));
+								}
+				}
+				else if (readPropertyCall != null)
 				{
 					tagBACNET_PROPERTY_CONTENTS* pContent = GetPropertyContent((tagBACNET_PROPERTY_ID)(int)readPropertyCall.PropertyId.Value,
 					                                                        pRequestInfo);

@@ -109,11 +109,11 @@ namespace SolreZo.WindowsGateway
                     deviceConf.Identifier = "{" + String.Format("Device,{0}", device.ObjInstNr) + "}";
 
                     var deviceObj = new ObjectConfiguration();
-                    deviceObj.Identifier = deviceConf.Identifier + ";{" + String.Format("{0},{1}", ((eBACnetObjectType)device.ObjType).ToString(), device.ObjInstNr) + "}";
+                    deviceObj.Identifier = deviceConf.Identifier + ";" + deviceConf.Identifier;
                     deviceObj.Name = device.ObjectName;
                     deviceConf.Objects.Add(deviceObj);
 
-                    foreach (var obect in deviceCol.ToList())
+                    foreach (var obect in deviceCol.ToList().Where(o => o != device))
                     {
                         var objType = (eBACnetObjectType)obect.ObjType;
                         var objConfig = new ObjectConfiguration();

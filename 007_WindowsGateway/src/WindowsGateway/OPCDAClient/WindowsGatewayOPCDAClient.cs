@@ -32,7 +32,7 @@ namespace SolreZo.WindowsGateway
             foreach (var dvConfig in dvConfigs)
                 _dataValueLookup.Add(new DataValueDescription(dvConfig));
 
-            return _dataValueLookup.ToList();
+            return _dataValueLookup.Where(d => dvConfigs.Any(c => c.Identifier.Equals(d.Identifier))).ToList();
         }
 
         public List<string> DiscoverServers(out string errors)
@@ -147,7 +147,8 @@ namespace SolreZo.WindowsGateway
 
             foreach (var dvDesc in valueChangedEventArgs.ValueDescriptions)
             {
-                var found = GetDataValues().FirstOrDefault(d => d.Identifier.Contains(dvDesc.NodeId));
+                var found = GetDataValues().FirstOrDefault(d => d.Identifier.Split(';').Last().Equals(dvDesc.NodeId));
+                found?.SetPresentValue(dvDesc.Value, "GOOD".Equals(dvDesc.StatusCode) ? EDataValueState.Valid : EDataValueState.NotValid);
             }
         }
 
@@ -163,7 +164,7 @@ namespace SolreZo.WindowsGateway
 
                     foreach (var dv in dataValues)
                     {
-                        _daClient.DeleteMonitoredItem(serverUrl, dv.Identifier);
+                        _daClient.DeleteMonitoredItem(serverUrl, dv.Identifier.Split(';').Last());
                     }
                 }
             }

@@ -35,7 +35,7 @@ namespace SolreZo.WindowsGateway
             foreach (var config in dvConfigs)
                 _dataValueLookup.Add(new DataValueDescription(config));
 
-            return _dataValueLookup.ToList();
+            return _dataValueLookup.Where(d => dvConfigs.Any(c => c.Identifier.Equals(d.Identifier))).ToList();
         }
 
         public List<List<KeyValuePair<string, string>>> DiscoverServers(bool local, out string errors)
@@ -153,7 +153,8 @@ namespace SolreZo.WindowsGateway
             ValueChangedEventArgs args = (ValueChangedEventArgs)e;
             foreach (var dvDesc in args.ValueDescriptions)
             {
-                var dv = GetDataValues().FirstOrDefault(d => d.Identifier.Contains(dvDesc.NodeId));
+                var dv = GetDataValues().FirstOrDefault(d => d.Identifier.Split(';').Last().Equals(dvDesc.NodeId));
+                dv?.SetPresentValue(dvDesc.Value, "Good".Equals(dvDesc.StatusCode) ? EDataValueState.Valid : EDataValueState.NotValid);
             }
         }
 
@@ -163,7 +164,7 @@ namespace SolreZo.WindowsGateway
             {
                 foreach (var dataValueConfig in deviceConfig.Objects[0]?.DataValues)
                 {
-                    _uaClient.DeleteMonitoredItem(dataValueConfig.Identifier);
+                    _uaClient.DeleteMonitoredItem(dataValueConfig.Identifier.Split(';').Last());
                 }
             }
             _uaClient.DataValueChangedEvent -= DataValueChangedEvent;

@@ -172,7 +172,8 @@ namespace SolreZo.WindowsGateway
 
 					try
 					{
-						protocolclient.WriteProperty(identifier, newObject, out errorMessage);
+						if (!protocolclient.WriteProperty(identifier, newObject, out errorMessage, writePriority) && string.IsNullOrEmpty(errorMessage))
+							errorMessage = "Data value not found: " + identifier;
 					}
 					catch (Exception e)
 					{
@@ -188,7 +189,7 @@ namespace SolreZo.WindowsGateway
 			if (!string.IsNullOrWhiteSpace(errorMessage))
 			{
 				responsemessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
-				responsemessage.ReasonPhrase = errorMessage.Replace(Environment.NewLine, string.Empty);
+				WindowsGateway.LastWriteValueError = errorMessage.Replace(Environment.NewLine, string.Empty);
 			}
 			else
 			{
@@ -275,7 +276,7 @@ namespace SolreZo.WindowsGateway
 			if (!string.IsNullOrWhiteSpace(errorMessage))
 			{
 				responsemessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
-				responsemessage.ReasonPhrase = errorMessage.Replace(Environment.NewLine, string.Empty);
+				WindowsGateway.LastWriteValueError = errorMessage.Replace(Environment.NewLine, string.Empty);
 			}
 			else
 			{

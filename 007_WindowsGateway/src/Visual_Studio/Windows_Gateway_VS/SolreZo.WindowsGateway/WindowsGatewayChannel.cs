@@ -222,14 +222,15 @@ namespace SolreZo.WindowsGateway
                         bacnetClientSettings.DeviceSearchIntervalInMinutes,
                         bacnetClientSettings.DeviceSearchLengthInSeconds);
                 }
-                else if (ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCUAClient)
+                else if (ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCUAClient || ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCDAClient)
                 {
                     //create OPCUAClient
                     foundDevices.AddRange(ptConfig.Devices);
-                    var prot = CreateOPCUAClient(ptConfig, foundDevices);
+                    var prot = ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCUAClient ? CreateOPCUAClient(ptConfig, foundDevices) : CreateOPCDAClient(ptConfig, foundDevices);
                     if (prot != null)
                     {
                         prot.Logger = _logger;
+                        SourceProtocols.RemoveAll(p => p.Guid == prot.Guid);
                         AddSourceProtocol(prot);
                         sourceDVD.AddRange(prot.GetDataValues());
                     }
@@ -237,9 +238,9 @@ namespace SolreZo.WindowsGateway
             }
 
             // create destination-protocol(-servers)
+            int serverCounter = 0;
             foreach (var ptConfig in ChannelConfiguration.DestinationProtocols)
             {
-                int serverCounter = 0;
                 if (ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCUAServer)
                 {
                     //create OPCUA-server
@@ -258,7 +259,9 @@ namespace SolreZo.WindowsGateway
                 }
                 else if (ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCDAServer)
                 {
-                    var prot = CreateOPCDAServer(ptConfig, foundDevices, ++serverCounter);
+                    WindowsGatewayProtocol prot;
+                    try { prot = CreateOPCDAServer(ptConfig, foundDevices, ++serverCounter); }
+                    catch (Exception e) { _logger.Log("Error in CreateOPCDAServer: " + e.ToString(), LogLevel.Error); continue; }
                     prot.Logger = _logger;
                     AddDestinationProtocol(prot);
                     destDVD.AddRange(prot.GetDataValues());

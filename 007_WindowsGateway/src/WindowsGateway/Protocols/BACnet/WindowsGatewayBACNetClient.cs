@@ -1169,7 +1169,7 @@ namespace SolreZo.WindowsGateway
             return result;
         }
 
-        public bool WriteProperty(string identifier, object newValue, out string errors)
+        public bool WriteProperty(string identifier, object newValue, out string errors, int writePriority = 0)
         {
             var meObj = GetPropertyAndObjectForPropertyId(identifier);
             errors = string.Empty;
@@ -1184,6 +1184,7 @@ namespace SolreZo.WindowsGateway
                     //dvsettings need to match property, that it can be written
                     DataValueConfigurationPattern dsSetting = WindowsGateway.Settings.DataValueConfigurationPatterns
                         .FirstOrDefault(p => p.DataValueType.Equals(property.PropertyId.EnumValue.ToString()));
+                    var priority = (eBACnetPriorityLevel)(writePriority > 0 ? writePriority : dsSetting?.WritePriority);
 
                     if (obj.ObjectType.EnumValue == eBACnetObjectType.OBJECT_MULTISTATE_VALUE)
                     {
@@ -1194,7 +1195,7 @@ namespace SolreZo.WindowsGateway
                             var buffer = new BACnetPropertyContents();
                             buffer = buffer.SetContent((object)newIntValue, property.DataType, 1);
 
-                            if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, buffer, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
+                            if (!obj.WriteProperty(priority, property.PropertyId, buffer, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
                             {
                                 throw new ApplicationException(obj.LastError.ToString());
                             }
@@ -1211,7 +1212,7 @@ namespace SolreZo.WindowsGateway
                             var newString = new BACnetString() { Value = (string)newValue };
                             contents = contents.SetContent(newString, property.DataType, 1);
 
-                            if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
+                            if (!obj.WriteProperty(priority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
                             {
                                 throw new ApplicationException(obj.LastError.ToString());
                             }
@@ -1224,7 +1225,7 @@ namespace SolreZo.WindowsGateway
                             {
                                 contents = contents.SetContent(newOctetString, property.DataType, 1);
 
-                                if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
+                                if (!obj.WriteProperty(priority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
                                 {
                                     throw new ApplicationException(obj.LastError.ToString());
                                 }
@@ -1238,7 +1239,7 @@ namespace SolreZo.WindowsGateway
                             {
                                 contents = contents.SetContent(newBitString, property.DataType, 1);
 
-                                if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
+                                if (!obj.WriteProperty(priority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
                                 {
                                     throw new ApplicationException(obj.LastError.ToString());
                                 }
@@ -1259,7 +1260,7 @@ namespace SolreZo.WindowsGateway
                                 var contents = new BACnetPropertyContents();
                                 contents = contents.SetContent(date, property.DataType, 1);
 
-                                if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
+                                if (!obj.WriteProperty(priority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
                                 {
                                     throw new ApplicationException(obj.LastError.ToString());
                                 }
@@ -1281,7 +1282,7 @@ namespace SolreZo.WindowsGateway
                                 var contents = new BACnetPropertyContents();
                                 contents = contents.SetContent(time, property.DataType, 1);
 
-                                if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
+                                if (!obj.WriteProperty(priority, property.PropertyId, contents, BACnetConstants.ArrayVoidIndex, GetApduWaitTurns(), null))
                                 {
                                     throw new ApplicationException(obj.LastError.ToString());
                                 }
@@ -1347,7 +1348,7 @@ namespace SolreZo.WindowsGateway
                                 }
                             }
 
-                            if (!obj.WriteProperty((eBACnetPriorityLevel)dsSetting?.WritePriority, property.PropertyId, newValue, property.DataType, GetApduWaitTurns(), null))
+                            if (!obj.WriteProperty(priority, property.PropertyId, newValue, property.DataType, GetApduWaitTurns(), null))
                             {
                                 throw new ApplicationException(obj.LastError.ToString());
                             }
@@ -1365,7 +1366,7 @@ namespace SolreZo.WindowsGateway
                 }
             }
 
-            return false;
+            return meObj != null;
         }
 
         public bool ExportEDEFile(string filepath, ProtocolConfiguration protocolConfig, List<string> deviceIDs, out string errors)
@@ -1406,7 +1407,7 @@ namespace SolreZo.WindowsGateway
                     {
                         var objIdStrings = obj.Identifier.Split(';');
                         var objTypeStrings = objIdStrings[1].Split(',');
-                        var typeStr = objTypeStrings[0].Trim(new char[] { '{', '}' });
+                        var typeStr = objTypeStrings[0].Trim(new char[] { '{', '}' }).Replace("Device", eBACnetObjectType.OBJECT_DEVICE.ToString());
 
                         var pattern = objPatterns.FirstOrDefault(p => p.ObjectType.Equals(typeStr));
                         var propType = propTypes.FirstOrDefault(s => s.Key.Equals(typeStr));
@@ -2062,11 +2063,11 @@ namespace SolreZo.WindowsGateway
                 var task = new Thread(() =>
                 {
                     WriteProperty(dataValue.Identifier, valueChangedEventArgs.Value, out writeError);
+                    if (!String.IsNullOrWhiteSpace(writeError))
+                        Logger?.Log(String.Format("Writing property value failed: {0} ({1})", dataValue.Identifier, writeError), LogLevel.Error);
                 });
 
                 task.Start();
-                if (!String.IsNullOrWhiteSpace(writeError))
-                    Logger?.Log(String.Format("Writing property value failed: {0} ({1})", dataValue.Identifier, writeError), LogLevel.Error);
             }
             catch (Exception ex)
             {
@@ -2168,7 +2169,7 @@ namespace SolreZo.WindowsGateway
                     {
                         var strPropId = statusProp.Object.PropertyId.ToString();
                         WindowsGateway.GlobalProgressInformation = string.Format("Reading status flags fom objct {0} ...", strPropId);
-                        _ = ReadSingleDataValue(strPropId);
+                        _ = ReadSingleDataValue(string.Format("{0};{1};{2}", devModel.Identifier, objModel.Object.ObjectId.ToString(), strPropId));
                     }
                 }
             }

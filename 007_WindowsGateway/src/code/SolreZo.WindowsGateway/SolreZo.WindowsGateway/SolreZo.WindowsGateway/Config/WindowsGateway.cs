@@ -302,7 +302,7 @@ namespace SolreZo.WindowsGateway
                     channelConfig = WorkingConfigurations.FirstOrDefault();
                 ProtocolConfiguration protConfig = channelConfig?.SourceProtocols.FirstOrDefault(p => p.ProtocolType == EWindowsGatewayProtocol.OPCUAClient);
                 if (protConfig == null)
-                    protConfig = new ProtocolConfiguration();
+                    protConfig = new ProtocolConfiguration() { ProtocolType = EWindowsGatewayProtocol.OPCUAClient };
                 opcuaClient = new WindowsGatewayOPCUAClient(protConfig, opcuaChannel);
                 opcuaChannel.SourceProtocols.Add(opcuaClient);
             }
@@ -344,7 +344,7 @@ namespace SolreZo.WindowsGateway
                     if (config == null)
                         config = WorkingConfigurations.FirstOrDefault();
                 }
-                protocol = config?.SourceProtocols.FirstOrDefault(p => p.Guid.Equals(sourceProtocolGuid));
+                protocol = config?.SourceProtocols.FirstOrDefault(p => p.Guid.Equals(sourceProtocolGuid)) ?? new ProtocolConfiguration() { ProtocolType = EWindowsGatewayProtocol.OPCDAClient };
                 opcdaClient = new WindowsGatewayOPCDAClient(protocol, opcdaChannel);
                 if (opcdaChannel != null && opcdaChannel.SourceProtocols.FirstOrDefault(p => p.Guid.Equals(sourceProtocolGuid)) == null)
                     opcdaChannel.SourceProtocols.Add(opcdaClient);
@@ -611,7 +611,7 @@ namespace SolreZo.WindowsGateway
                     foreach (var obj in objs)
                     {
                         // Skip step if object already exists in configuration
-                        if (devConfig.Objects.FirstOrDefault(o => o.Identifier.Equals(obj.Identifier)) != null)
+                        if (devConfig.Objects.FirstOrDefault(o => o.Identifier.Equals($"{deviceID};{obj.Identifier}")) != null)
                             continue;
 
                         var newObject = new ObjectConfiguration()
@@ -1267,7 +1267,7 @@ namespace SolreZo.WindowsGateway
                                                 var objIdValues = objIdentifiers[1].Split(',');
                                                 if (objIdValues.Length == 2)
                                                 {
-                                                    string objIdType = objIdValues[0].Trim('{');
+                                                    string objIdType = objIdValues[0].Trim('{') == "Device" ? eBACnetObjectType.OBJECT_DEVICE.ToString() : objIdValues[0].Trim('{');
                                                     if (objIdType.Equals(objType.ToString()))
                                                         tempSorted.Add(obj);
                                                 }
