@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using BACstack.Network;
 
@@ -30,7 +29,6 @@ public static unsafe partial class Module1
     sealed class Pending
     {
         public IntPtr Tr;
-        public DeviceInfo Device;
         public volatile bool Canceled;
         public readonly List<IntPtr> Arena = new List<IntPtr>();
     }
@@ -41,7 +39,7 @@ public static unsafe partial class Module1
         public tagBACNET_OBJECT_ID ObjId;
         public tagBACNET_PROPERTY_ID PropId;
         public uint Index;
-        public IntPtr PfnValue, PfnState, PfnUnsubscribed, UserArg;
+        public IntPtr PfnValue, PfnUnsubscribed, UserArg;
         public Timer PollTimer;
         public byte[] LastValue;
         public bool OnlyChanges;
@@ -120,12 +118,6 @@ public static unsafe partial class Module1
         Marshal.Copy(new IntPtr(buffer), data, 0, data.Length);
         Stream(f).Write(data, 0, data.Length);
         return count;
-    }
-
-    public static int fseek(_iobuf* f, int offset, int origin)
-    {
-        Stream(f).Seek(offset, origin == 0 ? SeekOrigin.Begin : origin == 1 ? SeekOrigin.Current : SeekOrigin.End);
-        return 0;
     }
 
     public static int fflush(_iobuf* f) { Stream(f).Flush(); return 0; }
@@ -230,11 +222,6 @@ public static unsafe partial class Module1
         return tagBACNET_STATUS.BACNET_STATUS_OK;
     }
 
-    public static tagBACNET_STATUS BACnetSetObjectIdNameBindingsCacheOptions(uint p0, uint p1, uint p2, uint p3, byte p4, byte p5, byte p6)
-    {
-        return tagBACNET_STATUS.BACNET_STATUS_OK;
-    }
-
     public static tagBACNET_STATUS BACnetSetClientDeviceFixSubscribeCovTime(uint deviceInstance, tagBACNET_TIME* pTime)
     {
         if (Net.FindDevice(deviceInstance) == null)
@@ -312,7 +299,6 @@ public static unsafe partial class Module1
             return tagBACNET_STATUS.BACNET_STATUS_NOT_INITIALIZED;
         Pending p = new Pending();
         p.Tr = new IntPtr(phTransaction);
-        p.Device = device;
         lock (_lock)
             _pending[p.Tr] = p;
         Run(delegate
@@ -444,11 +430,6 @@ public static unsafe partial class Module1
             }
         });
         return tagBACNET_STATUS.BACNET_STATUS_OK;
-    }
-
-    public static tagBACNET_STATUS BACnetIam(uint deviceInstance, tagBACNET_ADDRESS* pDestinationAddress)
-    {
-        return _initialized ? tagBACNET_STATUS.BACNET_STATUS_OK : tagBACNET_STATUS.BACNET_STATUS_NOT_INITIALIZED;
     }
 
     public static tagBACNET_STATUS BACnetTimeSynchronization(tagBACNET_ADDRESS* pSourceAddress, tagBACNET_ADDRESS* pDestinationAddress, tagBACNET_DATE_TIME* pDateTime)

@@ -135,11 +135,6 @@ public static unsafe partial class Module1
         return Text(propertyId, string.Empty);
     }
 
-    public static sbyte* BACnetObjectIdToText(tagBACNET_OBJECT_ID* pObjectId)
-    {
-        return Text(((long)pObjectId->type << 32) | (uint)pObjectId->instance | (1L << 62), string.Format("({0},{1})", pObjectId->type, pObjectId->instance));
-    }
-
     /// <summary>Parses an EPICS value text ("NULL", true/false, numbers, "text", (type,instance)) into contents of the
     /// property's data type; returns the number of characters read, -1 when the text does not fit the type.</summary>
     public static int BACnetSScanContents(sbyte* text, tagBACNET_PROPERTY_CONTENTS** ppContents, int dataType, int reserved, void** ppBuffer, int maxSize, tagBACNET_PROPERTY_ID propertyId)

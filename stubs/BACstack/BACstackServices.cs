@@ -730,7 +730,7 @@ public static unsafe partial class Module1
         DeviceInfo dev = Net.FindDevice(deviceInstance);
         if (dev == null)
             return tagBACNET_STATUS.BACNET_STATUS_NOT_FOUND;
-        DataPoint dp = new DataPoint { DevId = deviceInstance, ObjId = *pObjectId, PropId = propertyId, Index = arrayIndex, PfnValue = new IntPtr(pfnValue), PfnState = new IntPtr(pfnState), PfnUnsubscribed = new IntPtr(pfnUnsubscribed), UserArg = new IntPtr(pUserArg), OnlyChanges = ((long)hCustomer & 1) != 0 };
+        DataPoint dp = new DataPoint { DevId = deviceInstance, ObjId = *pObjectId, PropId = propertyId, Index = arrayIndex, PfnValue = new IntPtr(pfnValue), PfnUnsubscribed = new IntPtr(pfnUnsubscribed), UserArg = new IntPtr(pUserArg), OnlyChanges = ((long)hCustomer & 1) != 0 };
         lock (_lock)
             _dataPoints[dp.UserArg] = dp;
         if (subscribeCov != 0)

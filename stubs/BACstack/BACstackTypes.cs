@@ -1,6 +1,5 @@
 // Stand-in for the native BACnet stack (BACstack C API) and the BACnet/IP network behind it:
 // the tagBACNET_* structs and enums of its C headers, as the wrapper (004) uses them.
-using System.Runtime.InteropServices;
 
 public enum tagBACNET_STATUS
 {

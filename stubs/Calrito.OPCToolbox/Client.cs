@@ -21,8 +21,7 @@ namespace Calrito.OPCToolbox.Client
         DEFAULT = 0x00,
         DA10 = 0x04,
         DA20 = 0x10,
-        DA30 = 0x20,
-        AE10 = 0x40
+        DA30 = 0x20
     }
 
     public enum EnumServerBrowserData
@@ -40,8 +39,7 @@ namespace Calrito.OPCToolbox.Client
 
     public enum EnumPropertyData
     {
-        NONE,
-        ALL
+        NONE
     }
 
     public delegate void StateChangeEventHandler(ObjectSpaceElement sender, EnumObjectState state);
@@ -327,14 +325,12 @@ namespace Calrito.OPCToolbox.Client
         /// <summary>Joins the session, taking its state.</summary>
         public DaSubscription(uint updateRate, DaSession parentSession)
         {
-            UpdateRate = updateRate;
             DaSession = parentSession;
             parentSession.AddDaSubscription(this);
         }
 
         public event DataChangedEventHandler DataChanged;
 
-        public uint UpdateRate { get; private set; }
         public DaSession DaSession { get; private set; }
 
         internal override IEnumerable<ObjectSpaceElement> Children => _items.ToArray();

@@ -30,7 +30,6 @@ namespace Calrito.OPCToolbox.Server
     public enum EnumAccessRights
     {
         READABLE = 1,
-        WRITEABLE = 2,
         READWRITEABLE = 3
     }
 
@@ -341,27 +340,19 @@ namespace Calrito.OPCToolbox.Server
     {
         public AeCategory(EnumEventType eventType, int id, string name)
         {
-            EventType = eventType;
             Id = id;
-            Name = name;
         }
 
-        public EnumEventType EventType { get; private set; }
         public int Id { get; private set; }
-        public string Name { get; private set; }
     }
 
     public class AeEvent
     {
         public AeEvent(EnumEventType eventType, string source, int categoryId)
         {
-            EventType = eventType;
-            Source = source;
             CategoryId = categoryId;
         }
 
-        public EnumEventType EventType { get; private set; }
-        public string Source { get; private set; }
         public int CategoryId { get; private set; }
         public int Severity { get; set; }
         public string ActorId { get; set; }
@@ -380,11 +371,9 @@ namespace Calrito.OPCToolbox.Server
     {
         public DaSession(EnumSessionType type, uint handle)
         {
-            Type = type;
             Handle = handle;
         }
 
-        public EnumSessionType Type { get; private set; }
         public uint Handle { get; private set; }
 
         /// <summary>Called when the client ends the session.</summary>
@@ -398,19 +387,11 @@ namespace Calrito.OPCToolbox.Server
         public DaRequest(EnumTransactionType transactionType, uint sessionHandle, DaAddressSpaceElement element,
             int propertyId, uint requestHandle)
         {
-            TransactionType = transactionType;
-            SessionHandle = sessionHandle;
             AddressSpaceElement = element;
-            PropertyId = propertyId;
-            RequestHandle = requestHandle;
             Result = (int)EnumResultCode.E_FAIL;
         }
 
-        public EnumTransactionType TransactionType { get; private set; }
-        public uint SessionHandle { get; private set; }
         public DaAddressSpaceElement AddressSpaceElement { get; private set; }
-        public int PropertyId { get; private set; }
-        public uint RequestHandle { get; private set; }
 
         /// <summary>The value read, or to be written.</summary>
         public ValueQT Value { get; set; }
@@ -423,14 +404,10 @@ namespace Calrito.OPCToolbox.Server
     {
         public DaTransaction(EnumTransactionType transactionType, DaRequest[] requests, uint sessionKey)
         {
-            TransactionType = transactionType;
             Requests = requests;
-            SessionKey = sessionKey;
         }
 
-        public EnumTransactionType TransactionType { get; private set; }
         public DaRequest[] Requests { get; private set; }
-        public uint SessionKey { get; private set; }
 
         /// <summary>Without an application handler, reads answer with the value last reported.</summary>
         public virtual int HandleReadRequests()

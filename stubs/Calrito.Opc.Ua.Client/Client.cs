@@ -18,7 +18,6 @@ namespace Calrito.Opc.Ua.Client
 
     public class ServerOnNetwork
     {
-        public string ServerName { get; set; }
         public string DiscoveryUrl { get; set; }
     }
 
@@ -74,7 +73,7 @@ namespace Calrito.Opc.Ua.Client
             if (discoveryUrl != null)
                 RequireLocal(discoveryUrl);
             return ServerRegistry.Servers.SelectMany(s => s.GetEndpoints().Select(e => e.Server).Take(1))
-                .SelectMany(d => d.DiscoveryUrls.Select(u => new ServerOnNetwork { ServerName = d.ApplicationName.Text, DiscoveryUrl = u })).ToList();
+                .SelectMany(d => d.DiscoveryUrls.Select(u => new ServerOnNetwork { DiscoveryUrl = u })).ToList();
         }
 
         public IList<EndpointDescriptionEx> GetEndpoints(string discoveryUrl)
@@ -108,7 +107,6 @@ namespace Calrito.Opc.Ua.Client
             Url = url;
             SecurityMode = securityMode;
             SecurityPolicy = securityPolicy;
-            MessageEncoding = messageEncoding;
             UserIdentity = userIdentity;
             Subscriptions = new List<ClientSubscription>();
             CurrentState = State.Disconnected;
@@ -118,7 +116,6 @@ namespace Calrito.Opc.Ua.Client
         public string SessionName { get; set; }
         public MessageSecurityMode SecurityMode { get; private set; }
         public SecurityPolicy SecurityPolicy { get; private set; }
-        public MessageEncoding MessageEncoding { get; private set; }
         public UserIdentity UserIdentity { get; private set; }
         public State CurrentState { get; private set; }
         public List<ClientSubscription> Subscriptions { get; private set; }
@@ -200,7 +197,6 @@ namespace Calrito.Opc.Ua.Client
         public ClientSubscription(ClientSession session, string displayName)
         {
             Session = session;
-            DisplayName = displayName;
             MonitoredItems = new List<ClientMonitoredItem>();
             session.Subscriptions.Add(this);
             if (session.CurrentState == State.Connected)
@@ -208,7 +204,6 @@ namespace Calrito.Opc.Ua.Client
         }
 
         public ClientSession Session { get; private set; }
-        public string DisplayName { get; private set; }
         public uint Id { get; private set; }
         public List<ClientMonitoredItem> MonitoredItems { get; private set; }
 
@@ -291,7 +286,6 @@ namespace Calrito.Opc.Ua.Client
         {
             Subscription = subscription;
             NodeId = nodeId;
-            DisplayName = displayName;
             AttributeId = attributeId;
             ClientHandle = (uint)Interlocked.Increment(ref s_lastClientHandle);
             if (subscription.Session.CurrentState == State.Connected)
@@ -302,7 +296,6 @@ namespace Calrito.Opc.Ua.Client
 
         public ClientSubscription Subscription { get; private set; }
         public NodeId NodeId { get; private set; }
-        public string DisplayName { get; private set; }
         public uint AttributeId { get; private set; }
         public uint ClientHandle { get; private set; }
 

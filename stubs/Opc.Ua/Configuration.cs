@@ -36,7 +36,6 @@ namespace Opc.Ua
                 ApplicationName = Text(root, "ApplicationName"),
                 ApplicationUri = Text(root, "ApplicationUri"),
                 ProductUri = Text(root, "ProductUri"),
-                ApplicationType = Enum<ApplicationType>(Text(root, "ApplicationType")) ?? applicationType,
                 TransportConfigurations = new TransportConfigurationCollection(),
                 TransportQuotas = new TransportQuotas { OperationTimeout = int.Parse(Text(Child(root, "TransportQuotas"), "OperationTimeout") ?? "15000", CultureInfo.InvariantCulture) }
             };
@@ -165,9 +164,6 @@ namespace Opc.Ua
 
     public class ApplicationDescription
     {
-        public string ApplicationUri { get; set; }
-        public LocalizedText ApplicationName { get; set; }
-        public ApplicationType ApplicationType { get; set; }
         public StringCollection DiscoveryUrls { get; set; }
     }
 
@@ -191,12 +187,11 @@ namespace Opc.Ua
     }
 
     public class X509IdentityToken : UserIdentityToken { public X509Certificate2 Certificate { get; set; } }
-    public class IssuedIdentityToken : UserIdentityToken { public byte[] DecryptedTokenData { get; set; } }
+    public class IssuedIdentityToken : UserIdentityToken { }
 
     public interface IUserIdentity
     {
         string DisplayName { get; }
-        UserIdentityToken GetIdentityToken();
     }
 
     public class UserIdentity : IUserIdentity
@@ -249,16 +244,9 @@ namespace Opc.Ua
 
         public static class TraceMasks
         {
-            public const int None = 0;
             public const int Error = 0x1;
             public const int Information = 0x2;
-            public const int StackTrace = 0x4;
-            public const int Service = 0x8;
-            public const int ServiceDetail = 0x10;
-            public const int Operation = 0x20;
             public const int OperationDetail = 0x40;
-            public const int StartStop = 0x80;
-            public const int All = 0x7FFFFFFF;
         }
 
         public static void SetTraceMask(int mask) { s_traceMask = mask; }

@@ -25,10 +25,7 @@ namespace Opc.Ua.Server
     public class ReferenceDescription
     {
         public ExpandedNodeId NodeId { get; set; }
-        public NodeId ReferenceTypeId { get; set; }
-        public QualifiedName BrowseName { get; set; }
         public LocalizedText DisplayName { get; set; }
-        public NodeClass NodeClass { get; set; }
     }
 
     public class ReferenceDescriptionCollection : List<ReferenceDescription> { }
@@ -36,14 +33,12 @@ namespace Opc.Ua.Server
     public class ServerSystemContext : ISystemContext
     {
         public INodeIdFactory NodeIdFactory { get; set; }
-        public NamespaceTable NamespaceUris { get; set; }
         public NodeStateFactory NodeStateFactory { get; set; }
         public ServerSystemContext Copy() { return (ServerSystemContext)MemberwiseClone(); }
     }
 
     public interface INodeManager
     {
-        IEnumerable<string> NamespaceUris { get; }
         void CreateAddressSpace(IDictionary<NodeId, IList<IReference>> externalReferences);
         void DeleteAddressSpace();
         NodeState FindNode(NodeId nodeId);
@@ -119,7 +114,6 @@ namespace Opc.Ua.Server
         {
             Server = server;
             Lock = new object();
-            NamespaceUris = namespaceUris;
             NamespaceIndexes = namespaceUris.Select(u => server.NamespaceUris.GetIndexOrAppend(u)).ToArray();
             SystemContext = server.DefaultSystemContext.Copy();
             SystemContext.NodeIdFactory = this;
@@ -130,7 +124,6 @@ namespace Opc.Ua.Server
         public IServerInternal Server { get; private set; }
         public object Lock { get; private set; }
         public ServerSystemContext SystemContext { get; private set; }
-        public IEnumerable<string> NamespaceUris { get; private set; }
         public ushort[] NamespaceIndexes { get; private set; }
         public ushort NamespaceIndex { get { return NamespaceIndexes[0]; } }
         protected Dictionary<NodeId, NodeState> PredefinedNodes { get; private set; }
@@ -326,7 +319,7 @@ namespace Opc.Ua.Server
             {
                 NodeState target = FindNode((NodeId)reference.TargetId, out owner);
                 if (target != null && !results.Any(r => r.NodeId.Equals(target.NodeId)))
-                    results.Add(new ReferenceDescription { NodeId = target.NodeId, ReferenceTypeId = reference.ReferenceTypeId, BrowseName = target.BrowseName, DisplayName = target.DisplayName, NodeClass = target.NodeClass });
+                    results.Add(new ReferenceDescription { NodeId = target.NodeId, DisplayName = target.DisplayName });
             }
             return results;
         }

@@ -6,7 +6,7 @@ using System.Linq;
 namespace Opc.Ua
 {
     [Flags]
-    public enum NodeStateChangeMasks { None = 0, Children = 1, References = 2, Value = 4, NonValue = 8, Deleted = 16 }
+    public enum NodeStateChangeMasks { None = 0, Children = 1, References = 2, Value = 4, Deleted = 16 }
 
     public delegate void NodeStateChangedHandler(ISystemContext context, NodeState node, NodeStateChangeMasks changes);
     public delegate ServiceResult NodeValueSimpleEventHandler(ISystemContext context, NodeState node, ref object value);

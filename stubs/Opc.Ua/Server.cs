@@ -53,7 +53,6 @@ namespace Opc.Ua
     public class SubscriptionAcknowledgement
     {
         public uint SubscriptionId { get; set; }
-        public uint SequenceNumber { get; set; }
     }
 
     public class SubscriptionAcknowledgementCollection : List<SubscriptionAcknowledgement> { }
@@ -66,15 +65,13 @@ namespace Opc.Ua
 
     public class NotificationMessage
     {
-        public uint SequenceNumber { get; set; }
-        public DateTime PublishTime { get; set; }
         public List<MonitoredItemNotification> NotificationData { get; set; } = new List<MonitoredItemNotification>();
     }
 }
 
 namespace Opc.Ua.Server
 {
-    public enum RequestType { Unknown, CreateSession, ActivateSession, CloseSession, Browse, Read, Write, CreateSubscription, DeleteSubscriptions, CreateMonitoredItems, DeleteMonitoredItems, Publish }
+    public enum RequestType { CreateSession, ActivateSession, CloseSession, Browse, Read, Write, CreateSubscription, DeleteSubscriptions, CreateMonitoredItems, DeleteMonitoredItems, Publish }
 
     public class ServerProperties
     {
@@ -88,8 +85,7 @@ namespace Opc.Ua.Server
 
     public class ResourceManager
     {
-        public ResourceManager(IServerInternal server, ApplicationConfiguration configuration) { Server = server; }
-        public IServerInternal Server { get; private set; }
+        public ResourceManager(IServerInternal server, ApplicationConfiguration configuration) { }
     }
 
     public class ServerDiagnosticsSummaryDataType
@@ -102,25 +98,19 @@ namespace Opc.Ua.Server
     {
         public OperationContext(RequestHeader requestHeader, RequestType requestType, Session session)
         {
-            RequestHeader = requestHeader;
-            RequestType = requestType;
             Session = session;
             StringTable = new StringCollection();
         }
 
-        public RequestHeader RequestHeader { get; private set; }
-        public RequestType RequestType { get; private set; }
         public Session Session { get; private set; }
         public StringCollection StringTable { get; private set; }
     }
 
     public class Session
     {
-        public Session(string sessionName) { Id = new NodeId(Guid.NewGuid().ToString("N"), 0); SessionName = sessionName; }
+        public Session(string sessionName) { Id = new NodeId(Guid.NewGuid().ToString("N"), 0); }
         public NodeId Id { get; private set; }
-        public string SessionName { get; private set; }
         public bool Activated { get; internal set; }
-        public IUserIdentity Identity { get; internal set; }
     }
 
     public class ImpersonateEventArgs : EventArgs
@@ -156,7 +146,6 @@ namespace Opc.Ua.Server
         {
             ImpersonateEventArgs args = new ImpersonateEventArgs(identityToken ?? new AnonymousIdentityToken());
             ImpersonateUser?.Invoke(session, args);
-            session.Identity = args.Identity ?? (identityToken is UserNameIdentityToken ? new UserIdentity((UserNameIdentityToken)identityToken) : new UserIdentity());
             session.Activated = true;
         }
 
@@ -167,19 +156,16 @@ namespace Opc.Ua.Server
     {
         private static int s_lastId;
         private readonly Queue<MonitoredItemNotification> m_queue = new Queue<MonitoredItemNotification>();
-        private uint m_sequenceNumber;
 
         public Subscription(Session session, double publishingInterval)
         {
             Id = (uint)Interlocked.Increment(ref s_lastId);
             Session = session;
-            PublishingInterval = publishingInterval;
             MonitoredItems = new List<MonitoredItem>();
         }
 
         public uint Id { get; private set; }
         public Session Session { get; private set; }
-        public double PublishingInterval { get; private set; }
         public List<MonitoredItem> MonitoredItems { get; private set; }
         public bool HasNotifications { get { lock (m_queue) return m_queue.Count > 0; } }
 
@@ -189,7 +175,7 @@ namespace Opc.Ua.Server
         {
             lock (m_queue)
             {
-                NotificationMessage message = new NotificationMessage { SequenceNumber = ++m_sequenceNumber, PublishTime = DateTime.UtcNow };
+                NotificationMessage message = new NotificationMessage();
                 while (m_queue.Count > 0)
                     message.NotificationData.Add(m_queue.Dequeue());
                 return message;
@@ -308,7 +294,7 @@ namespace Opc.Ua.Server
         public ServerInternalData(ApplicationConfiguration configuration)
         {
             NamespaceUris = new NamespaceTable(Namespaces.OpcUa, configuration.ApplicationUri);
-            DefaultSystemContext = new ServerSystemContext { NamespaceUris = NamespaceUris, NodeStateFactory = new NodeStateFactory() };
+            DefaultSystemContext = new ServerSystemContext { NodeStateFactory = new NodeStateFactory() };
             SessionManager = new SessionManager();
             SubscriptionManager = new SubscriptionManager(this);
             DiagnosticsWriteLock = new object();
@@ -393,7 +379,7 @@ namespace Opc.Ua.Server
             EndpointDescriptionCollection endpoints = new EndpointDescriptionCollection();
             if (Configuration == null || Configuration.ServerConfiguration == null)
                 return endpoints;
-            ApplicationDescription application = new ApplicationDescription { ApplicationUri = Configuration.ApplicationUri, ApplicationName = Configuration.ApplicationName, ApplicationType = Configuration.ApplicationType, DiscoveryUrls = new StringCollection(Configuration.ServerConfiguration.BaseAddresses) };
+            ApplicationDescription application = new ApplicationDescription { DiscoveryUrls = new StringCollection(Configuration.ServerConfiguration.BaseAddresses) };
             foreach (string address in Configuration.ServerConfiguration.BaseAddresses)
                 foreach (ServerSecurityPolicy policy in Configuration.ServerConfiguration.SecurityPolicies ?? new ServerSecurityPolicyCollection())
                     endpoints.Add(new EndpointDescription { EndpointUrl = address, Server = application, SecurityMode = policy.SecurityMode, SecurityPolicyUri = policy.SecurityPolicyUri });

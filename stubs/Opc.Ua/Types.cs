@@ -23,7 +23,6 @@ namespace Opc.Ua
         public object Identifier { get; private set; }
         public ushort NamespaceIndex { get; private set; }
         public bool IsNullNodeId { get { return Identifier == null || (NamespaceIndex == 0 && Identifier is uint && (uint)Identifier == 0); } }
-        public static readonly NodeId Null = new NodeId(0u);
 
         public static implicit operator NodeId(uint value) { return new NodeId(value); }
 
@@ -101,7 +100,6 @@ namespace Opc.Ua
 
     public class QualifiedName
     {
-        public QualifiedName(string name) : this(name, 0) { }
         public QualifiedName(string name, ushort namespaceIndex) { Name = name; NamespaceIndex = namespaceIndex; }
         public string Name { get; private set; }
         public ushort NamespaceIndex { get; private set; }
@@ -111,18 +109,16 @@ namespace Opc.Ua
     public class LocalizedText
     {
         public LocalizedText(string text) { Text = text; }
-        public LocalizedText(TranslationInfo info) { Text = string.Format(CultureInfo.InvariantCulture, info.Text, info.Args); Locale = info.Locale; }
+        public LocalizedText(TranslationInfo info) { Text = string.Format(CultureInfo.InvariantCulture, info.Text, info.Args); }
         public string Text { get; private set; }
-        public string Locale { get; private set; }
         public static implicit operator LocalizedText(string text) { return new LocalizedText(text); }
         public override string ToString() { return Text; }
     }
 
     public class TranslationInfo
     {
-        public TranslationInfo(string key, string locale, string text, params object[] args) { Key = key; Locale = locale; Text = text; Args = args; }
+        public TranslationInfo(string key, string locale, string text, params object[] args) { Key = key; Text = text; Args = args; }
         public string Key { get; private set; }
-        public string Locale { get; private set; }
         public string Text { get; private set; }
         public object[] Args { get; private set; }
     }
@@ -134,10 +130,8 @@ namespace Opc.Ua
         public StatusCode(uint code) { Code = code; }
         public uint Code { get; private set; }
         public static implicit operator StatusCode(uint code) { return new StatusCode(code); }
-        public static explicit operator uint(StatusCode code) { return code.Code; }
         public static bool operator ==(StatusCode a, StatusCode b) { return a.Code == b.Code; }
         public static bool operator !=(StatusCode a, StatusCode b) { return a.Code != b.Code; }
-        public static bool IsGood(StatusCode code) { return (code.Code & 0xC0000000) == 0; }
         public static bool IsBad(StatusCode code) { return (code.Code & 0x80000000) != 0; }
         public override bool Equals(object obj) { return obj is StatusCode && ((StatusCode)obj).Code == Code; }
         public override int GetHashCode() { return (int)Code; }
@@ -156,8 +150,6 @@ namespace Opc.Ua
         public const uint Good = 0;
         public const uint Uncertain = 0x40000000;
         public const uint Bad = 0x80000000;
-        public const uint BadUnexpectedError = 0x80010000;
-        public const uint BadInternalError = 0x80020000;
         public const uint BadTimeout = 0x800A0000;
         public const uint BadConfigurationError = 0x80890000;
         public const uint BadCertificateUntrusted = 0x801A0000;
@@ -206,10 +198,8 @@ namespace Opc.Ua
         public static readonly ServiceResult Good = new ServiceResult(StatusCodes.Good);
 
         public ServiceResult(StatusCode code) { StatusCode = code; }
-        public ServiceResult(StatusCode code, string symbolicId, string namespaceUri, LocalizedText localizedText) : this(code) { SymbolicId = symbolicId; NamespaceUri = namespaceUri; LocalizedText = localizedText; }
+        public ServiceResult(StatusCode code, string symbolicId, string namespaceUri, LocalizedText localizedText) : this(code) { LocalizedText = localizedText; }
         public StatusCode StatusCode { get; private set; }
-        public string SymbolicId { get; private set; }
-        public string NamespaceUri { get; private set; }
         public LocalizedText LocalizedText { get; private set; }
         public static bool IsBad(ServiceResult result) { return result != null && StatusCode.IsBad(result.StatusCode); }
         public override string ToString() { return LocalizedText != null ? StatusCode + " " + LocalizedText.Text : StatusCode.ToString(); }
@@ -234,18 +224,18 @@ namespace Opc.Ua
         XmlElement, NodeId, ExpandedNodeId, StatusCode, QualifiedName, LocalizedText, ExtensionObject, DataValue, Variant, DiagnosticInfo
     }
 
-    public enum NodeClass { Unspecified = 0, Object = 1, Variable = 2 }
+    public enum NodeClass { Object = 1, Variable = 2 }
 
-    public enum MessageSecurityMode { Invalid = 0, None = 1, Sign = 2, SignAndEncrypt = 3 }
+    public enum MessageSecurityMode { None = 1, Sign = 2, SignAndEncrypt = 3 }
 
-    public enum ApplicationType { Server = 0, Client = 1, ClientAndServer = 2, DiscoveryServer = 3 }
+    public enum ApplicationType { Server = 0, Client = 1 }
 
-    public enum UserTokenType { Anonymous = 0, UserName = 1, Certificate = 2, IssuedToken = 3 }
+    public enum UserTokenType { Anonymous = 0, UserName = 1, Certificate = 2 }
 
-    public enum TimestampsToReturn { Source = 0, Server = 1, Both = 2, Neither = 3 }
+    public enum TimestampsToReturn { Both = 2 }
 
     [Flags]
-    public enum AttributeWriteMask : uint { None = 0, BrowseName = 4, Description = 32, DisplayName = 64 }
+    public enum AttributeWriteMask : uint { Description = 32, DisplayName = 64 }
 
     public static class ValueRanks { public const int Scalar = -1; }
 
@@ -290,7 +280,6 @@ namespace Opc.Ua
     public static class ObjectIds
     {
         public static readonly NodeId ObjectsFolder = 85u;
-        public static readonly NodeId Server = 2253u;
     }
 
     public static class ObjectTypeIds
@@ -310,8 +299,6 @@ namespace Opc.Ua
     public static class SecurityPolicies
     {
         public const string None = "http://opcfoundation.org/UA/SecurityPolicy#None";
-        public const string Basic128Rsa15 = "http://opcfoundation.org/UA/SecurityPolicy#Basic128Rsa15";
-        public const string Basic256 = "http://opcfoundation.org/UA/SecurityPolicy#Basic256";
         public const string Basic256Sha256 = "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256";
     }
 

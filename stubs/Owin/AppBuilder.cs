@@ -1,6 +1,5 @@
 // Stands in for Microsoft.Owin's AppBuilder: holds the HTTP message handler that the startup class registers.
 using System;
-using System.Collections.Generic;
 using System.Net.Http;
 using Owin;
 
@@ -8,8 +7,6 @@ namespace Microsoft.Owin.Builder
 {
     public class AppBuilder : IAppBuilder
     {
-        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
-
         public HttpMessageHandler Handler { get; private set; }
 
         public IAppBuilder Use(object middleware, params object[] args)

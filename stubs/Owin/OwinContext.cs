@@ -9,8 +9,6 @@ namespace Microsoft.Owin
     public class OwinRequest
     {
         public string RemoteIpAddress { get; set; }
-        public int? RemotePort { get; set; }
         public string LocalIpAddress { get; set; }
-        public int? LocalPort { get; set; }
     }
 }

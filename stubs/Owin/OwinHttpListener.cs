@@ -102,9 +102,7 @@ namespace Microsoft.Owin.Host.HttpListener
 
             var owinContext = new OwinContext();
             owinContext.Request.RemoteIpAddress = source.RemoteEndPoint?.Address.ToString();
-            owinContext.Request.RemotePort = source.RemoteEndPoint?.Port;
             owinContext.Request.LocalIpAddress = source.LocalEndPoint?.Address.ToString();
-            owinContext.Request.LocalPort = source.LocalEndPoint?.Port;
             request.Properties["MS_OwinContext"] = owinContext;
             return request;
         }

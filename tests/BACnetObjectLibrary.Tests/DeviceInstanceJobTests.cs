@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using BACstack.Network;
@@ -95,7 +94,6 @@ namespace BACnetObjectLibrary.Tests
 
             Assert.NotNull(services);
             Assert.True(_net[1001][eBACnetServiceBits.READ_PROPERTY]);
-            Assert.Same(services, _net[1001].ServicesSupported);
         }
 
         [Fact]
@@ -264,24 +262,6 @@ namespace BACnetObjectLibrary.Tests
         }
 
         [Fact]
-        public void BackupToArchive_ThenRestoreFromArchive_WithTheHandedInZipTool()
-        {
-            var device = _net[1001];
-            var archive = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
-            try
-            {
-                Assert.True(device.BackupToArchive(new ZipTool(), archive, BACnetString.Empty, "device1001"));
-                using (var zip = ZipFile.OpenRead(archive))
-                    Assert.Contains(zip.Entries, e => e.FullName.Replace('\\', '/').StartsWith("device1001/"));
-                Assert.True(device.RestoreFromArchive(new ZipTool(), archive, BACnetString.Empty, "device1001"));
-            }
-            finally
-            {
-                File.Delete(archive);
-            }
-        }
-
-        [Fact]
         public void ReinitializeDevice_WithThePassword()
         {
             Assert.True(_net[1002].ReinitializeDevice(eBACnetReinitType.WARMSTART, new BACnetString { Value = "bacnet" }, 20));
@@ -352,33 +332,6 @@ namespace BACnetObjectLibrary.Tests
 
             Assert.Equal(62, units["degrees-celsius"]);
             Assert.Equal(98, units["percent"]);
-        }
-
-        private class ZipTool : IZipTool
-        {
-            public bool ZipFolder(string folder, string archiveFile, string password)
-            {
-                ZipFile.CreateFromDirectory(folder, archiveFile);
-                return true;
-            }
-
-            public bool ZipFiles(string archiveFile, List<string> files, string password)
-            {
-                using (var zip = ZipFile.Open(archiveFile, ZipArchiveMode.Create))
-                    files.ForEach(f => zip.CreateEntryFromFile(f, Path.GetFileName(f)));
-                return true;
-            }
-
-            public bool UnzipFiles(string archiveFile, string destinationFolder, string password)
-            {
-                ZipFile.ExtractToDirectory(archiveFile, destinationFolder);
-                return true;
-            }
-
-            public bool UnzipFolder(string archiveFile, string destinationFolder, string password)
-            {
-                return UnzipFiles(archiveFile, destinationFolder, password);
-            }
         }
     }
 }

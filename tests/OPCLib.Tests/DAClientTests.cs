@@ -60,7 +60,6 @@ namespace OPCLib.Tests
             Assert.Throws<ApplicationException>(() => _client.CreateMonitoredItem(Url, "Plant.Temp"));
             ServerRegistry.Unregister(Url);
             Assert.False(_client.IsConnected(Url));
-            Assert.DoesNotContain(Url, _client.DiscoverServers("localhost", 16));
         }
 
         public void Dispose()

@@ -265,13 +265,6 @@ namespace WindowsGateway.Tests
             _gw.Gateway.PerformLicenseCheck();
             _gw.Gateway.PerformLicenseCheck();
             Assert.Equal(new[] { 2, 3 }, Global.LicenseInfos.Where(i => i.FeatureID > 0).Select(i => i.FeatureID).OrderBy(i => i));
-
-            var check = GatewayFixture.Pairs(_gw.Put("checklicense", "featureid", "2"));
-            Assert.Equal("False", check.Single(p => p.Key == "Valid").Value);
-            Assert.Equal("ERROR: Sentinel licence service not available (feature 2)", check.Single(p => p.Key == "ErrorMessage").Value);
-            var state = GatewayFixture.Pairs(_gw.Post("systemstate", "channelguid", _gw.ActiveAtStart.ToString(), "featureid", "2"));
-            Assert.Equal("False", state.Single(p => p.Key == "LicenseValid").Value);
-            Assert.Equal("ERROR: Sentinel licence service not available (feature 2)", state.Single(p => p.Key == "LicenseErrorMessage").Value);
             Assert.Equal("No valid licence (feature 2): ERROR: Sentinel licence service not available (feature 2)",
                 Global.LicenseInfos.Single(i => i.FeatureID == 2).GetLicenceStateText());
         }

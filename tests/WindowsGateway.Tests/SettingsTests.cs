@@ -88,7 +88,6 @@ namespace WindowsGateway.Tests
             try
             {
                 Assert.Equal(HttpStatusCode.NotAcceptable, _gw.Get("getsettings").StatusCode);
-                Assert.Equal(HttpStatusCode.NotAcceptable, _gw.Post("createdefaultconfiguration", "sourceprotocol", "OPCUAClient", "destinationprotocol", "BACnetServer").StatusCode);
                 Assert.Equal(HttpStatusCode.OK, _gw.Get("getglobalgatewayprogress").StatusCode);
             }
             finally

@@ -23,11 +23,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             return new BACnetObjectType { EnumValue = type };
         }
 
-        public static explicit operator eBACnetObjectType(BACnetObjectType type)
-        {
-            return type.EnumValue;
-        }
-
         public static explicit operator BACnetObjectType(uint value)
         {
             return new BACnetObjectType { Value = value };
@@ -36,11 +31,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
         public static explicit operator BACnetObjectType(int value)
         {
             return new BACnetObjectType { Value = (uint)value };
-        }
-
-        public static explicit operator uint(BACnetObjectType type)
-        {
-            return type.Value;
         }
 
         public static bool operator ==(BACnetObjectType a, BACnetObjectType b)
@@ -114,11 +104,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             return id.Value;
         }
 
-        public static explicit operator int(BACnetPropertyId id)
-        {
-            return (int)id.Value;
-        }
-
         public static bool operator ==(BACnetPropertyId a, BACnetPropertyId b)
         {
             return a.Value == b.Value;
@@ -183,16 +168,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             return new BACnetDataType { Value = value };
         }
 
-        public static explicit operator BACnetDataType(uint value)
-        {
-            return new BACnetDataType { Value = (int)value };
-        }
-
-        public static explicit operator int(BACnetDataType type)
-        {
-            return type.Value;
-        }
-
         public static bool operator ==(BACnetDataType a, BACnetDataType b)
         {
             return a.Value == b.Value;
@@ -240,11 +215,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
         public BACnetObjectType Type { get; set; }
 
         public uint InstNumber { get; set; }
-
-        public bool IsUndefined
-        {
-            get { return this == Undefined; }
-        }
 
         public static bool operator ==(BACnetObjectId a, BACnetObjectId b)
         {

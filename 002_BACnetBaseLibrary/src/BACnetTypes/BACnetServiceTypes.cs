@@ -29,10 +29,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
     /// </summary>
     public interface IBACnetClientCaller
     {
-        object BACnetTag { get; set; }
-
-        void Reset();
-
         void ReceiveIam(BACnetDeviceInstanceBase device);
 
         void ReceiveIHave(BACnetAddress deviceAddress, uint deviceNumber, BACnetObjectBase obj);

@@ -21,16 +21,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             Value = value;
         }
 
-        public BACnetString(BACnetString origin)
-        {
-            if (origin != null)
-            {
-                Value = origin.Value;
-                Encoding = origin.Encoding;
-                Codepage = origin.Codepage;
-            }
-        }
-
         public static BACnetString Empty
         {
             get { return new BACnetString(string.Empty); }
@@ -121,10 +111,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
     public class BACnetBitString
     {
         private BitArray _bits;
-
-        public BACnetBitString() : this(0, false)
-        {
-        }
 
         public BACnetBitString(int length, bool value)
         {
@@ -746,13 +732,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
         {
             return IsDevice ? Device.GetHashCode() : Address.Net;
         }
-    }
-
-    public struct BACnetRecipientProcess
-    {
-        public BACnetRecipient Recipient { get; set; }
-
-        public uint ProcessId { get; set; }
     }
 
     public struct BACnetActionCommand

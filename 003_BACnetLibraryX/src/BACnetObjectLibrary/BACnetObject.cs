@@ -75,7 +75,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
 
         public bool WriteProperty(eBACnetPriorityLevel priority, BACnetPropertyId propertyId, BACnetPropertyContents contents, int index, int waitTurns, object tag)
         {
-            return Invoke("BACnetObject.WriteProperty", new BACnetInvokeProperty { PropertyId = propertyId, WaitTurns = waitTurns, IsWrite = true, Tag = tag },
+            return Invoke("BACnetObject.WriteProperty", new BACnetInvokeProperty { PropertyId = propertyId, WaitTurns = waitTurns, Tag = tag },
                 (invokeId, addr) => BACnetClient.WriteProperty(invokeId, this, addr, ObjectId, propertyId, index, priority, contents));
         }
 
@@ -299,8 +299,6 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
         private class BACnetInvokeProperty : BACnetInvoke
         {
             public BACnetPropertyId PropertyId { get; set; }
-
-            public bool IsWrite { get; set; }
 
             public object Tag { get; set; }
         }

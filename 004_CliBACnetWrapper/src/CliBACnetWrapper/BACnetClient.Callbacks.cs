@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using SolreZo.BACnet.BACnetBaseLibrary;
 
 namespace SolreZo.BACnet.CliBACnetWrapper

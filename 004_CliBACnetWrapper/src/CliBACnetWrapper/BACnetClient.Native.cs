@@ -42,7 +42,6 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 	internal unsafe struct FileIoData
 	{
 		public int fileAccessMethod;
-		public int prevInvokeId;
 		public _iobuf* readFile;
 		public ReadWriteFileData readWriteFileData;
 		public tagBACNET_ADDRESS destination;
@@ -67,7 +66,6 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 		public tagBACNET_OBJECT_ID objId;
 		public tagBACNET_PROPERTY_ID propId;
 		public uint index;
-		public int reserved;
 	}
 
 	internal unsafe delegate tagBACNET_STATUS NativeRequest(void* phTransaction);

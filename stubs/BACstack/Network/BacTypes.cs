@@ -116,7 +116,6 @@ namespace BACstack.Network
         public const int Device = 0;
         public const int Object = 1;
         public const int Property = 2;
-        public const int Resources = 3;
         public const int Security = 4;
         public const int Services = 5;
         public const int Communication = 7;
@@ -133,7 +132,6 @@ namespace BACstack.Network
         public const int InvalidFileAccessMethod = 10;
         public const int InvalidFileStartPosition = 11;
         public const int InvalidTimeStamp = 14;
-        public const int MissingRequiredParameter = 16;
         public const int ObjectDeletionNotPermitted = 23;
         public const int ObjectIdentifierAlreadyExists = 24;
         public const int PasswordFailure = 26;
@@ -145,7 +143,6 @@ namespace BACstack.Network
         public const int ValueOutOfRange = 37;
         public const int WriteAccessDenied = 40;
         public const int InvalidArrayIndex = 42;
-        public const int NotCovProperty = 44;
         public const int OptionalFunctionalityNotSupported = 45;
         public const int InvalidConfigurationData = 46;
         public const int DuplicateName = 48;
@@ -157,7 +154,6 @@ namespace BACstack.Network
     {
         public const int Normal = 0;
         public const int Fault = 1;
-        public const int Offnormal = 2;
         public const int HighLimit = 3;
         public const int LowLimit = 4;
     }
@@ -168,7 +164,6 @@ namespace BACstack.Network
         public const int Successful = 0x00;
         public const int WriteBdtNak = 0x10;
         public const int ReadBdtNak = 0x20;
-        public const int RegisterForeignDeviceNak = 0x30;
         public const int ReadFdtNak = 0x40;
         public const int DeleteFdtEntryNak = 0x50;
     }
@@ -261,8 +256,6 @@ namespace BACstack.Network
     public sealed class DeviceInfo
     {
         public uint Instance { get; set; }
-        public string Ip { get; set; }
-        public int Port { get; set; }
         public uint MaxApdu { get; set; }
         public int Segmentation { get; set; }
         public uint VendorId { get; set; }
@@ -278,7 +271,6 @@ namespace BACstack.Network
 
     public sealed class PropertyReference
     {
-        public PropertyReference() { ArrayIndex = -1; }
         public PropertyReference(int propertyId, int arrayIndex = -1)
         {
             PropertyId = propertyId;
@@ -317,7 +309,6 @@ namespace BACstack.Network
 
     public sealed class CovNotification
     {
-        public object Subscriber { get; set; }
         public uint ProcessId { get; set; }
         public uint InitiatingDevice { get; set; }
         public BacObjectId MonitoredObject { get; set; }
@@ -328,7 +319,6 @@ namespace BACstack.Network
 
     public sealed class EventNotification
     {
-        public object Recipient { get; set; }
         public uint ProcessId { get; set; }
         public uint InitiatingDevice { get; set; }
         public BacObjectId EventObject { get; set; }

@@ -70,7 +70,6 @@ namespace BACstack.Network
         public int DccState { get; set; }
         public DateTime DccUntil { get; set; }
         public TimeSpan ClockOffset { get; set; }
-        public string BackupSnapshot { get; set; }
 
         public DateTime LocalNow { get { return DateTime.Now + ClockOffset; } }
 
@@ -129,8 +128,6 @@ namespace BACstack.Network
             return new DeviceInfo
             {
                 Instance = Instance,
-                Ip = Ip,
-                Port = Port,
                 MaxApdu = DeviceObject.GetUInt(PropId.MaxApduLengthAccepted),
                 Segmentation = (int)DeviceObject.GetUInt(PropId.SegmentationSupported),
                 VendorId = DeviceObject.GetUInt(PropId.VendorIdentifier),

@@ -222,7 +222,6 @@ namespace BACstack.Network
             {
                 var notification = new EventNotification
                 {
-                    Recipient = recipient.Recipient,
                     ProcessId = recipient.ProcessId,
                     InitiatingDevice = obj.Device.Instance,
                     EventObject = obj.Id,

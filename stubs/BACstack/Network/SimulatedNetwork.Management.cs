@@ -352,21 +352,6 @@ namespace BACstack.Network
             }
         }
 
-        public int RegisterForeignDevice(string bbmdIp, int bbmdPort, string fdIp, int fdPort, ushort ttlSeconds)
-        {
-            lock (_lock)
-            {
-                var node = Node(bbmdIp, bbmdPort);
-                if (node == null)
-                    return BvlcResult.NoAnswer;
-                if (!node.IsBbmd)
-                    return BvlcResult.RegisterForeignDeviceNak;
-                node.Fdt.RemoveAll(e => e.Ip == fdIp && e.Port == fdPort);
-                node.Fdt.Add(new FdtRegistration { Ip = fdIp, Port = fdPort, TimeToLive = ttlSeconds, Expires = DateTime.UtcNow.AddSeconds(ttlSeconds + 30) });
-                return BvlcResult.Successful;
-            }
-        }
-
         private SimDevice Node(string ip, int port)
         {
             var node = _devices.FirstOrDefault(d => d.Online && d.Ip == ip && d.Port == port);

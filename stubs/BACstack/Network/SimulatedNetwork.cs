@@ -172,26 +172,6 @@ namespace BACstack.Network
             }
         }
 
-        public BacError ReadAll(uint device, int objType, uint objInst, out IList<PropertyValue> values)
-        {
-            values = null;
-            lock (_lock)
-            {
-                SimDevice dev;
-                SimObject obj = null;
-                BacError error = Access(device, out dev) ?? FindObject(dev, objType, objInst, out obj);
-                if (error != null)
-                    return error;
-                values = Expand(obj, PropId.All).Select(pid =>
-                {
-                    PropertyValue pv;
-                    Read(obj, pid, -1, out pv);
-                    return pv;
-                }).ToList();
-                return null;
-            }
-        }
-
         public BacError ReadPropertyMultiple(uint device, IList<ReadAccessSpec> specs, out IList<ReadAccessResult> results)
         {
             results = null;
@@ -299,16 +279,6 @@ namespace BACstack.Network
                 var dev = Device(device);
                 if (dev != null)
                     dev.Online = online;
-            }
-        }
-
-        public int GetPropertyTag(int objType, int propId)
-        {
-            lock (_lock)
-            {
-                var property = _devices.SelectMany(d => d.Objects).Where(o => o.Id.Type == objType)
-                    .Select(o => o.GetProperty(propId)).FirstOrDefault(p => p != null && p.Values.Length > 0);
-                return property == null ? -1 : property.Values[0].Tag;
             }
         }
 
@@ -628,7 +598,6 @@ namespace BACstack.Network
                 values.Add(new PropertyValue { PropertyId = PropId.StatusFlags, ArrayIndex = -1, Values = new[] { sub.LastFlags } });
             var notification = new CovNotification
             {
-                Subscriber = sub.Subscriber,
                 ProcessId = sub.ProcessId,
                 InitiatingDevice = obj.Device.Instance,
                 MonitoredObject = obj.Id,

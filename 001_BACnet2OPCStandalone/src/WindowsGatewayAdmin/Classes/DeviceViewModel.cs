@@ -4,15 +4,11 @@ using System.Xml;
 
 namespace WindowsGatewayAdmin
 {
-    public class DeviceViewModel : ViewModel
+    public class DeviceViewModel : ItemViewModel
     {
         private ObservableCollection<ObjectViewModel> _objects = new ObservableCollection<ObjectViewModel>();
         private string _stateIcon;
         private string _stateText;
-
-        public string Identifier { get; private set; }
-
-        public int InstanceNumber => GetInstanceNumber(Identifier);
 
         public ObservableCollection<ObjectViewModel> Objects
         {
@@ -36,20 +32,10 @@ namespace WindowsGatewayAdmin
             set { _stateText = value; OnPropertyChanged("StateText"); }
         }
 
-        public DeviceViewModel(XmlNode node, ConfigurationViewModel parent)
+        public DeviceViewModel(XmlNode node, ConfigurationViewModel parent) : base(node, parent)
         {
-            Parent = parent;
-            XMLNode = node;
             if (node == null)
-            {
-                DisplayName = "loading...";
                 return;
-            }
-
-            Identifier = GetChildText(node, "Identifier");
-            var name = GetChildText(node, "Name");
-            DisplayName = string.IsNullOrWhiteSpace(name) ? Identifier : name;
-            ToolTip = Identifier;
 
             foreach (XmlNode child in node.ChildNodes)
             {
@@ -59,12 +45,7 @@ namespace WindowsGatewayAdmin
                         DeviceSettings.Add(new SettingModel { Key = GetChildText(setting, "Key"), Value = GetChildText(setting, "Value") });
                 }
                 else if (child.Name.Equals("Objects"))
-                {
-                    foreach (XmlNode objectNode in child.ChildNodes)
-                        AddChild(new ObjectViewModel(objectNode, this));
-                    if (child.ChildNodes.Count == 0)
-                        AddChild(new ObjectViewModel(null, this));
-                }
+                    AddChildren(Objects, child, n => new ObjectViewModel(n, this));
             }
         }
 
@@ -84,29 +65,15 @@ namespace WindowsGatewayAdmin
 
         public ObjectViewModel AddObject(XmlDocument rootDocument, string identifier, string name)
         {
-            var doc = XMLNode.OwnerDocument;
-            var objectNode = doc.CreateElement("ObjectConfiguration");
-            objectNode.AppendChild(doc.CreateElement("Identifier")).InnerText = identifier;
-            objectNode.AppendChild(doc.CreateElement("Name")).InnerText = name;
-            objectNode.AppendChild(doc.CreateElement("DataValues"));
-            GetOrCreateChild(XMLNode, "Objects").AppendChild(objectNode);
-
-            var objectViewModel = new ObjectViewModel(objectNode, this);
-            AddChild(objectViewModel);
-            return objectViewModel;
+            var objectNode = AppendItemNode("Objects", "ObjectConfiguration", identifier);
+            objectNode.AppendChild(XMLNode.OwnerDocument.CreateElement("Name")).InnerText = name;
+            objectNode.AppendChild(XMLNode.OwnerDocument.CreateElement("DataValues"));
+            return AddChild(Objects, new ObjectViewModel(objectNode, this));
         }
 
         public void DeleteChild(ObjectViewModel objectViewModel)
         {
-            objectViewModel.XMLNode?.ParentNode?.RemoveChild(objectViewModel.XMLNode);
-            Objects.Remove(objectViewModel);
-            SubItems.Remove(objectViewModel);
-        }
-
-        private void AddChild(ObjectViewModel objectViewModel)
-        {
-            Objects.Add(objectViewModel);
-            SubItems.Add(objectViewModel);
+            DeleteChild(Objects, objectViewModel);
         }
     }
 }

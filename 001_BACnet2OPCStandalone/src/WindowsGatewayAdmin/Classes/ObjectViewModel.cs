@@ -4,7 +4,7 @@ using System.Xml;
 
 namespace WindowsGatewayAdmin
 {
-    public class ObjectViewModel : ViewModel
+    public class ObjectViewModel : ItemViewModel
     {
         private ObservableCollection<DataValueViewModel> _dataValues = new ObservableCollection<DataValueViewModel>();
         private string _presentValue;
@@ -13,10 +13,6 @@ namespace WindowsGatewayAdmin
         private Visibility _statusFlagFaultVisibility = Visibility.Hidden;
         private Visibility _statusFlagOutOfServiceVisibility = Visibility.Hidden;
         private Visibility _statusFlagOverriddenVisibility = Visibility.Hidden;
-
-        public string Identifier { get; private set; }
-
-        public int InstanceNumber => GetInstanceNumber(Identifier);
 
         public ObservableCollection<DataValueViewModel> DataValues
         {
@@ -60,56 +56,24 @@ namespace WindowsGatewayAdmin
             set { _statusFlagOverriddenVisibility = value; OnPropertyChanged("StatusFlagOverriddenVisibility"); }
         }
 
-        public ObjectViewModel(XmlNode node, DeviceViewModel parent)
+        public ObjectViewModel(XmlNode node, DeviceViewModel parent) : base(node, parent)
         {
-            Parent = parent;
-            XMLNode = node;
             if (node == null)
-            {
-                DisplayName = "loading...";
                 return;
-            }
-
-            Identifier = GetChildText(node, "Identifier");
-            var name = GetChildText(node, "Name");
-            DisplayName = string.IsNullOrWhiteSpace(name) ? Identifier : name;
-            ToolTip = Identifier;
 
             foreach (XmlNode child in node.ChildNodes)
-            {
                 if (child.Name.Equals("DataValues"))
-                {
-                    foreach (XmlNode dataValueNode in child.ChildNodes)
-                        AddChild(new DataValueViewModel(dataValueNode, this));
-                    if (child.ChildNodes.Count == 0)
-                        AddChild(new DataValueViewModel(null, this));
-                }
-            }
+                    AddChildren(DataValues, child, n => new DataValueViewModel(n, this));
         }
 
         public DataValueViewModel AddDataValue(XmlDocument rootDocument, string identifier)
         {
-            var doc = XMLNode.OwnerDocument;
-            var dataValueNode = doc.CreateElement("DataValueConfiguration");
-            dataValueNode.AppendChild(doc.CreateElement("Identifier")).InnerText = identifier;
-            GetOrCreateChild(XMLNode, "DataValues").AppendChild(dataValueNode);
-
-            var dataValueViewModel = new DataValueViewModel(dataValueNode, this);
-            AddChild(dataValueViewModel);
-            return dataValueViewModel;
+            return AddChild(DataValues, new DataValueViewModel(AppendItemNode("DataValues", "DataValueConfiguration", identifier), this));
         }
 
         public void DeleteChild(DataValueViewModel dataValueViewModel)
         {
-            dataValueViewModel.XMLNode?.ParentNode?.RemoveChild(dataValueViewModel.XMLNode);
-            DataValues.Remove(dataValueViewModel);
-            SubItems.Remove(dataValueViewModel);
-        }
-
-        private void AddChild(DataValueViewModel dataValueViewModel)
-        {
-            DataValues.Add(dataValueViewModel);
-            SubItems.Add(dataValueViewModel);
+            DeleteChild(DataValues, dataValueViewModel);
         }
     }
 }

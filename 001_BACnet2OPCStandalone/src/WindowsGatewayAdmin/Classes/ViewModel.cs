@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Xml;
@@ -71,13 +73,70 @@ namespace WindowsGatewayAdmin
             return node.AppendChild(node.OwnerDocument.CreateElement(name));
         }
 
-        protected static int GetInstanceNumber(string identifier)
+    }
+
+    /// <summary>
+    /// A device, object or data value of a configuration tree, read from its XML node; a null node stands for children not loaded yet.
+    /// </summary>
+    public class ItemViewModel : ViewModel
+    {
+        public string Identifier { get; protected set; }
+
+        public int InstanceNumber
         {
-            var parts = identifier?.Split(',');
-            int number = 0;
-            if (parts != null && parts.Length > 1)
-                int.TryParse(parts[parts.Length - 1].Trim(' ', '}'), out number);
-            return number;
+            get
+            {
+                var parts = Identifier?.Split(',');
+                int number = 0;
+                if (parts != null && parts.Length > 1)
+                    int.TryParse(parts[parts.Length - 1].Trim(' ', '}'), out number);
+                return number;
+            }
+        }
+
+        protected ItemViewModel(XmlNode node, ViewModel parent)
+        {
+            Parent = parent;
+            XMLNode = node;
+            if (node == null)
+            {
+                DisplayName = "loading...";
+                return;
+            }
+
+            Identifier = GetChildText(node, "Identifier");
+            var name = GetChildText(node, "Name");
+            DisplayName = string.IsNullOrWhiteSpace(name) ? Identifier : name;
+            ToolTip = Identifier;
+        }
+
+        protected void AddChildren<T>(IList<T> children, XmlNode listNode, Func<XmlNode, T> create) where T : ViewModel
+        {
+            foreach (XmlNode node in listNode.ChildNodes)
+                AddChild(children, create(node));
+            if (listNode.ChildNodes.Count == 0)
+                AddChild(children, create(null));
+        }
+
+        protected T AddChild<T>(IList<T> children, T child) where T : ViewModel
+        {
+            children.Add(child);
+            SubItems.Add(child);
+            return child;
+        }
+
+        protected void DeleteChild<T>(IList<T> children, T child) where T : ViewModel
+        {
+            child.XMLNode?.ParentNode?.RemoveChild(child.XMLNode);
+            children.Remove(child);
+            SubItems.Remove(child);
+        }
+
+        protected XmlNode AppendItemNode(string listName, string elementName, string identifier)
+        {
+            var node = GetOrCreateChild(XMLNode, listName).AppendChild(XMLNode.OwnerDocument.CreateElement(elementName));
+            node.AppendChild(XMLNode.OwnerDocument.CreateElement("Identifier")).InnerText = identifier;
+            return node;
         }
     }
 }

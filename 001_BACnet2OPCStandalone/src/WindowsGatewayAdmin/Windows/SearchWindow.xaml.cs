@@ -88,7 +88,7 @@ namespace WindowsGatewayAdmin
                 else if (parent is ObjectViewModel objectVM)
                     objectVM.DataValues.Clear();
 
-                var identifier = parent is DeviceViewModel d ? d.Identifier : parent is ObjectViewModel o ? o.Identifier : "BACnetClient";
+                var identifier = parent is ItemViewModel item ? item.Identifier : "BACnetClient";
                 ReloadRequiredEvent?.Invoke(this, new ReloadRequiredEventArgs { ParentIdentifier = identifier });
             }
             UpdateSelection(false);
