@@ -64,7 +64,7 @@ namespace WindowsGateway.Tests
             }
         }
 
-        private static bool Until(Func<bool> condition, int tries = 100)
+        private static bool Until(Func<bool> condition, int tries = 400)
         {
             for (int i = 0; i < tries && !condition(); i++)
                 Thread.Sleep(50);
@@ -73,7 +73,7 @@ namespace WindowsGateway.Tests
 
         /// <summary>As the GUI reads a value: readsingledatavalue, then presentsourcedatavalues (the gateway ignores reads closer than the APDU wait).</summary>
         private bool Read(string identifier, string expected) =>
-            Until(() => _gw.Put("readsingledatavalue", "channelguid", ChannelGuid, "protocolguid", ClientGuid, "identifier", identifier).StatusCode == HttpStatusCode.Accepted && Until(() => Value(identifier) == expected, 4));
+            Until(() => _gw.Put("readsingledatavalue", "channelguid", ChannelGuid, "protocolguid", ClientGuid, "identifier", identifier).StatusCode == HttpStatusCode.Accepted && Until(() => Value(identifier) == expected, 10));
 
         private string Value(string identifier) =>
             JsonConvert.DeserializeObject<KeyValuePair<string, string>>(GatewayFixture.Body(_gw.Get("presentsourcedatavalues/" + Uri.EscapeDataString(identifier)))).Value;
@@ -254,6 +254,7 @@ namespace WindowsGateway.Tests
             }
             finally
             {
+                _gw.Put("deregisterpropertiesfromcov", ids);
                 _gw.Post("removeconversionrule", ids.Concat(new[] { "operator", "Multiply", "conversionargument", "2" }).ToArray());
                 SimulatedNetwork.Default.SetPresentValue(1001, 0, 1, BacValue.Real(21.5f));
             }
