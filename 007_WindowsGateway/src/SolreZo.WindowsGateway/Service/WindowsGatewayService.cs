@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.ServiceProcess;
+using SolreZo.BACnet.BACnetBaseLibrary;
 
 namespace SolreZo.WindowsGateway
 {
@@ -32,6 +33,8 @@ namespace SolreZo.WindowsGateway
         public void StartGateway()
         {
             var settings = WindowsGatewaySettings.Deserialize();
+            if (!File.Exists(WindowsGateway.DefaultBACnetIniFile))
+                File.WriteAllText(WindowsGateway.DefaultBACnetIniFile, BACnetConstants.StandardIni);
             _logger = new FileLogger(WindowsGateway.DefaultLogFile);
             HTTPServer.Logger = _logger;
 
