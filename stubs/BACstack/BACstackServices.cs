@@ -369,7 +369,7 @@ public static unsafe partial class Module1
                     int n = Math.Max(0, Math.Min(Math.Abs(count), items.Count - start));
                     more = start + n < items.Count;
                     first = start;
-                    value = new PropertyValue { PropertyId = value.PropertyId, ArrayIndex = value.ArrayIndex, IsArray = value.IsArray, Values = items.GetRange(Math.Min(start, items.Count), n).ToArray() };
+                    value = new PropertyValue { PropertyId = value.PropertyId, ArrayIndex = value.ArrayIndex, Values = items.GetRange(Math.Min(start, items.Count), n).ToArray() };
                 }
                 return err;
             },
@@ -562,7 +562,7 @@ public static unsafe partial class Module1
         DeviceInfo dev = FindDevice(pDestinationAddress);
         IList<EnrollmentSummary> list = null;
         return Request(dev, phTransaction,
-            p => Net.GetEnrollmentSummary(dev.Instance, ackFilter, eventStateFilter, -1, -1, -1, -1, out list),
+            p => Net.GetEnrollmentSummary(dev.Instance, ackFilter, eventStateFilter, out list),
             (p, s, d, st, e) =>
             {
                 tagBACNET_ENROLLMENT_INFO* head = null;

@@ -46,9 +46,7 @@ namespace Opc.Ua
 
     public class NodeStateFactory
     {
-        private readonly Dictionary<NodeId, Type> m_types = new Dictionary<NodeId, Type>();
-
-        public void RegisterType(NodeId typeDefinitionId, Type type) { lock (m_types) m_types[typeDefinitionId] = type; }
+        public void RegisterType(NodeId typeDefinitionId, Type type) { }
     }
 
     public abstract class NodeState

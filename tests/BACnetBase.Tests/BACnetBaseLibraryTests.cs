@@ -80,7 +80,7 @@ namespace SolreZo.Tests
                 { new BACnetObjectId(eBACnetObjectType.OBJECT_ANALOG_INPUT, 2), "ai2" }
             };
 
-            Assert.Equal("ao1", ids[new BACnetObjectId((BACnetObjectType)1u, 1)]);
+            Assert.Equal("ao1", ids[new BACnetObjectId((BACnetObjectType)1, 1)]);
             Assert.True(new BACnetObjectId(eBACnetObjectType.OBJECT_ANALOG_INPUT, 2) != new BACnetObjectId(eBACnetObjectType.OBJECT_ANALOG_INPUT, 1));
         }
     }

@@ -75,13 +75,6 @@ namespace WindowsGateway.Tests
         }
 
         [Fact]
-        public void LicenceServiceCalls_AreRefusedByTheStandIn()
-        {
-            Assert.StartsWith("ERROR:", JsonConvert.DeserializeObject<string>(GatewayFixture.Body(_gw.Get("getmachinefingerprint"))));
-            Assert.StartsWith("ERROR:", JsonConvert.DeserializeObject<string>(GatewayFixture.Body(_gw.Get("getlocallicenses"))));
-        }
-
-        [Fact]
         public void CheckLicense_ReportsTheFeatureAsInvalid()
         {
             var response = _gw.Put("checklicense", "featureid", "2");

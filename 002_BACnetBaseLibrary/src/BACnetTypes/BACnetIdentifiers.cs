@@ -23,11 +23,6 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             return new BACnetObjectType { EnumValue = type };
         }
 
-        public static explicit operator BACnetObjectType(uint value)
-        {
-            return new BACnetObjectType { Value = value };
-        }
-
         public static explicit operator BACnetObjectType(int value)
         {
             return new BACnetObjectType { Value = (uint)value };

@@ -531,7 +531,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary
             var today = DateTime.Today;
             var year = date.Year == BACnetConstants.UnspecifiedYear ? today.Year : date.Year;
             var month = date.Month >= 1 && date.Month <= 12 ? date.Month : today.Month;
-            var day = date.DayOfMonth >= 1 && date.DayOfMonth <= 31 ? Math.Min(date.DayOfMonth, DateTime.DaysInMonth(year, month)) : today.Day;
+            var day = date.DayOfMonth >= 1 && date.DayOfMonth <= 31 ? date.DayOfMonth : today.Day;
             return new DateTime(year, month, Math.Min(day, DateTime.DaysInMonth(year, month))).Add(new TimeSpan(0, Field(time.Hour), Field(time.Minute), Field(time.Second), Field(time.Hundredths) * 10));
         }
 

@@ -18,7 +18,6 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
 
         private static readonly object LockConnect = new object();
         private static BACnetBroadcastReceiver _receiver;
-        private static int _timeOut = 10000;
 
         #endregion
 
@@ -41,18 +40,14 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
         /// <summary>
         /// Time in ms to wait for an answer
         /// </summary>
-        public static int TimeOut
-        {
-            get { return _timeOut; }
-            set { _timeOut = value; }
-        }
+        public static int TimeOut { get; set; } = 10000;
 
         /// <summary>
         /// Turns of 100 ms to wait for an answer
         /// </summary>
         public static int WaitTurns
         {
-            get { return Math.Max(1, _timeOut / 100); }
+            get { return Math.Max(1, TimeOut / 100); }
         }
 
         public static BACnetErrorReply LastDirectError

@@ -48,15 +48,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary
         /// </summary>
         public IEnumerable<BACnetObjectId> DataToObjectIdList
         {
-            get
-            {
-                var data = PropertyContents.Buffer;
-                if (data is BACnetObjectId id)
-                {
-                    return new List<BACnetObjectId> { id };
-                }
-                return (data as IEnumerable<object>)?.OfType<BACnetObjectId>().ToList();
-            }
+            get { return PropertyContents.GetListOf<BACnetObjectId>(); }
         }
 
         /// <summary>

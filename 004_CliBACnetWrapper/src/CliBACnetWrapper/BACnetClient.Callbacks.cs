@@ -86,10 +86,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				BACnetConvertToClr.SetPropertyData(pResult->propertyID, &pResult->contents, pResult->arrayIndex, records);
 				recordList = pResult->Items != null ? BACnetConvertToClr.BuildEventLogRecords(pResult) : records.PropertyContents.GetListOf<object>();
 				firstSequence = (int)pResult->firstSequenceNumber;
-				BACnetBitString flags = BACnetConvertToClr.ConvertBACnetBitString(&pResult->resultFlags);
-				resultFlags = new BitArray(flags.Length);
-				for (int i = 0; i < flags.Length; i++)
-					resultFlags[i] = flags[i];
+				resultFlags = (BitArray)BACnetConvertToClr.ConvertBACnetBitString(&pResult->resultFlags);
 			}
 			caller.ReceiveReadRangeComplete(new IntPtr(phTransaction), propId, records, recordList, firstSequence, resultFlags, ErrorReply("ReadRange", status, pError));
 		}

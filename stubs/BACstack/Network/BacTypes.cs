@@ -232,7 +232,6 @@ namespace BACstack.Network
     {
         public int PropertyId { get; set; }
         public int ArrayIndex { get; set; }
-        public bool IsArray { get; set; }
         public BacValue[] Values { get; set; }
     }
 
@@ -334,8 +333,6 @@ namespace BACstack.Network
         public bool Confirmed { get; set; }
         public float ExceedingValue { get; set; }
         public bool[] StatusFlags { get; set; }
-        public float Deadband { get; set; }
-        public float ExceededLimit { get; set; }
     }
 
     public sealed class EventSummary

@@ -95,8 +95,7 @@ namespace BACstack.Network
             }
         }
 
-        public BacError GetEnrollmentSummary(uint device, int ackFilter, int eventStateFilter, int eventTypeFilter, int minPriority, int maxPriority,
-            int notificationClassFilter, out IList<EnrollmentSummary> summaries)
+        public BacError GetEnrollmentSummary(uint device, int ackFilter, int eventStateFilter, out IList<EnrollmentSummary> summaries)
         {
             summaries = null;
             lock (_lock)
@@ -116,9 +115,6 @@ namespace BACstack.Network
                         continue;
                     if ((eventStateFilter == 0 && (state == EvState.Normal || state == EvState.Fault)) || (eventStateFilter == 1 && state != EvState.Fault)
                         || (eventStateFilter == 2 && state != EvState.Normal) || (eventStateFilter == 4 && state == EvState.Normal))
-                        continue;
-                    if ((eventTypeFilter >= 0 && eventTypeFilter != cEventTypeOutOfRange) || (minPriority >= 0 && priority < minPriority)
-                        || (maxPriority >= 0 && priority > maxPriority) || (notificationClassFilter >= 0 && notificationClass != notificationClassFilter))
                         continue;
                     result.Add(new EnrollmentSummary { ObjectId = obj.Id, EventType = cEventTypeOutOfRange, EventState = state, Priority = priority, NotificationClass = notificationClass });
                 }
@@ -208,9 +204,7 @@ namespace BACstack.Network
                 FromState = state,
                 ToState = next,
                 ExceedingValue = value,
-                StatusFlags = obj.GetBits(PropId.StatusFlags),
-                Deadband = deadband,
-                ExceededLimit = next == EvState.HighLimit || state == EvState.HighLimit ? high : low
+                StatusFlags = obj.GetBits(PropId.StatusFlags)
             });
         }
 
@@ -236,9 +230,7 @@ namespace BACstack.Network
                     ToState = template.ToState,
                     Confirmed = recipient.Confirmed,
                     ExceedingValue = template.ExceedingValue,
-                    StatusFlags = template.StatusFlags,
-                    Deadband = template.Deadband,
-                    ExceededLimit = template.ExceededLimit
+                    StatusFlags = template.StatusFlags
                 };
                 var callback = recipient.Callback;
                 if (callback != null)

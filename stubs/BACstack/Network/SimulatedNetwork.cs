@@ -343,7 +343,7 @@ namespace BACstack.Network
                     return new BacError(ErrClass.Property, ErrCode.InvalidArrayIndex);
                 values = arrayIndex == 0 ? new[] { BacValue.Unsigned((uint)p.Values.Length) } : new[] { p.Values[arrayIndex - 1] };
             }
-            value = new PropertyValue { PropertyId = propId, ArrayIndex = arrayIndex, IsArray = p.IsArray, Values = values.ToArray() };
+            value = new PropertyValue { PropertyId = propId, ArrayIndex = arrayIndex, Values = values.ToArray() };
             return null;
         }
 
@@ -593,7 +593,7 @@ namespace BACstack.Network
             sub.LastFlags = obj.Get(PropId.StatusFlags);
             if (!obj.Device.MayInitiate)
                 return;
-            var values = new List<PropertyValue> { new PropertyValue { PropertyId = pid, ArrayIndex = -1, IsArray = obj.GetProperty(pid).IsArray, Values = sub.LastValue.ToArray() } };
+            var values = new List<PropertyValue> { new PropertyValue { PropertyId = pid, ArrayIndex = -1, Values = sub.LastValue.ToArray() } };
             if (pid != PropId.StatusFlags && sub.LastFlags != null)
                 values.Add(new PropertyValue { PropertyId = PropId.StatusFlags, ArrayIndex = -1, Values = new[] { sub.LastFlags } });
             var notification = new CovNotification

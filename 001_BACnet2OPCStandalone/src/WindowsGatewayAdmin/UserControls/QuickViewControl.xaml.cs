@@ -17,8 +17,6 @@ namespace WindowsGatewayAdmin
         }
 
         private readonly List<QuickViewItem> _items = new List<QuickViewItem>();
-        private string _channelGuid;
-        private string _protocolGuid;
         private bool _listening;
 
         public QuickViewControl()
@@ -36,8 +34,6 @@ namespace WindowsGatewayAdmin
                 _listening = true;
             }
 
-            _channelGuid = channelGuid;
-            _protocolGuid = protocolGuid;
             var identifiers = new List<string>();
             foreach (var dataValue in dataValues)
             {
@@ -75,20 +71,6 @@ namespace WindowsGatewayAdmin
                 }
                 grdQuickView.Items.Refresh();
             }));
-        }
-
-        private void btnClear_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                Global.MainWindowStateInformation.CovHelper?.UnRegisterCov(_items.Select(i => i.Identifier).ToList(), _channelGuid, _protocolGuid, GetType().Name);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, Global.DefaultTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            _items.Clear();
-            grdQuickView.Items.Refresh();
         }
     }
 }

@@ -55,22 +55,6 @@ namespace WindowsGatewayAdmin
             return _items.Where(i => i.Device == deviceIdentifier && i.IsSelected).Select(i => new KeyValuePair<string, string>(i.Identifier, i.Name)).ToList();
         }
 
-        private void SetAll(bool selected)
-        {
-            _items.ForEach(i => i.IsSelected = selected);
-            grdObjects.Items.Refresh();
-        }
-
-        private void btnCheckAll_Click(object sender, RoutedEventArgs e)
-        {
-            SetAll(true);
-        }
-
-        private void btnUncheckAll_Click(object sender, RoutedEventArgs e)
-        {
-            SetAll(false);
-        }
-
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
             grdObjects.CommitEdit();

@@ -85,6 +85,20 @@ namespace SolreZo.WindowsGateway
             }
         }
 
+        protected void ResetNumberOfValueChanges(string identifier)
+        {
+            var dataValue = GetDataValues()?.FirstOrDefault(d => d.Identifier.Equals(identifier));
+            if (dataValue != null)
+                dataValue.NumberOfValueChanges = 0;
+        }
+
+        protected Dictionary<string, Dictionary<string, string>> GetTopCOVStatistic()
+        {
+            var topCOVItems = GetDataValues().Where(d => d.NumberOfValueChanges > 0).OrderByDescending(d => d.NumberOfValueChanges).Take(10)
+                .ToDictionary(d => d.Identifier, d => d.NumberOfValueChanges.ToString());
+            return new Dictionary<string, Dictionary<string, string>>() { { "TopCov", topCOVItems } };
+        }
+
         public void StopForceValue(string dataValueIdentifier)
         {
             DataValueDescription resultDataValue = this.GetDataValues()

@@ -36,12 +36,7 @@ namespace SolreZo.WindowsGateway
             return new Dictionary<string, Dictionary<string, string>>();
         }
 
-        public override void ResetCOVCounter(string identifier)
-        {
-            var dataValue = _dataValueLookup.FirstOrDefault(d => d.Identifier.Equals(identifier));
-            if (dataValue != null)
-                dataValue.NumberOfValueChanges = 0;
-        }
+        public override void ResetCOVCounter(string identifier) => ResetNumberOfValueChanges(identifier);
 
         public override void AddDevicesFromConfiguration(List<DeviceConfiguration> newDevices)
         {

@@ -19,19 +19,9 @@ namespace SolreZo.WindowsGateway
             return _dataValueLookup.FirstOrDefault(d => d.Identifier.Equals(identifier))?.PresentValue;
         }
 
-        public override Dictionary<string, Dictionary<string, string>> GetCommunicationStatistic()
-        {
-            var topCOVItems = _dataValueLookup.Where(d => d.NumberOfValueChanges > 0).OrderByDescending(d => d.NumberOfValueChanges).Take(10)
-                .ToDictionary(d => d.Identifier, d => d.NumberOfValueChanges.ToString());
-            return new Dictionary<string, Dictionary<string, string>>() { { "TopCov", topCOVItems } };
-        }
+        public override Dictionary<string, Dictionary<string, string>> GetCommunicationStatistic() => GetTopCOVStatistic();
 
-        public override void ResetCOVCounter(string identifier)
-        {
-            var dataValue = _dataValueLookup.FirstOrDefault(d => d.Identifier.Equals(identifier));
-            if (dataValue != null)
-                dataValue.NumberOfValueChanges = 0;
-        }
+        public override void ResetCOVCounter(string identifier) => ResetNumberOfValueChanges(identifier);
 
         public override void AddDevicesFromConfiguration(List<DeviceConfiguration> newDevices)
         {

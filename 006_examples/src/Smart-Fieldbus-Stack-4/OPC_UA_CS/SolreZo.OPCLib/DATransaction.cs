@@ -20,17 +20,7 @@ namespace SolreZo.OPCLib
         public override int HandleReadRequests()
         {
             GlobalDA.ActiveDAServer?.HandleReadRequests(Requests.Select(r => r.AddressSpaceElement.ItemId).ToList());
-
-            foreach (DaRequest request in Requests)
-            {
-                ValueQT value;
-                if (GlobalDA.Cache.TryGetValue(request.AddressSpaceElement.ItemId, out value))
-                {
-                    request.Value = value;
-                    request.Result = (int)EnumResultCode.S_OK;
-                }
-            }
-            return (int)EnumResultCode.S_OK;
+            return base.HandleReadRequests();
         }
 
         /// <summary>
