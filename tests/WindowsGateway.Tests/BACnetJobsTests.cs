@@ -144,13 +144,15 @@ namespace WindowsGateway.Tests
         }
 
         [Fact]
-        public void GetAllStandardProperties_ListsThePropertiesOfEachObjectType()
+        public void GetAllStandardProperties_ListsThePropertiesOfEachObjectType_AndPatternsThePresentValueWithItsDefaultRule()
         {
             Running();
             var all = JsonConvert.DeserializeObject<List<KeyValuePair<string, List<string>>>>(GatewayFixture.Body(_gw.Get("getallstandardproperties")));
 
             Assert.Contains("PROP_PRESENT_VALUE", all.Single(t => t.Key == "OBJECT_ANALOG_INPUT").Value);
             Assert.Contains("PROP_PROTOCOL_SERVICES_SUPPORTED", all.Single(t => t.Key == "OBJECT_DEVICE").Value);
+            var presentValue = GatewayFixture.Xml(GatewayFixture.Body(_gw.Get("getsettings"))).SelectSingleNode("//DataValueConfigurationPattern[DataValueType='PROP_PRESENT_VALUE']");
+            Assert.Equal("Set", presentValue.SelectSingleNode("ConversionRuleConfigurations/ConversionRuleConfiguration/Operator").InnerText);
         }
 
         [Fact]

@@ -66,7 +66,7 @@ private void TransferConfigurationElementsToService(ConfigurationViewModel confi
             {
                 if (string.IsNullOrWhiteSpace(objVm.Identifier) == false && objVm.Parent.IsExpanded)
                 {
-                    updatedCovObjects.Add(objVm.Identifier + ";PresentValue");
+                    updatedCovObjects.Add(objVm.Identifier + ";PROP_PRESENT_VALUE");
                 }
             }
 
@@ -81,7 +81,7 @@ private void TransferConfigurationElementsToService(ConfigurationViewModel confi
             {
                 if (string.IsNullOrWhiteSpace(objVm.Identifier) == false)
                 {
-                    updatedCovObjectsDeleted.Add(objVm.Identifier + ";PresentValue");
+                    updatedCovObjectsDeleted.Add(objVm.Identifier + ";PROP_PRESENT_VALUE");
                 }
             }
 
@@ -390,7 +390,7 @@ private void TransferConfigurationElementsToService(ConfigurationViewModel confi
                     {
                         foreach (ObjectViewModel objVm in device.Objects)
                         {
-                            identifierValueList.Add(objVm.Identifier + ";PresentValue");
+                            identifierValueList.Add(objVm.Identifier + ";PROP_PRESENT_VALUE");
 
                             objVm.PresentValue = null;
                         }
@@ -492,7 +492,7 @@ private void TransferConfigurationElementsToService(ConfigurationViewModel confi
                                     if (objParts != null && objParts.Length == 2)
                                     {
                                         string[] numParts = objParts[1].Split(',');
-                                        if (numParts.Length == 2 && numParts[0].Trim('{').Equals(gr.ToString()))
+                                        if (numParts.Length == 2 && string.Equals(numParts[0].Trim('{').Replace("OBJECT_", "").Replace("_", ""), gr.ToString().Replace("_", ""), StringComparison.OrdinalIgnoreCase))
                                         {
                                             instanceObjectVms.Add(objVm);
                                         }

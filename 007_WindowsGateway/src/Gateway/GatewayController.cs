@@ -35,7 +35,7 @@ namespace SolreZo.WindowsGateway
                 else if (param.Key.ToLower().Equals("protocolguid"))
                     protocolGuid = Guid.Parse(param.Value);
                 else if (param.Key.ToLower().Equals("identifier"))
-                    identifiers.Add(param.Value + ";PresentValue");
+                    identifiers.Add(param.Value + ";PROP_PRESENT_VALUE");
             }
 
 

@@ -598,7 +598,7 @@ namespace WindowsGatewayAdmin
                                     {
                                         if (!string.IsNullOrWhiteSpace(obj.Identifier))
                                         {
-                                            objectsIdToRegister.Add(obj.Identifier + ";PresentValue");
+                                            objectsIdToRegister.Add(obj.Identifier + ";PROP_PRESENT_VALUE");
                                         }
                                     }
                                     Global.MainWindowStateInformation.CovHelper.RegisterCov(objectsIdToRegister, selectedConfigGuid, selectedSourceProtocolGuidString, this.GetType().Name);

@@ -236,7 +236,7 @@ namespace WindowsGatewayAdmin
                                 ObjectViewModel objectVM = (ObjectViewModel)selectedItem;
                                 var dataValuesToAdd = new List<List<KeyValuePair<string, string>>>();
                                 var kvpList = new List<KeyValuePair<string, string>>();
-                                kvpList.Add(new KeyValuePair<string, string>("Identifier", objectVM.Identifier + ";PresentValue"));
+                                kvpList.Add(new KeyValuePair<string, string>("Identifier", objectVM.Identifier + ";PROP_PRESENT_VALUE"));
                                 kvpList.Add(new KeyValuePair<string, string>("DisplayName", objectVM.DisplayName));
                                 dataValuesToAdd.Add(kvpList);
                                 quickViewControl.AddDataValues(dataValuesToAdd, GetActiveConfigurationGuidString(), GetSelectedSourceProtocolGuid().ToString());
@@ -564,7 +564,7 @@ namespace WindowsGatewayAdmin
                 {
                     if (!string.IsNullOrWhiteSpace(obj.Identifier))
                     {
-                        ids.Add(obj.Identifier + ";PresentValue");
+                        ids.Add(obj.Identifier + ";PROP_PRESENT_VALUE");
                     }
                 }
             }

@@ -181,7 +181,7 @@ namespace SolreZo.WindowsGateway
           dataValuePattern.IsWritableFromDestination = false;
           dataValuePattern.WritePriority = 16;
 
-          if(property.Equals("PresentValue"))
+          if(property.Equals("PROP_PRESENT_VALUE"))
           { //add deafault conversion rule configuration
             ConversionConditionConfiguration c = new ConversionConditionConfiguration();
             c.Condition = EConversionRuleCondition.Equals;
