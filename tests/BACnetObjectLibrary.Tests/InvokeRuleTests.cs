@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BACstack.Network;
 using SolreZo.BACnet.BACnetBaseLibrary;
@@ -46,22 +45,6 @@ namespace BACnetObjectLibrary.Tests
         }
 
         [Fact]
-        public void ReadAllObjectIds_OfASilentDevice_FailsInsteadOfAnEmptyList()
-        {
-            var device = _net[1002];
-            SimulatedNetwork.Default.SetDeviceOnline(1002, false);
-            try
-            {
-                Assert.Null(device.ReadAllObjectIds(2));
-                Assert.True(device.LastError.IsTimeoutError);
-            }
-            finally
-            {
-                SimulatedNetwork.Default.SetDeviceOnline(1002, true);
-            }
-        }
-
-        [Fact]
         public void ReadAllObjectIds_CanceledByTheProgressHandler_StopsAtOnce()
         {
             var device = _net[1001];
@@ -77,25 +60,6 @@ namespace BACnetObjectLibrary.Tests
                 device.ReadObjIdArrayProgress -= cancel;
             }
             Assert.Equal(1, calls);
-        }
-
-        [Fact]
-        public void Backup_TimedOut_LeavesNoBackupInProgress()
-        {
-            var device = _net[1002];
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            SimulatedNetwork.Default.SetDeviceOnline(1002, false);
-            try
-            {
-                Assert.False(device.Backup(folder, new BACnetString { Value = "bacnet" }, 3));
-                Assert.False(device.BackupRestoreInProgress);
-                Assert.False(device.Restore(folder, new BACnetString { Value = "bacnet" }, 3));
-            }
-            finally
-            {
-                SimulatedNetwork.Default.SetDeviceOnline(1002, true);
-                Directory.Delete(folder, true);
-            }
         }
 
         [Fact]

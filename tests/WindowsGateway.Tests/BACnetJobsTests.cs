@@ -210,13 +210,13 @@ namespace WindowsGateway.Tests
         }
 
         [Fact]
-        public void WriteDataValue_RefusedByTheDevice_LeavesBadRequestAndTheErrorForGetLastWriteError()
+        public void WriteDataValue_RefusedByTheDevice_AnswersBadRequestWithTheErrorThatGetLastWriteErrorKeeps()
         {
             Running();
             var response = _gw.Put("writedatavalue", "channelguid", ChannelGuid, "protocolguid", ClientGuid, "writepriority", "9", "identifier", Setpoint, "newvalue", "99");
 
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-            Assert.Equal("Bad Request", response.ReasonPhrase);
+            Assert.Contains("VALUE_OUT_OF_RANGE", response.ReasonPhrase);
             Assert.Contains("VALUE_OUT_OF_RANGE", JsonConvert.DeserializeObject<string>(GatewayFixture.Body(_gw.Get("getlastwriteerror"))));
         }
 

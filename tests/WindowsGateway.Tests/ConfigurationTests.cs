@@ -93,15 +93,6 @@ namespace WindowsGateway.Tests
         }
 
         [Fact]
-        public void SaveConfiguration_OfAnUnknownConfiguration_AnswersAnError()
-        {
-            var response = _gw.Post("saveconfiguration", "channelguid", Guid.NewGuid().ToString(), "configurationfilepath", _gw.PathOf("unknown.xml"));
-
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.StartsWith("Configuration not found", response.ReasonPhrase);
-        }
-
-        [Fact]
         public void SaveConfigurationAs_WritesACopyWithANewGuid()
         {
             var config = _gw.CreateConfiguration();

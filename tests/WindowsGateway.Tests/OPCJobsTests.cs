@@ -235,7 +235,7 @@ namespace WindowsGateway.Tests
         }
 
         [Fact]
-        public void OPCServerDestinations_StopAtTheirToolkitLicences_AndTheChannelStillStarts()
+        public void OPCServerDestinations_StopAtTheirToolkitLicences_AndTheDAServerStopsTheChannelStart()
         {
             var config = Channel(EWindowsGatewayProtocol.OPCDAClient, DaUrl, "Plant.Temp");
             config.DestinationProtocols.Clear();
@@ -243,10 +243,10 @@ namespace WindowsGateway.Tests
                 config.DestinationProtocols.Add(new ProtocolConfiguration() { ProtocolType = type });
             var channel = _gw.Gateway.Channels.Single(c => c.Guid == config.Guid);
 
-            Assert.Equal(HttpStatusCode.Accepted, _gw.Get("startcommunication/" + config.Guid).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, _gw.Get("startcommunication/" + config.Guid).StatusCode);
             try
             {
-                Assert.True(channel.IsInitialized);
+                Assert.False(channel.IsInitialized);
                 Assert.Equal(new[] { 1, 2 }, channel.DestinationProtocols.Cast<WindowsGatewayOPCUAServer>().Select(s => s.InstanceId));
                 Assert.Empty(_gw.Gateway.GetEndpoints());
                 string log = System.IO.File.ReadAllText(SolreZo.WindowsGateway.WindowsGateway.DefaultLogFile);

@@ -185,16 +185,11 @@ namespace SolreZo.WindowsGateway
             #region [Execute]
             WindowsGatewayChannel workingConfig = _gateway.Channels.FirstOrDefault(c => c.Guid == channelGuid);
             if (workingConfig != null)
-            {
-                if (!workingConfig.SaveConfiguration(workingConfig.ConfigFile))
-                    errors = "Configuration could not be saved to " + workingConfig.ConfigFile;
-            }
+                workingConfig.SaveConfiguration(workingConfig.ConfigFile);
             else
             { 
                 ChannelConfiguration config = _gateway.WorkingConfigurations.FirstOrDefault(c => c.Guid == channelGuid);
-                if (config == null)
-                    errors = "Configuration not found for GUID " + channelGuid;
-                else if (!string.IsNullOrWhiteSpace(filePath))
+                if (config != null && !string.IsNullOrWhiteSpace(filePath))
                     _gateway.SaveConfiguration(config, filePath, out errors);
             }
             #endregion

@@ -294,7 +294,7 @@ namespace WindowsGatewayAdmin
                                     {
                                         if (kvp.Key.Equals("DeviceConfiguration"))
                                         {                                          
-                                            DeviceViewModel parsedDevice = new DeviceViewModel(JsonConvert.DeserializeXmlNode(kvp.Value).DocumentElement, configurationViewModel);
+                                            DeviceViewModel parsedDevice = new DeviceViewModel(JsonConvert.DeserializeXmlNode(kvp.Value).ChildNodes[1], configurationViewModel);
                                             parsedDevice.State =  EItemState.New;
                                             foreach (ObjectViewModel objectViewModel in parsedDevice.Objects)
                                             {
@@ -311,7 +311,7 @@ namespace WindowsGatewayAdmin
                                             XmlDocument objectConfigurationDoc = JsonConvert.DeserializeXmlNode(kvp.Value);
                                             
                                             // get parent device
-                                            foreach (XmlNode node in objectConfigurationDoc.DocumentElement)
+                                            foreach (XmlNode node in objectConfigurationDoc.ChildNodes[1])
 	                                        {
                                                 if (node.Name.Equals("Identifier"))
                                                 {
@@ -320,7 +320,7 @@ namespace WindowsGatewayAdmin
                                                 }
 	                                        }
 
-                                            ObjectViewModel parsedObjectModel = new ObjectViewModel(objectConfigurationDoc.DocumentElement, parentDevice);
+                                            ObjectViewModel parsedObjectModel = new ObjectViewModel(objectConfigurationDoc.ChildNodes[1], parentDevice);
                                             parsedObjectModel.State = EItemState.New;
                                             foreach (DataValueViewModel dataValueViewModel in parsedObjectModel.DataValues)
                                             {
@@ -426,7 +426,7 @@ namespace WindowsGatewayAdmin
             {
                 XmlDocument docSettings = JsonConvert.DeserializeXmlNode(resultS.Content.ReadAsStringAsync().Result);
                 retVal = new List<ObjectConfigurationPattern>();
-                foreach (XmlNode nodeSettings in docSettings.DocumentElement)
+                foreach (XmlNode nodeSettings in docSettings.ChildNodes[1])
                 {
                     if (nodeSettings.Name.Equals("ObjectConfigurationPatterns"))
                     {
@@ -550,11 +550,11 @@ namespace WindowsGatewayAdmin
         private void ExtendConfigurationView(XmlDocument doc, string configurationGuid)
         {
             ConfigurationViewModel configurationViewModel = _viewModel.ConfigViewModels.FirstOrDefault(c => !string.IsNullOrWhiteSpace(c.GUIDStr) && c.GUIDStr.ToLower().Equals(configurationGuid.ToLower()));
-            switch (doc.DocumentElement.Name)
+            switch (doc.ChildNodes[1].Name)
             {
                 case "ProtocolConfiguration":
                     {
-                        foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+                        foreach (XmlNode node in doc.ChildNodes[1].ChildNodes)
                         {
                             if (node.Name.Equals("Devices"))
                             {
@@ -570,7 +570,7 @@ namespace WindowsGatewayAdmin
                 case "DeviceConfiguration":
                     {
                         DeviceViewModel deviceViewModel = null;
-                        foreach (XmlNode subNode in doc.DocumentElement.ChildNodes)
+                        foreach (XmlNode subNode in doc.ChildNodes[1].ChildNodes)
                         {
                             if (subNode.Name.Equals("Identifier"))
                             {
@@ -611,7 +611,7 @@ namespace WindowsGatewayAdmin
                     {
                         DeviceViewModel deviceViewModel = null;
                         ObjectViewModel objectViewModel = null;
-                        foreach (XmlNode subNode in doc.DocumentElement.ChildNodes)
+                        foreach (XmlNode subNode in doc.ChildNodes[1].ChildNodes)
                         {
                             if (subNode.Name.Equals("Identifier"))
                             {
@@ -647,7 +647,7 @@ namespace WindowsGatewayAdmin
 
             ConfigurationViewModel cvm = GetSelectedConfiguration();
 
-            switch (doc.DocumentElement.Name)
+            switch (doc.ChildNodes[1].Name)
             {
                 case "ChannelConfiguration":
                     ShowConfiguration(doc, cvm.IsActiveConfiguration, cvm.FilePath);

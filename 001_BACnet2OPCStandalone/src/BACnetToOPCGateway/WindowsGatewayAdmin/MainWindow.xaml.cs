@@ -33,7 +33,7 @@ namespace WindowsGatewayAdmin
             config = _viewModel.ConfigViewModels.FirstOrDefault(x => x.IsActiveConfiguration);
 
             if (config != null && config.XMLNode != null)
-                foreach (XmlNode child in config.XMLNode.SelectSingleNode("*").ChildNodes)
+                foreach (XmlNode child in config.XMLNode.ChildNodes[1].ChildNodes)
                     if (child.Name.Equals("Guid"))
                         return child.InnerText;
 
@@ -92,7 +92,7 @@ namespace WindowsGatewayAdmin
         private Guid GetSourceProtocolGuid(string configurationGuid)
         {
             XmlNode configXmlnode = _viewModel.ConfigViewModels.FirstOrDefault(c => !String.IsNullOrWhiteSpace(c.GUIDStr) && c.GUIDStr.ToString().Equals(configurationGuid))?
-                                           .XMLNode.SelectSingleNode("*");
+                                           .XMLNode.ChildNodes[1];
             if (configXmlnode != null)
             {
                 // Find source protocol:
@@ -145,7 +145,7 @@ namespace WindowsGatewayAdmin
             ConfigurationViewModel activeConfig = _viewModel.ConfigViewModels.FirstOrDefault(x => x.IsActiveConfiguration);
 
             if (activeConfig != null && activeConfig.XMLNode != null)
-                foreach (XmlNode child in activeConfig.XMLNode.SelectSingleNode("*").ChildNodes)
+                foreach (XmlNode child in activeConfig.XMLNode.ChildNodes[1].ChildNodes)
                     if (child.Name.Equals(xmlNodeName))
                         foreach (XmlNode protocolNode in child.ChildNodes)
                         {
@@ -177,7 +177,7 @@ namespace WindowsGatewayAdmin
             ConfigurationViewModel selectedConfig = GetSelectedConfiguration();
 
             if (selectedConfig.XMLNode != null)
-                foreach (XmlNode child in selectedConfig.XMLNode.SelectSingleNode("*").ChildNodes)
+                foreach (XmlNode child in selectedConfig.XMLNode.ChildNodes[1].ChildNodes)
                     if (child.Name.Equals(xmlNodeName))
                         foreach (XmlNode protocolNode in child.ChildNodes)
                         {

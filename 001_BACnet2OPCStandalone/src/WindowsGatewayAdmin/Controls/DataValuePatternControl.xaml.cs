@@ -26,7 +26,7 @@ namespace WindowsGatewayAdmin.Controls
 
             //find node <DataValueConfigurationPatterns>
             XmlNode node = null;
-            foreach (XmlNode n1 in settings.DocumentElement.ChildNodes)
+            foreach (XmlNode n1 in settings.ChildNodes[1].ChildNodes)
             {
                 if (n1.Name.Equals("DataValueConfigurationPatterns"))
                 {

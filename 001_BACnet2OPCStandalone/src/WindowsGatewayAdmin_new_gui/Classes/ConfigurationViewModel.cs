@@ -231,7 +231,7 @@ namespace WindowsGatewayAdmin
         {
             DeviceViewModel retDVM = null;
 
-            foreach (XmlNode xmlChildNode in this.XMLNode.SelectSingleNode("*").ChildNodes)
+            foreach (XmlNode xmlChildNode in this.XMLNode.ChildNodes[1].ChildNodes)
             {
                 if (xmlChildNode.Name.Equals("SourceProtocols"))
                 {
@@ -488,7 +488,7 @@ namespace WindowsGatewayAdmin
                 {
                     if (this.XMLNode.ChildNodes.Count > 0)
                     {
-                        foreach (XmlNode xmlChildNode in this.XMLNode?.SelectSingleNode("*")?.ChildNodes)
+                        foreach (XmlNode xmlChildNode in this.XMLNode?.ChildNodes[1]?.ChildNodes)
                         {
                             if (xmlChildNode.Name.Equals(xmlNodeName))
                             {

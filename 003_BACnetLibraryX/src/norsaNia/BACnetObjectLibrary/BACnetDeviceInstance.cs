@@ -246,9 +246,6 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                 if (invokeId == invokeReadObjIdArray.InvokeId) {
                     if (!invokeReadObjIdArray.Wait()) {
                         isCanceled = invokeReadObjIdArray.IsCanceled;
-                        if (BACnetInvoke.RemoveInvoke(invokeReadObjIdArray)) {
-                            lastError = BACnetObjectFactory.CreateTimeoutError($"BACnetObject.ReadObjIdArray({propId})");
-                        }
                     }
                     else {
                         if (invokeReadObjIdArray.Error != null) {
@@ -303,10 +300,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                 var invokeId = BACnetClient.ReadProperty(invokeReadObjIdArray.InvokeId, this, Addr, DeviceObjectId,
                     propId, 0);
                 if (invokeId == invokeReadObjIdArray.InvokeId) {
-                    if (!invokeReadObjIdArray.Wait()) {
-                        BACnetInvoke.RemoveInvoke(invokeReadObjIdArray);
-                        retError = BACnetObjectFactory.CreateTimeoutError($"BACnetObject.ReadObjIdArray({propId}, 0)");
-                    }
+                    invokeReadObjIdArray.Wait();
                 } else {
                     retError = BACnetObjectFactory.LastDirectError;
                 }
@@ -345,10 +339,7 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                 var invokeId = BACnetClient.ReadProperty(invokeReadObjIdArray.InvokeId, this, Addr, DeviceObjectId,
                     propId, idx);
                 if (invokeId == invokeReadObjIdArray.InvokeId) {
-                    if (!invokeReadObjIdArray.Wait()) {
-                        BACnetInvoke.RemoveInvoke(invokeReadObjIdArray);
-                        return BACnetObjectFactory.CreateTimeoutError($"BACnetObject.ReadObjIdArray({propId}, {idx})");
-                    }
+                    invokeReadObjIdArray.Wait();
                 } else {
                     return BACnetObjectFactory.LastDirectError;
                 }
@@ -871,10 +862,6 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                         return false;
                     }
                     var waitResult = invoke.Wait();
-                    if (!waitResult) {
-                        BACnetInvoke.RemoveInvoke(invoke);
-                        CurrentBackupRestoreInvoke = null;
-                    }
                     ret = waitResult && (!invoke.IsAborted) && (invoke.Error == null);
                     LastError = invoke.Error;
                 }
@@ -966,10 +953,6 @@ namespace SolreZo.BACnet.BACnetObjectLibrary {
                         return false;
                     }
                     var waitResult = invoke.Wait();
-                    if (!waitResult) {
-                        BACnetInvoke.RemoveInvoke(invoke);
-                        CurrentBackupRestoreInvoke = null;
-                    }
                     ret = waitResult && (!invoke.IsAborted) && (invoke.Error == null);
                     LastError = invoke.Error;
                 }

@@ -189,6 +189,7 @@ namespace SolreZo.WindowsGateway
 			if (!string.IsNullOrWhiteSpace(errorMessage))
 			{
 				responsemessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
+				responsemessage.ReasonPhrase = errorMessage.Replace(Environment.NewLine, string.Empty);
 				WindowsGateway.LastWriteValueError = errorMessage.Replace(Environment.NewLine, string.Empty);
 			}
 			else
@@ -276,6 +277,7 @@ namespace SolreZo.WindowsGateway
 			if (!string.IsNullOrWhiteSpace(errorMessage))
 			{
 				responsemessage = new HttpResponseMessage(HttpStatusCode.BadRequest);
+				responsemessage.ReasonPhrase = errorMessage.Replace(Environment.NewLine, string.Empty);
 				WindowsGateway.LastWriteValueError = errorMessage.Replace(Environment.NewLine, string.Empty);
 			}
 			else

@@ -98,7 +98,7 @@ namespace WindowsGatewayAdmin
 
         public void InitBACnetClientSettings(XmlNode settings, List<KeyValuePair<string, string>> networkSettings)
         {
-            foreach (XmlNode node in _settingsDoc.DocumentElement.ChildNodes)
+            foreach (XmlNode node in _settingsDoc.ChildNodes[1].ChildNodes)
             {
                 if (node.Name.Equals("BACnetClientSettings"))
                 {
@@ -212,7 +212,7 @@ namespace WindowsGatewayAdmin
 
             if (_settingsDoc != null)
             {
-                foreach (XmlNode node in _settingsDoc.DocumentElement.ChildNodes)
+                foreach (XmlNode node in _settingsDoc.ChildNodes[1].ChildNodes)
                 {
                     if (node.Name.Equals("HTTPPort"))
                     {

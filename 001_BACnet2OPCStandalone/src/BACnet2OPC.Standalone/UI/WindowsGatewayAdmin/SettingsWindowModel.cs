@@ -22,7 +22,7 @@ namespace WindowsGatewayAdmin
         {
             _xmlNode = xmlNode;
 
-            XmlNode rootXmlNode = _xmlNode.SelectSingleNode("*");
+            XmlNode rootXmlNode = _xmlNode.ChildNodes[1];
 
             var generalSubItem = new SettingsTreeViewSubItemModel(Strings.StrGeneral) { XMLNode = rootXmlNode };
             this.SubItems.Add(generalSubItem);

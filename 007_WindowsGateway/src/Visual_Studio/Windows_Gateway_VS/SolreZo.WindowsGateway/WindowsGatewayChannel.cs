@@ -259,9 +259,7 @@ namespace SolreZo.WindowsGateway
                 }
                 else if (ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCDAServer)
                 {
-                    WindowsGatewayProtocol prot;
-                    try { prot = CreateOPCDAServer(ptConfig, foundDevices, ++serverCounter); }
-                    catch (Exception e) { _logger.Log("Error in CreateOPCDAServer: " + e.ToString(), LogLevel.Error); continue; }
+                    var prot = CreateOPCDAServer(ptConfig, foundDevices, ++serverCounter);
                     prot.Logger = _logger;
                     AddDestinationProtocol(prot);
                     destDVD.AddRange(prot.GetDataValues());

@@ -154,7 +154,7 @@ namespace WindowsGatewayAdmin
             if (xml != null)
             {
                 var xmlDoc = (XmlDocument)xml;
-                foreach (XmlNode node in xml.SelectSingleNode("*").ChildNodes)
+                foreach (XmlNode node in xml.ChildNodes[1].ChildNodes)
                     if (node.Name.Equals("DestinationProtocols"))
                     {
                         var prot = xmlDoc.CreateNode(XmlNodeType.Element, "ProtocolConfiguration", null);
@@ -177,7 +177,7 @@ namespace WindowsGatewayAdmin
             if (xml != null)
             {
                 XmlNode deleteNode = null;
-                foreach (XmlNode node in xml.SelectSingleNode("*").ChildNodes)
+                foreach (XmlNode node in xml.ChildNodes[1].ChildNodes)
                     if (node.Name.Equals("DestinationProtocols"))
                     {
                         foreach (XmlNode prot in node.ChildNodes)
