@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Calrito.OPCToolbox.Server;
 
 namespace Calrito.OPCToolbox.Client
@@ -325,6 +326,7 @@ namespace Calrito.OPCToolbox.Client
         /// <summary>Joins the session, taking its state.</summary>
         public DaSubscription(uint updateRate, DaSession parentSession)
         {
+            UpdateRate = updateRate;
             DaSession = parentSession;
             parentSession.AddDaSubscription(this);
         }
@@ -332,6 +334,7 @@ namespace Calrito.OPCToolbox.Client
         public event DataChangedEventHandler DataChanged;
 
         public DaSession DaSession { get; private set; }
+        internal uint UpdateRate { get; private set; }
 
         internal override IEnumerable<ObjectSpaceElement> Children => _items.ToArray();
 
@@ -449,6 +452,16 @@ namespace Calrito.OPCToolbox.Client
             if (Element != null && CurrentState == EnumObjectState.ACTIVATED)
                 Element.RemoveMonitor(this);
             Element = null;
+        }
+
+        /// <summary>The element's value when the item joins comes with the subscription's first update, unless a newer one came first.</summary>
+        internal void DeliverFirst(ValueQT value)
+        {
+            Task.Delay((int)DaSubscription.UpdateRate).ContinueWith(t =>
+            {
+                if (CurrentState == EnumObjectState.ACTIVATED && Element?.Value == value)
+                    Deliver(value);
+            });
         }
 
         internal void Deliver(ValueQT value)

@@ -308,7 +308,7 @@ namespace Calrito.OPCToolbox.Server
                 MonitoringChanged(true);
             _monitors.Add(item);
             if (Value != null)
-                item.Deliver(Value);
+                item.DeliverFirst(Value);
         }
 
         internal void RemoveMonitor(Client.DaItem item)

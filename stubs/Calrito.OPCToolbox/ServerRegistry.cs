@@ -1,6 +1,7 @@
 // Stand-in for what makes OPC DA servers reachable on this machine (COM class registration, the OPC server
 // enumerator, DCOM): a process-wide registry of DA servers by URL, each an address space with the creator that
-// makes its transactions and sessions. Started toolkit servers register here; a test may register one as a remote host.
+// makes its transactions and sessions. Started toolkit servers register here, and so do the remote servers of
+// SimulatedOpcServers.xml on first use; a test may register one as a remote host.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,6 +36,7 @@ namespace Calrito.OPCToolbox
 
         internal static DaServerHost Find(string url)
         {
+            SimulatedServers.EnsureRegistered();
             DaServerHost host;
             lock (Servers)
                 return url != null && Servers.TryGetValue(url, out host) ? host : null;
@@ -42,6 +44,7 @@ namespace Calrito.OPCToolbox
 
         internal static DaServerHost[] All()
         {
+            SimulatedServers.EnsureRegistered();
             lock (Servers)
                 return Servers.Values.ToArray();
         }

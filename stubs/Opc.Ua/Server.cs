@@ -1,4 +1,4 @@
-// Stand-in for the OPC Foundation UA stack (Opc.Ua.Server): the server base classes with their session, attribute, view and subscription services, called in-process (no wire protocol); ServerRegistry stands in for the network and the local discovery server (started servers by endpoint URL).
+// Stand-in for the OPC Foundation UA stack (Opc.Ua.Server): the server base classes with their session, attribute, view and subscription services, called in-process (no wire protocol); ServerRegistry stands in for the network and the local discovery server (started servers by endpoint URL, and the remote servers of SimulatedOpcServers.xml).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -332,11 +332,19 @@ namespace Opc.Ua.Server
 
         public static StandardServer Find(string endpointUrl)
         {
+            SimulatedServers.EnsureStarted();
             StandardServer server;
             lock (s_servers) return s_servers.TryGetValue(Normalize(endpointUrl), out server) ? server : null;
         }
 
-        public static IList<StandardServer> Servers { get { lock (s_servers) return s_servers.Values.Distinct().ToList(); } }
+        public static IList<StandardServer> Servers
+        {
+            get
+            {
+                SimulatedServers.EnsureStarted();
+                lock (s_servers) return s_servers.Values.Distinct().ToList();
+            }
+        }
 
         public static bool IsLocalHost(string host)
         {

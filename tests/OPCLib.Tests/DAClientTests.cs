@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Calrito.OPCToolbox;
 using Calrito.OPCToolbox.Server;
 using SolreZo.OPCLib;
@@ -40,6 +41,7 @@ namespace OPCLib.Tests
             _client.DataValueChangedEvent += (s, e) => changes.AddRange(((ValueChangedEventArgs)e).ValueDescriptions);
             _client.CreateSubscription(Url, 500);
             _client.CreateMonitoredItem(Url, "Plant.Temp");
+            Assert.True(SpinWait.SpinUntil(() => changes.Count == 1, 5000));
             _temp.ValueChanged(new ValueQT(21.0, EnumQuality.GOOD, DateTime.Now));
             Assert.Equal(new object[] { 20.5, 21.0 }, changes.Select(c => c.Value));
             Assert.Equal("Plant.Temp", changes.Last().NodeId);

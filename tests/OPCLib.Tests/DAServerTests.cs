@@ -48,7 +48,7 @@ namespace OPCLib.Tests
 
             server.UpdateNodeValue("D1;AI1;PV", 21.5, 0);
             server.UpdateNodeValue("D1;AI10;PV", 99.0, 0);
-            Assert.Equal(new object[] { null, 21.5 }, values.Select(v => v.Value));
+            Assert.Equal(new object[] { 21.5 }, values.Select(v => v.Value));
             Assert.Equal("GOOD", values.Last().StatusCode);
             Assert.Equal("D1;AI1;PV", values.Last().NodeId);
             Assert.Equal("GOOD", server.GetStatusCodes(new List<string> { "D1;AI1;PV" })[0].Value);
