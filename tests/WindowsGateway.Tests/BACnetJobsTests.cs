@@ -23,6 +23,7 @@ namespace WindowsGateway.Tests
         private const string RoomTemperature = "{Device,1001};{OBJECT_ANALOG_INPUT,1};PROP_PRESENT_VALUE";
         private const string Setpoint = "{Device,1001};{OBJECT_ANALOG_VALUE,1};PROP_PRESENT_VALUE";
         private static ChannelConfiguration _running;
+        private static long _logLengthBeforeStart;
         private readonly GatewayFixture _gw;
 
         public BACnetJobsTests(GatewayFixture gateway)
@@ -57,6 +58,7 @@ namespace WindowsGateway.Tests
                     Assert.Equal(HttpStatusCode.Accepted, _gw.Post("addconfigurationelement", "channelguid", id, "sourceprotocolguid", source, "destinationprotocolguid", destination,
                         "xmldocument", json.ToString(Formatting.None)).StatusCode);
                 }
+                _logLengthBeforeStart = GatewayFixture.LogLength();
                 Assert.Equal(HttpStatusCode.Accepted, _gw.Get("startcommunication/" + id).StatusCode);
                 _running = config;
                 Assert.True(Read(RoomTemperature, "21.5"));
@@ -169,7 +171,7 @@ namespace WindowsGateway.Tests
             Assert.Contains(statistic["TopCov"].Keys, k => k.StartsWith(Device));
             var opcState = _gw.Post("getopcstate", "channelguid", ChannelGuid, "protocolguid", Running().DestinationProtocols[0].Guid.ToString(), "identifier", "{Device,1001};{OBJECT_ANALOG_INPUT,1}");
             Assert.True(opcState.IsSuccessStatusCode);
-            Assert.Contains("License Error in UA Server", File.ReadAllText(SolreZo.WindowsGateway.WindowsGateway.DefaultLogFile));
+            Assert.Contains("License Error in UA Server", GatewayFixture.LogSince(_logLengthBeforeStart));
         }
 
         [Fact]

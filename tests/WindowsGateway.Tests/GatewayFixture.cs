@@ -76,6 +76,21 @@ namespace WindowsGateway.Tests
             return Client.SendAsync(request).Result;
         }
 
+        /// <summary>The length of the gateway's log now: the log sits in the gateway's folder and outlives test runs.</summary>
+        public static long LogLength() =>
+            File.Exists(SolreZo.WindowsGateway.WindowsGateway.DefaultLogFile) ? new FileInfo(SolreZo.WindowsGateway.WindowsGateway.DefaultLogFile).Length : 0;
+
+        /// <summary>What the gateway wrote to its log after the log had the given length.</summary>
+        public static string LogSince(long length)
+        {
+            using (var stream = new FileStream(SolreZo.WindowsGateway.WindowsGateway.DefaultLogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                stream.Seek(length, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+
         public static string Body(HttpResponseMessage response) => response.Content?.ReadAsStringAsync().Result;
 
         public static List<KeyValuePair<string, string>> Pairs(HttpResponseMessage response) =>

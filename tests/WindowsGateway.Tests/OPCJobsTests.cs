@@ -243,15 +243,16 @@ namespace WindowsGateway.Tests
                 config.DestinationProtocols.Add(new ProtocolConfiguration() { ProtocolType = type });
             var channel = _gw.Gateway.Channels.Single(c => c.Guid == config.Guid);
 
-            Assert.Equal(HttpStatusCode.InternalServerError, _gw.Get("startcommunication/" + config.Guid).StatusCode);
+            long logLength = GatewayFixture.LogLength();
+            var response = _gw.Get("startcommunication/" + config.Guid);
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("OPC DA Server: Initialization failed", response.ReasonPhrase);
             try
             {
                 Assert.False(channel.IsInitialized);
                 Assert.Equal(new[] { 1, 2 }, channel.DestinationProtocols.Cast<WindowsGatewayOPCUAServer>().Select(s => s.InstanceId));
                 Assert.Empty(_gw.Gateway.GetEndpoints());
-                string log = System.IO.File.ReadAllText(SolreZo.WindowsGateway.WindowsGateway.DefaultLogFile);
-                Assert.Contains("License Error in UA Server", log);
-                Assert.Contains("OPC DA Server: Initialization failed", log);
+                Assert.Contains("License Error in UA Server", GatewayFixture.LogSince(logLength));
             }
             finally
             {
