@@ -501,6 +501,7 @@ private void TransferConfigurationElementsToService(ConfigurationViewModel confi
                                 instanceObjectVms = instanceObjectVms.OrderBy(l => l.InstanceNumber).ToList();
                                 sortedList.AddRange(instanceObjectVms);
                             }
+                            sortedList.AddRange(device.Objects.Where(o => !sortedList.Contains(o)).ToList());
                             device.Objects = new ObservableCollection<ObjectViewModel>(sortedList);
                         }
                     }
