@@ -193,8 +193,9 @@ namespace WindowsGatewayAdmin
                     
                     Thread t = new Thread(() =>
                     {
+                        try
+                        {
                         HttpResponseMessage result = _client.PostAsync(_address + _cmd + "loadconfiguration", httpContent).Result;
-                        StopWait();
                         if (!result.IsSuccessStatusCode && result.StatusCode != System.Net.HttpStatusCode.NotAcceptable)
                         {
                             HandleResponseError(Strings.StrErrorLoadConfiguration, result.ReasonPhrase);
@@ -209,6 +210,15 @@ namespace WindowsGatewayAdmin
                         }
                         Properties.Settings.Default.LastWorkingConfiguration = pathToFile;
                         Properties.Settings.Default.Save();
+                        }
+                        catch (Exception ex)
+                        {
+                            Dispatcher.BeginInvoke(new Action(() => HandleException(ex)), null);
+                        }
+                        finally
+                        {
+                            StopWait();
+                        }
                     });
                     t.Start();
                 }
@@ -484,7 +494,7 @@ namespace WindowsGatewayAdmin
             {
                 if (bvm.ConfigViewModels.Count > 0)
                 {
-                   ConfigurationViewModel ac = bvm.ConfigViewModels[0];
+                   ConfigurationViewModel ac = bvm.ConfigViewModels.FirstOrDefault(m => m.IsActiveConfiguration);
                    bvm.ConfigViewModels.Remove(ac);
                 }
 
