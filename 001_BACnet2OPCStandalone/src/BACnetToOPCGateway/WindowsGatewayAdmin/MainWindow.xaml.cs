@@ -176,7 +176,7 @@ namespace WindowsGatewayAdmin
             Dictionary<string, string> result = new Dictionary<string, string>();
             ConfigurationViewModel selectedConfig = GetSelectedConfiguration();
 
-            if (selectedConfig.XMLNode != null)
+            if (selectedConfig?.XMLNode != null)
                 foreach (XmlNode child in selectedConfig.XMLNode.ChildNodes[1].ChildNodes)
                     if (child.Name.Equals(xmlNodeName))
                         foreach (XmlNode protocolNode in child.ChildNodes)
@@ -228,8 +228,10 @@ namespace WindowsGatewayAdmin
                 return;
             }
 
-            this.Dispatcher.BeginInvoke((Action)(() =>
+            Task.Run(() =>
             {
+                try
+                {
                 Dictionary<string, string> activeSourceProtocols = GetActiveConfigurationProtocolTypesAndGuids("SourceProtocols");
                 Dictionary<string, string> activeDestinationProtocols = GetActiveConfigurationProtocolTypesAndGuids("DestinationProtocols");
                 string protocolGuid = string.Empty;
@@ -294,10 +296,18 @@ namespace WindowsGatewayAdmin
                 if (response.IsSuccessStatusCode)
                 {
                     string s = JsonConvert.DeserializeObject<string>(response.Content.ReadAsStringAsync().Result);
-                    commStatisticsControl.InitializeBACnetClientStatistics(s, clientDeviceStatistic, clientTopCovCounter);
-                    commStatisticsControl.InitializeOPCServerStatistics(serverStatistic);
+                    this.Dispatcher.BeginInvoke((Action)(() =>
+                    {
+                        commStatisticsControl.InitializeBACnetClientStatistics(s, clientDeviceStatistic, clientTopCovCounter);
+                        commStatisticsControl.InitializeOPCServerStatistics(serverStatistic);
+                    }));
                 }
-            }));
+                }
+                catch (Exception ex)
+                {
+                    HandleException(ex);
+                }
+            });
         }
 
         private void StartNetworkScan()
@@ -335,7 +345,7 @@ namespace WindowsGatewayAdmin
 
             _extendConfigurationItems = devicesIDs;
 
-            var deletedDevices = selectedConig.Devices.Where(d => d.State == EItemState.Deleted);
+            var deletedDevices = selectedConig?.Devices.Where(d => d.State == EItemState.Deleted);
             if (deletedDevices != null && deletedDevices.Count() > 0)
             {
                 // Restore all deleted devices with same Id to prevent an error:
