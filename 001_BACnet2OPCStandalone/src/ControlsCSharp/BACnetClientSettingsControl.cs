@@ -154,6 +154,9 @@ namespace WindowsGatewayAdmin
             if (cbDataLink.SelectedItem != null) {
                 model.SelectedDataLinkLayer = cbDataLink.SelectedItem as DataLinkLayerDescription;
                 model.SelectedNetworkInterface = model.NetworkInterfaceDescriptions.FirstOrDefault(n => n.IPAddress.Equals(model.SelectedDataLinkLayer.IPAddress) || n.MACAddress.Equals(model.SelectedDataLinkLayer.MACAddress));
+                dgBDTable.ItemsSource = null;
+                dgBDTable.ItemsSource = model.SelectedDataLinkLayer?.BBMDSettings?.BroadcastDistributionTable;
+                UpdateControlStates();
             }
         }
 
