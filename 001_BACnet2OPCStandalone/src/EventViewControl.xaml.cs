@@ -78,7 +78,7 @@ namespace WindowsGatewayAdmin
                     }
                 }
 
-                _modelList.Add(newModel);
+                this.Dispatcher.Invoke(new Action(() => _modelList.Add(newModel)));
             }
 
             // make sure the changes are from the right UI thread
