@@ -508,7 +508,7 @@ namespace WindowsGatewayAdmin
 
         private void amiQuitClick(object sender, RoutedEventArgs e)
         {
-            Environment.Exit(0);
+            Close();
         }
 
         private void amiAboutClick(object sender, RoutedEventArgs e)
@@ -531,6 +531,7 @@ namespace WindowsGatewayAdmin
             {
                 //Get the TreeViewItem associated with the iterated object model
                 TreeViewItem tvi2 = ic.ItemContainerGenerator.ContainerFromItem(i) as TreeViewItem;
+                if (tvi2 == null) continue;
                 tvi = FindTviFromObjectRecursive(tvi2, o);
                 if (tvi != null) return tvi;
             }
@@ -558,7 +559,7 @@ namespace WindowsGatewayAdmin
             string protGuid = GetActiveSourceProtocolGuidStr("BACnetClient");
             List<string> ids = new List<string>();
 
-            foreach (DeviceViewModel device in _viewModel.ConfigViewModels.FirstOrDefault(m => m.IsActiveConfiguration)?.Devices)
+            foreach (DeviceViewModel device in _viewModel.ConfigViewModels.FirstOrDefault(m => m.IsActiveConfiguration)?.Devices ?? Enumerable.Empty<DeviceViewModel>())
             {
                 foreach (ObjectViewModel obj in device.Objects)
                 {
@@ -576,11 +577,14 @@ namespace WindowsGatewayAdmin
                 try
                 {
                     Global.MainWindowStateInformation.CovHelper.RegisterCov(ids, channelGuid, protGuid, GetType().Name);
-                    StopWait();
                 }
                 catch (Exception exception)
                 {
-                    HandleException(exception);
+                    Dispatcher.BeginInvoke(new Action(() => HandleException(exception)));
+                }
+                finally
+                {
+                    StopWait();
                 }
             });
             t.Start();
@@ -600,7 +604,7 @@ namespace WindowsGatewayAdmin
 
                     foreach (DeviceViewModel device in configVM.Devices)
                     {
-                        var objectVM = device.Objects.FirstOrDefault(o => o.Identifier != null && identifier.Contains(o.Identifier));
+                        var objectVM = device.Objects.FirstOrDefault(o => o.Identifier != null && identifier != null && identifier.StartsWith(o.Identifier + ";"));
 
                         if (objectVM != null)
                         {
@@ -734,11 +738,18 @@ namespace WindowsGatewayAdmin
             var channelGuid = GetActiveConfigurationGuid();
             var protocolGuid = GetSelectedSourceProtocolGuid();
             var c = new StringContent(JsonConvert.SerializeObject(new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("ChannelGuid", channelGuid.ToString()), new KeyValuePair<string, string>("ProtocolGuid", protocolGuid.ToString()), new KeyValuePair<string, string>("Identifier", id) }), Encoding.UTF8, "application/json");
-            var response = _client.PutAsync(_address + _cmd + "resetcovcounter/", c).Result;
-
-            if (!response.IsSuccessStatusCode)
+            try
             {
-                HandleResponseError(Strings.StrErrorResetCOVCounter, response.ReasonPhrase);
+                var response = _client.PutAsync(_address + _cmd + "resetcovcounter/", c).Result;
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    HandleResponseError(Strings.StrErrorResetCOVCounter, response.ReasonPhrase);
+                }
+            }
+            catch (Exception exp)
+            {
+                HandleException(exp);
             }
         }
 
