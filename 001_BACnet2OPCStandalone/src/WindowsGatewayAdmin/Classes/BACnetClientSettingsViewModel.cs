@@ -145,7 +145,7 @@ namespace WindowsGatewayAdmin
             {
                 var value = setting.Value?.Split('=').Last().Trim(' ', '[', ']');
                 if (setting.Key.Equals("routing_switched_off"))
-                    routingSwitchedOff = value.ToLower().Equals("true");
+                    routingSwitchedOff = value.ToUpper().Equals("YES") || value.ToLower().Equals("true");
                 else if (setting.Key.Equals("data_link"))
                 {
                     int.TryParse(value.Replace("data_link", string.Empty).Trim(), out var number);
