@@ -54,7 +54,21 @@ namespace WindowsGatewayAdmin
             }
 
             if (newIdentifiers.Count > 0)
-                Send("RegisterPropertiesForCOV/", newIdentifiers, channelGuid, Strings.ErrorRegisterCOVTemplate);
+            {
+                try
+                {
+                    Send("RegisterPropertiesForCOV/", newIdentifiers, channelGuid, Strings.ErrorRegisterCOVTemplate);
+                }
+                catch
+                {
+                    lock (_callersPerIdentifier)
+                    {
+                        foreach (var id in newIdentifiers)
+                            _callersPerIdentifier.Remove(id);
+                    }
+                    throw;
+                }
+            }
             _timer.Start();
         }
 
