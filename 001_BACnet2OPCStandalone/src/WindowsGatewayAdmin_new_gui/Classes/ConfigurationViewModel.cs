@@ -309,7 +309,7 @@ namespace WindowsGatewayAdmin
                                                 if (deviceConfigChild.Name.Equals("Identifier") && deviceConfigChild.InnerText.Equals(identifier))
                                                 {
                                                     protocolConfigChild.RemoveChild(deviceConfig);
-                                                    return;
+                                                    break;
                                                 }
                                             }
                                         }
