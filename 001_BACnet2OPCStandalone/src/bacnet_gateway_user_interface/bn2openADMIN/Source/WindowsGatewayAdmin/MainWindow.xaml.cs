@@ -307,7 +307,7 @@ namespace WindowsGatewayAdmin
 
                     var response = _client.PostAsync(_address + _cmd + "getopcstate/", content).Result;
                     var opcStateContent = response.IsSuccessStatusCode ? JsonConvert.DeserializeObject<List<KeyValuePair<string, string>>>(response.Content.ReadAsStringAsync().Result) : new List<KeyValuePair<string, string>>();
-                    foreach (var d in activeConfig.Devices)
+                    foreach (var d in activeConfig?.Devices ?? Enumerable.Empty<DeviceViewModel>())
                         foreach (var kvp in opcStateContent)
                         {
                             var obj = d.Objects.FirstOrDefault(o => o.Identifier != null && kvp.Key.Contains(o.Identifier));
