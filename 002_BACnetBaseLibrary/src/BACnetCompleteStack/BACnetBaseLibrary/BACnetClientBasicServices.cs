@@ -75,7 +75,7 @@ namespace  SolreZo.BACnet.BACnetBaseLibrary
         }
         public BACnetEventLogRecordNotification(BACnetEventLogRecordNotification origin) : base(origin)
         {
-            Notification = new BACnetEventNotificationInfo(origin.Notification);
+            Notification = (origin.Notification != null) ? new BACnetEventNotificationInfo(origin.Notification) : null;
         }
         public BACnetEventNotificationInfo Notification
 		{ get; set; }
