@@ -268,7 +268,7 @@ namespace SolreZo.BACnet.BACnetBaseLibrary {
 		}
 
 		public override int GetHashCode() {
-			return base.GetHashCode();
+			return ProcessId.GetHashCode() ^ IssueConfNotification.GetHashCode();
 		}
 	}
 }
