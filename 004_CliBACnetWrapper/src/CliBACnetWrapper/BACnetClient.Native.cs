@@ -79,9 +79,16 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			SlotDeviceCommControl = 22, SlotReadPropertyMultiple = 23, SlotReadRange = 24, SlotLifeSafety = 25, SlotAcknowledgeAlarm = 26,
 			SlotCreateObject = 27, SlotDeleteObject = 28, SlotNetworkEvent = 29, SlotCount = 30;
 
-		private static readonly unsafe NativeCallbackHolder* gt = (NativeCallbackHolder*)Module1.@new((uint)sizeof(NativeCallbackHolder));
+		private static readonly unsafe NativeCallbackHolder* gt = NewHolder();
 		private static unsafe tagBACNET_CLI_INIT* _pCliInit;
 		private static readonly List<IntPtr> _cliInitStrings = new List<IntPtr>();
+
+		private static unsafe NativeCallbackHolder* NewHolder()
+		{
+			NativeCallbackHolder* nh = (NativeCallbackHolder*)Module1.@new((uint)sizeof(NativeCallbackHolder));
+			*nh = default(NativeCallbackHolder);
+			return nh;
+		}
 
 		private static unsafe void* Fn(int slot)
 		{
@@ -155,7 +162,9 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 		#region Invoke ids
 		public static unsafe IntPtr GetInvokeId()
 		{
-			return new IntPtr(Module1.@new((uint)sizeof(InvokeHelper)));
+			InvokeHelper* hlp = (InvokeHelper*)Module1.@new((uint)sizeof(InvokeHelper));
+			*hlp = default(InvokeHelper);
+			return new IntPtr(hlp);
 		}
 
 		/// <summary>
