@@ -315,6 +315,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				pItem->propId = (int)item.PropertyId.Value;
 				pItem->arrayIndex = NativeIndex(item.Index);
 				pItem->priority = item.Priority;
+				pItem->value = new tagBACNET_PROPERTY_CONTENTS();
 				BACnetPropertyContents contents = item.Value as BACnetPropertyContents;
 				if (contents != null)
 					BACnetConverter.ConvertBACnetPropertyContents(contents, &pItem->value);
@@ -527,6 +528,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 					values[i].propertyID = (int)item.PropertyId.Value;
 					values[i].arrayIndex = NativeIndex(item.Index);
 					values[i].priority = item.Priority;
+					values[i].value = new tagBACNET_PROPERTY_CONTENTS();
 					BACnetPropertyContents contents = item.Value as BACnetPropertyContents;
 					if (contents != null)
 						BACnetConverter.ConvertBACnetPropertyContents(contents, &values[i].value);
