@@ -365,7 +365,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				}
 				else if (readPropertyCall != null)
 				{
-					tagBACNET_PROPERTY_CONTENTS* pContent = GetPropertyContent((tagBACNET_PROPERTY_ID)(int)readPropertyCall.PropertyId.Value,
+					tagBACNET_PROPERTY_CONTENTS* pContent = GetPropertyContent(readPropertyCall.ObjectId, (tagBACNET_PROPERTY_ID)(int)readPropertyCall.PropertyId.Value,
 					                                                        pRequestInfo);
 					if (pContent != null)
 						BACnetConvertToClr.SetPropertyData((tagBACNET_PROPERTY_ID)(int)readPropertyCall.PropertyId.Value, pContent, uint.MaxValue ,readPropertyCall.Result);
@@ -404,7 +404,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			}
 		}
 
-		internal unsafe tagBACNET_PROPERTY_CONTENTS* GetPropertyContent(tagBACNET_PROPERTY_ID propertyID, tagBACNET_READ_RAW_RESULT_LIST* pRequestInfo)
+		internal unsafe tagBACNET_PROPERTY_CONTENTS* GetPropertyContent(BACnetObjectId objId, tagBACNET_PROPERTY_ID propertyID, tagBACNET_READ_RAW_RESULT_LIST* pRequestInfo)
 		{
 			tagBACNET_READ_RESULT_ITEM* pRstItem = null;
 			uint i = 0;
@@ -415,7 +415,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			for (i = 0; i < pRequestInfo->lstCount; ++i)
 			{
 				pRstLst = pRequestInfo->lstResults + (int)i;
-				if (pRstLst != null)
+				if (pRstLst != null && pRstLst->objectID.type == (int)objId.Type.Value && pRstLst->objectID.instance == (int)objId.InstNumber)
 				{
 					for (int j = 0; j < pRstLst->itemCount; ++j)
 					{
