@@ -282,8 +282,8 @@ namespace Calrito.Opc.Ua.Server
 
         protected void RegisterTypes(Assembly library = null)
         {
-            RegisterKnownVariableTypes();
-            RegisterKnownObjectTypes();
+            RegisterKnownVariableTypes(library);
+            RegisterKnownObjectTypes(library);
         }
 
         #region Private Methods
