@@ -89,8 +89,8 @@ namespace SolreZo.OPCLib
             // attach handlers after _serverInstance.Start() to be sure that _nodeManager is not null
             if (_nodeManager != null)
             {
-                _nodeManager.MonitoredItemCreatedEvent += MonitoredItemCreatedEvent;
-                _nodeManager.MonitoredItemDeletedEvent += MonitoredItemDeletedEvent;
+                _nodeManager.MonitoredItemCreatedEvent += NodeManager_MonitoredItemCreatedEvent;
+                _nodeManager.MonitoredItemDeletedEvent += NodeManager_MonitoredItemDeletedEvent;
                 _nodeManager.ClientSimpleReadEvent += NodeManager_ClientSimpleReadEvent;
             }
         }
@@ -99,6 +99,16 @@ namespace SolreZo.OPCLib
         private void NodeManager_ClientSimpleReadEvent(object sender, EventArgs e)
         {
             OnClientSimpleReadEvent((MonitoredItemsEventArgs) e);
+        }
+
+        private void NodeManager_MonitoredItemCreatedEvent(object sender, EventArgs e)
+        {
+            OnMonitoredItemCreatedEvent((MonitoredItemsEventArgs) e);
+        }
+
+        private void NodeManager_MonitoredItemDeletedEvent(object sender, EventArgs e)
+        {
+            OnMonitoredItemDeletedEvent((MonitoredItemsEventArgs) e);
         }
 
         /// <summary>
@@ -547,8 +557,8 @@ namespace SolreZo.OPCLib
         {
             if (_nodeManager != null)
             {
-                _nodeManager.MonitoredItemCreatedEvent -= MonitoredItemCreatedEvent;
-                _nodeManager.MonitoredItemDeletedEvent -= MonitoredItemDeletedEvent;
+                _nodeManager.MonitoredItemCreatedEvent -= NodeManager_MonitoredItemCreatedEvent;
+                _nodeManager.MonitoredItemDeletedEvent -= NodeManager_MonitoredItemDeletedEvent;
                 _nodeManager.ClientSimpleReadEvent -= NodeManager_ClientSimpleReadEvent;
                 _nodeManager.DeleteAddressSpace();
             }
