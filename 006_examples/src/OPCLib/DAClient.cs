@@ -229,9 +229,12 @@ namespace SolreZo.OPCLib
 
                 if (subscription != null)
                 {
-                    var item = _daItems.FirstOrDefault(i => i.Id == nodeId);
+                    var item = _daItems.FirstOrDefault(i => i.Id == nodeId && i.DaSubscription == subscription);
                     if (item != null)
+                    {
                         subscription.RemoveDaItem(item);
+                        _daItems.Remove(item);
+                    }
                 }
             }
             catch (Exception exception)
@@ -257,10 +260,11 @@ namespace SolreZo.OPCLib
 
                 ValueQT[] values;
                 int[] results;
+                var items = _daItems.Where(i => i.DaSubscription == subscription).ToArray();
 
                 if (ResultCode.SUCCEEDED(subscription.Read(
                     0,
-                    _daItems.ToArray(),
+                    items,
                     out values,
                     out results,
                     null)))
@@ -272,13 +276,13 @@ namespace SolreZo.OPCLib
                     {
                         if (ResultCode.SUCCEEDED(results[x]))
                         {
-                            var result = " " + _daItems[x].Id + " - ";
+                            var result = " " + items[x].Id + " - ";
                             result += values[x].ToString() + "\n\n";
                             retVal += result;
                         }
                         else
                         {
-                            retVal += "Read failed for item " + _daItems[x].Id + "\n\n";
+                            retVal += "Read failed for item " + items[x].Id + "\n\n";
                         }
                     }
                 }
