@@ -555,6 +555,7 @@ namespace SolreZo.OPCLib
             var node = _adressSpaceElements.FirstOrDefault(n => n.ItemId.Equals(identifier));
             var parent = _adressSpaceElements.FirstOrDefault(e => e.ItemId.Equals(nodeInfo.ParentNodeIdentifier));
             GlobalDA.Cache.Remove(node.ItemId);
+            _adressSpaceElements.Remove(node);
             if (parent != null)
             {
                 parent.RemoveChild(node);
