@@ -199,7 +199,7 @@ namespace SolreZo.OPCLib
             {
                 nodeId = FindNodeIdForBrowseName(serverUrl, nodeName);
             }
-            if (_monitoredItems.FirstOrDefault(i => i.NodeId.ToString().Equals(nodeId)) == null)
+            if (_monitoredItems.FirstOrDefault(i => i.NodeId.ToString().Equals(nodeId) && session.Subscriptions[0].MonitoredItems.Contains(i)) == null)
             {
                 try
                 {
@@ -220,7 +220,7 @@ namespace SolreZo.OPCLib
 
             var references = Browse(serverUrl, null);
             string[] hierarchy = nodeName.Split('.');
-            string lastKey = string.Empty;
+            string lastKey = hierarchy[0];
             for (int i = 0; i < hierarchy.Length - 1; i++)
             {
                 string item = hierarchy[i];
@@ -264,7 +264,9 @@ namespace SolreZo.OPCLib
             if (monitoredItem == null)
             {
                 monitoredItem = new ClientMonitoredItem(session.Subscriptions[0], new NodeId(nodeId), nodeId, Attributes.Value, null);
+                monitoredItem.DataChangesReceived += new EventHandler<DataChangesNotificationEventArgs>(DataChangesReceived);
                 _monitoredItems.Add(monitoredItem);
+                _monitoredVariables.Add(new VariableInformationModel { NodeName = monitoredItem.NodeId.ToString(), Identifier = nodeId });
             }
             if (!session.Subscriptions[0].MonitoredItems.Contains(monitoredItem))
             {
