@@ -857,7 +857,6 @@ namespace SolreZo.WindowsGateway
                     {
                         objType = splittedObjType[0];
                         objInstance = splittedObjType[1];
-                        sb.Append(objType);
                     }
                 }
 
