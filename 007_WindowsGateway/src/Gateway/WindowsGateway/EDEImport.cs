@@ -73,7 +73,7 @@ namespace SolreZo.WindowsGateway
                 int objType = 0;
                 int objInstNr = 0;
 
-                if (count >= 8)
+                if (count >= 8 && splittedLinesContent[count].Length > cColObjInst)
                 {
                     var strDevObjInstNr = splittedLinesContent[count][1].Replace("\"", String.Empty);
                     deviceObjInstNr = Convert.ToInt32(strDevObjInstNr);
