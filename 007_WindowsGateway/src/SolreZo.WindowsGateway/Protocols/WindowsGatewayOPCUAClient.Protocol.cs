@@ -19,7 +19,7 @@ namespace SolreZo.WindowsGateway
         /// </summary>
         public override object ReadSingleDataValue(string identifier)
         {
-            string[] ids = identifier.Split(';');
+            string[] ids = identifier.Split(new[] { ';' }, 3);
             if (ids.Length != 3)
                 return null;
             var result = _uaClient.ReadMonitoredItem(ids[0], ids[2]);
@@ -60,7 +60,7 @@ namespace SolreZo.WindowsGateway
                 CreateDataValues(obj.DataValues);
                 foreach (var dv in obj.DataValues)
                 {
-                    string[] ids = dv.Identifier.Split(';');
+                    string[] ids = dv.Identifier.Split(new[] { ';' }, 3);
                     if (ids.Length != 3)
                         continue;
                     try
