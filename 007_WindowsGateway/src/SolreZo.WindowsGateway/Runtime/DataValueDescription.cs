@@ -48,15 +48,17 @@ namespace SolreZo.WindowsGateway
                 _unforcedState = state;
                 if (_forced)
                     return;
+                Apply(Convert(value), state);
             }
-            Apply(Convert(value), state);
         }
 
         public void StartForceValue(object value, EDataValueState state)
         {
             lock (_lock)
+            {
                 _forced = true;
-            Apply(value, state);
+                Apply(value, state);
+            }
         }
 
         public void StopForceValue()
@@ -66,8 +68,8 @@ namespace SolreZo.WindowsGateway
                 if (!_forced)
                     return;
                 _forced = false;
+                Apply(Convert(_unforcedValue), _unforcedState);
             }
-            Apply(Convert(_unforcedValue), _unforcedState);
         }
 
         public void SubscribeForDestinationValueChanges(IEnumerable<DataValueDescription> destinationValues)
