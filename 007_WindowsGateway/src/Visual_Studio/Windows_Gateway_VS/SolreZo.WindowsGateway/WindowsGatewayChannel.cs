@@ -226,7 +226,7 @@ namespace SolreZo.WindowsGateway
                 {
                     //create OPCUAClient
                     foundDevices.AddRange(ptConfig.Devices);
-                    var prot = ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCUAClient ? CreateOPCUAClient(ptConfig, foundDevices) : CreateOPCDAClient(ptConfig, foundDevices);
+                    var prot = ptConfig.ProtocolType == EWindowsGatewayProtocol.OPCUAClient ? CreateOPCUAClient(ptConfig, ptConfig.Devices.ToList()) : CreateOPCDAClient(ptConfig, ptConfig.Devices.ToList());
                     if (prot != null)
                     {
                         prot.Logger = _logger;
@@ -285,8 +285,8 @@ namespace SolreZo.WindowsGateway
                 ChannelConfiguration.SourceProtocols.FirstOrDefault(p => p.ProtocolType == EWindowsGatewayProtocol.OPCDAClient) != null)
             {
                 List<DataValueConfiguration> sourceDVConfig = new List<DataValueConfiguration>();
-                var sconfig = ChannelConfiguration.SourceProtocols.FirstOrDefault(p=> p.ProtocolType == EWindowsGatewayProtocol.OPCUAClient || p.ProtocolType == EWindowsGatewayProtocol.OPCDAClient);
-                foreach (var dev in sconfig.Devices)
+                var sconfigs = ChannelConfiguration.SourceProtocols.Where(p=> p.ProtocolType == EWindowsGatewayProtocol.OPCUAClient || p.ProtocolType == EWindowsGatewayProtocol.OPCDAClient);
+                foreach (var dev in sconfigs.SelectMany(p => p.Devices))
                 {
                     foreach (var oc in dev.Objects)
                         sourceDVConfig.AddRange(oc.DataValues);
@@ -578,9 +578,9 @@ namespace SolreZo.WindowsGateway
             if (bacnetclient != null && !stillInUse)
             {
                 var sourceDvd = bacnetclient.GetDataValues().FirstOrDefault(dv => dv.Identifier.Equals(identifier));
+                sourceDvd?.UnSubscribeForDestinationValueChanges(sourceDvd.DestinationValues);
                 if (sourceDvd != null)
                     sourceDvd.DestinationValues.Clear();
-                sourceDvd?.UnSubscribeForDestinationValueChanges(sourceDvd.DestinationValues);
                 errorOcurred = bacnetclient.DeregisterPropertyForCov(identifier);
                 if (!errorOcurred)
                     _logger.Log("Removing COV subscription failed for " + identifier, LogLevel.Normal);
