@@ -128,8 +128,9 @@ namespace SolreZo.WindowsGateway
             {
                 var serverUrl = device.Identifier;
 
-                var oldObj = device.Objects[0];
+                var oldObj = device.Objects.FirstOrDefault();
                 var dataValues = oldObj?.DataValues;
+                if (dataValues == null) continue;
 
                 foreach (var dv in dataValues)
                 {
@@ -160,7 +161,8 @@ namespace SolreZo.WindowsGateway
 
                 if (IsConnected(serverUrl))
                 { 
-                    var dataValues = device.Objects[0]?.DataValues;
+                    var dataValues = device.Objects.FirstOrDefault()?.DataValues;
+                    if (dataValues == null) continue;
 
                     foreach (var dv in dataValues)
                     {
