@@ -507,9 +507,9 @@ namespace SolreZo.WindowsGateway
                             var obj = devModel != null
                                 ? devModel.Objects.FirstOrDefault(o => o.Object != null && o.Object.ObjectId.ToString().Equals(test.ObjectId.ToString()))
                                 : null;
-                            if (devModel != null && obj == null)
+                            if (obj == null)
                             {
-                                devModel.Objects.Add(new BACnetObjectModel() { Object = test as BACnetObject });
+                                devModel?.Objects.Add(new BACnetObjectModel() { Object = test as BACnetObject });
                             }
                             else
                             {
@@ -1414,7 +1414,7 @@ namespace SolreZo.WindowsGateway
 
                         foreach (var prop in propType.Value)
                         {
-                            if (pattern.DataValueTypes.Contains(prop))
+                            if (pattern != null && pattern.DataValueTypes.Contains(prop))
                             {
                                 DataValueConfiguration newDV = new DataValueConfiguration();
                                 newDV.Identifier = obj.Identifier + ";" + prop;
