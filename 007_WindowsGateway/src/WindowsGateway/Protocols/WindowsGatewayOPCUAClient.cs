@@ -139,7 +139,10 @@ namespace SolreZo.WindowsGateway
             foreach (var deviceConfig in _actualConfiguration.Devices)
             {
                 string serverUrl = deviceConfig.Identifier;
-                foreach (var dataValueConfig in deviceConfig.Objects[0]?.DataValues)
+                var dataValues = deviceConfig.Objects.FirstOrDefault()?.DataValues;
+                if (dataValues == null)
+                    continue;
+                foreach (var dataValueConfig in dataValues)
                 {
                     var identifiers = dataValueConfig.Identifier.Split(';');
                     if (identifiers.Length == 3)
@@ -162,7 +165,10 @@ namespace SolreZo.WindowsGateway
         {
             foreach (var deviceConfig in _actualConfiguration.Devices)
             {
-                foreach (var dataValueConfig in deviceConfig.Objects[0]?.DataValues)
+                var dataValues = deviceConfig.Objects.FirstOrDefault()?.DataValues;
+                if (dataValues == null)
+                    continue;
+                foreach (var dataValueConfig in dataValues)
                 {
                     _uaClient.DeleteMonitoredItem(dataValueConfig.Identifier.Split(';').Last());
                 }
