@@ -152,6 +152,8 @@ namespace SolreZo.WindowsGateway
 			}
 
 			var protocol = channel.SourceProtocols.FirstOrDefault(p => p.Guid == protocolGuid);
+			if (protocol == null)
+				errorMessage += string.Format("Protocol not found: {0}", protocolGuid);
 			var statusCode = HttpStatusCode.Accepted;
 
 			if (protocol != null)
