@@ -191,6 +191,8 @@ namespace SolreZo.WindowsGateway
                 ChannelConfiguration config = _gateway.WorkingConfigurations.FirstOrDefault(c => c.Guid == channelGuid);
                 if (config != null && !string.IsNullOrWhiteSpace(filePath))
                     _gateway.SaveConfiguration(config, filePath, out errors);
+                else
+                    errors = "Configuration not found or file path not defined; ";
             }
             #endregion
 
@@ -460,6 +462,8 @@ namespace SolreZo.WindowsGateway
                 ChannelConfiguration configToSetup = _gateway.Channels.FirstOrDefault(c => c.Guid == originalConfigurationGuid)?.ChannelConfiguration;
                 if (configToSetup == null)
                     configToSetup = _gateway.WorkingConfigurations.FirstOrDefault(c => c.Guid == originalConfigurationGuid);
+                if (configToSetup == null)
+                    errors = "Configuration not found for GUID " + originalConfigurationGuid;
 
                 if (configToSetup != null)
                 {
