@@ -444,6 +444,11 @@ namespace SolreZo.WindowsGateway
                 GlobalProgressInformation = "Creating standard properties...";
                 client.CreateStandardPattern(Settings);
                 var oldSourceProtocol = configuration.SourceProtocols.FirstOrDefault(p => p.ProtocolType == EWindowsGatewayProtocol.BACnetClient);
+                if (oldSourceProtocol == null)
+                {
+                    oldSourceProtocol = new ProtocolConfiguration() { ProtocolType = EWindowsGatewayProtocol.BACnetClient };
+                    configuration.SourceProtocols.Add(oldSourceProtocol);
+                }
                 // Create a new device configuration
                 List<BACNetDeviceInformation> bacNetDevices = client.GetOfflineDevices();
                 foreach (string devId in deviceIDs)
@@ -595,16 +600,17 @@ namespace SolreZo.WindowsGateway
                 // Get device from BACnet client
                 List<BACNetObjectInformation> bacnetObjects = client.GetOfflineObjectsForDevice(deviceID);
                 // Read object properties and add them to the device configuration
-                IEnumerable<BACNetObjectInformation> objs = bacnetObjects.Where(o => objectIDs.Contains(o.Identifier));
+                IEnumerable<BACNetObjectInformation> objs = bacnetObjects?.Where(o => objectIDs.Contains(o.Identifier)) ?? Enumerable.Empty<BACNetObjectInformation>();
                 if (devConfig == null)
                 {
                     BACNetDeviceInformation bacNetDevice = client.GetOfflineDevice(deviceID);
 
-                    devConfig = new DeviceConfiguration()
-                    {
-                        Identifier = bacNetDevice.Identifier,
-                        Name = bacNetDevice.Name,
-                    };
+                    if (bacNetDevice != null)
+                        devConfig = new DeviceConfiguration()
+                        {
+                            Identifier = bacNetDevice.Identifier,
+                            Name = bacNetDevice.Name,
+                        };
                 }
                 if (devConfig != null)
                 {
@@ -637,7 +643,7 @@ namespace SolreZo.WindowsGateway
                                     newDV.DataType = EWindowsGatewayDataType.Variant;
                                     newDV.Number = prop.GetPropertyNumber();
                                     var dvPattern = Settings.DataValueConfigurationPatterns.FirstOrDefault(p => p.DataValueType.Equals(prop.Identifier));
-                                    if (prop.Identifier == eBACnetPropertyId.PROP_PRESENT_VALUE.ToString())
+                                    if (prop.Identifier == eBACnetPropertyId.PROP_PRESENT_VALUE.ToString() && dvPattern != null)
                                     {
                                         foreach (var rule in dvPattern.ConversionRuleConfigurations)
                                         {
@@ -1153,7 +1159,8 @@ namespace SolreZo.WindowsGateway
                 data = dev;
                 foreach (var obj in dev.Objects)
                 {
-                    destObj = obj;
+                    if (destDV == null)
+                        destObj = obj;
                     if (sourceDVConfig.DestinationDataValueIdentifiers.Count > 0)
                     {
                         var destObjDV = obj.DataValues.FirstOrDefault(d1 => d1.Identifier.Equals(existingSourceDV.DestinationDataValueIdentifiers[0]));
@@ -1276,6 +1283,7 @@ namespace SolreZo.WindowsGateway
                                         tempSorted = tempSorted.OrderBy(l => l.Number).ToList();
                                         sortedObjs.AddRange(tempSorted);
                                     }
+                                    sortedObjs.AddRange(device.Objects.Where(o => !sortedObjs.Contains(o)).ToList());
                                     device.Objects = sortedObjs;
                                 }
                                 else
@@ -1976,7 +1984,7 @@ namespace SolreZo.WindowsGateway
                                 string[] ids = obj.Identifier.Split(';');
                                 if (ids.Length == 2)
                                 {
-                                    if (ids[0].Contains("Device"))
+                                    if (ids[1].Contains("Device"))
                                         obj.Identifier = newDeviceIdentifier + ";" + newDeviceIdentifier;
                                     else
                                         obj.Identifier = newDeviceIdentifier + ";" + ids[1];
