@@ -332,6 +332,7 @@ namespace SolreZo.WindowsGateway
 						if (xPathNodeIteratorSubChild.Current.MoveToFirstAttribute())
 						{
 							ruleConfigType = xPathNodeIteratorSubChild.Current.Value;
+							xPathNodeIteratorSubChild.Current.MoveToParent();
 						}
 
 						if (ruleConfigType.Equals(typeof(ValueToStateRuleConfiguration).Name)) convRuleConfig = new ValueToStateRuleConfiguration();
@@ -363,19 +364,18 @@ namespace SolreZo.WindowsGateway
 		private static void ProcessXMLConversionConditions(XPathNodeIterator xpi, ConversionRuleConfiguration conversionRuleConfig)
 		{
 			XPathNodeIterator xPathNodeIteratorChild = xpi.Current.SelectChildren(XPathNodeType.Element);
-			ConversionConditionConfiguration convCondConfig = new ConversionConditionConfiguration();
-
 			while (xPathNodeIteratorChild.MoveNext())
 			{
+				ConversionConditionConfiguration convCondConfig = new ConversionConditionConfiguration();
 				XPathNodeIterator xPathNodeIteratorSubChild = xPathNodeIteratorChild.Current.SelectChildren(XPathNodeType.Element);
 				while (xPathNodeIteratorSubChild.MoveNext())
 				{
 					if (xPathNodeIteratorSubChild.Current.Name == "Condition") convCondConfig.Condition = (EConversionRuleCondition)Enum.Parse(typeof(EConversionRuleCondition), xPathNodeIteratorSubChild.Current.Value);
 					if (xPathNodeIteratorSubChild.Current.Name == "ConversionRuleConditionArgument") convCondConfig.ConversionRuleConditionArgument = double.Parse(xPathNodeIteratorSubChild.Current.Value, System.Globalization.CultureInfo.InvariantCulture);
 				}
-			}
 
-			conversionRuleConfig.Conditions.Add(convCondConfig);
+				conversionRuleConfig.Conditions.Add(convCondConfig);
+			}
 		}
 
 		/// <summary>
