@@ -93,12 +93,14 @@ namespace CliWrapper.Tests
         {
             var addr = FindDevice(1002);
             var bv1 = new BACnetObjectId(eBACnetObjectType.OBJECT_BINARY_VALUE, 1);
-            var calls = new List<ReadPropertyCall> { new ReadPropertyCall(bv1, eBACnetPropertyId.PROP_OBJECT_NAME, null), new ReadPropertyCall(bv1, eBACnetPropertyId.PROP_PRESENT_VALUE, null) };
+            var ai1 = new BACnetObjectId(eBACnetObjectType.OBJECT_ANALOG_INPUT, 1);
+            var calls = new List<ReadPropertyCall> { new ReadPropertyCall(bv1, eBACnetPropertyId.PROP_OBJECT_NAME, null), new ReadPropertyCall(bv1, eBACnetPropertyId.PROP_PRESENT_VALUE, null), new ReadPropertyCall(ai1, eBACnetPropertyId.PROP_OBJECT_NAME, null) };
             var id = BACnetClient.GetInvokeId();
             Assert.Equal(id, BACnetClient.ReadPropertyMultiple(id, _caller, addr, calls));
             Assert.Null(_caller.Take(_caller.Answers).Item3);
             Assert.Equal("Boiler Enable", calls[0].Result.PropertyContents.GetListOf<BACnetString>().Single().Value);
             Assert.Equal(eBACnetDataType.BACNET_ENUMERATED, (eBACnetDataType)calls[1].Result.PropertyContents.Tag);
+            Assert.Equal("Flow Temperature", calls[2].Result.PropertyContents.GetListOf<BACnetString>().Single().Value);
             BACnetClient.ReleaseInvokeId(id);
         }
 

@@ -230,6 +230,10 @@ namespace WindowsGateway.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.StartsWith("Data value not found", JsonConvert.DeserializeObject<string>(GatewayFixture.Body(_gw.Get("getlastwriteerror"))));
+
+            var unknownProtocol = _gw.Put("writedatavalue", "channelguid", ChannelGuid, "protocolguid", Guid.NewGuid().ToString(), "writepriority", "9", "identifier", Setpoint, "newvalue", "23");
+            Assert.Equal(HttpStatusCode.BadRequest, unknownProtocol.StatusCode);
+            Assert.StartsWith("Protocol not found", unknownProtocol.ReasonPhrase);
         }
 
         [Fact]
@@ -296,6 +300,7 @@ namespace WindowsGateway.Tests
             Assert.Equal(HttpStatusCode.Accepted, _gw.Put("removeofflinedevices", "deviceidentifier", Device).StatusCode);
             Assert.Equal(HttpStatusCode.Accepted, _gw.Put("writeedeexportfile", "channelguid", ChannelGuid, "protocolguid", ClientGuid, "exportfile", file, "device", Device).StatusCode);
             Assert.Contains(File.ReadAllLines(file), l => l.StartsWith("\"OBJECT_ANALOG_INPUT(1)\";1001;\"Room Temperature\";0;1"));
+            File.AppendAllText(file, Environment.NewLine + Environment.NewLine);
 
             Assert.Equal(HttpStatusCode.Accepted, _gw.Put("readedeimportfile", "importfile", file).StatusCode);
 
@@ -313,6 +318,7 @@ namespace WindowsGateway.Tests
             var device = new DeviceConfiguration() { Identifier = Device };
             device.Objects.Add(new ObjectConfiguration() { Identifier = Device + ";{OBJECT_ANALOG_INPUT,1}", Number = 1 });
             device.Objects.Add(new ObjectConfiguration() { Identifier = Device + ";" + Device, Number = 1001 });
+            device.Objects.Add(new ObjectConfiguration() { Identifier = Device + ";Notes", Number = 2 });
             var config = new ChannelConfiguration();
             config.SourceProtocols.Add(new ProtocolConfiguration() { ProtocolType = EWindowsGatewayProtocol.BACnetClient, Devices = { device } });
             var order = settings.SortOrder;
@@ -326,7 +332,7 @@ namespace WindowsGateway.Tests
                 settings.SortOrder = order;
             }
 
-            Assert.Equal(new[] { "{OBJECT_ANALOG_INPUT,1}", Device }, config.SourceProtocols[0].Devices[0].Objects.Select(o => o.Identifier.Split(';')[1]));
+            Assert.Equal(new[] { "{OBJECT_ANALOG_INPUT,1}", Device, "Notes" }, config.SourceProtocols[0].Devices[0].Objects.Select(o => o.Identifier.Split(';')[1]));
         }
     }
 }

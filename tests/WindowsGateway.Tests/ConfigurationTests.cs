@@ -90,6 +90,10 @@ namespace WindowsGateway.Tests
             var saved = ChannelConfiguration.DeSerializeObject(file, true);
             Assert.Equal("Saved", saved.SourceProtocols[0].Devices.Single().Name);
             Assert.Equal("None", saved.SourceProtocols[0].Devices.Single().DeviceSettings.Single().Value);
+
+            var unknown = _gw.Post("saveconfiguration", "channelguid", Guid.NewGuid().ToString(), "configurationfilepath", _gw.PathOf("unknown.xml"));
+            Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
+            Assert.StartsWith("Configuration not found", unknown.ReasonPhrase);
         }
 
         [Fact]

@@ -194,6 +194,8 @@ namespace WindowsGateway.Tests
             var config = _gw.CreateConfiguration();
             var obj = config.DestinationProtocols[0].Devices.Single().Objects.Single();
             obj.DataValues.Add(new DataValueConfiguration() { Identifier = "{Device,0};{Device,0};PROP_PRESENT_VALUE" });
+            var value = new ObjectConfiguration() { Identifier = "{Device,0};{ANALOG_VALUE,1}" };
+            config.DestinationProtocols[0].Devices.Single().Objects.Add(value);
 
             var response = _gw.Post("changebacnetserverdeviceid", "channelguid", config.Guid.ToString(),
                 "protocolguid", config.DestinationProtocols[0].Guid.ToString(), "newdeviceid", "{Device,1234}");
@@ -202,6 +204,7 @@ namespace WindowsGateway.Tests
             Assert.Equal("{Device,1234}", config.DestinationProtocols[0].Devices.Single().Identifier);
             Assert.Equal("{Device,1234};{Device,1234}", obj.Identifier);
             Assert.Equal("{Device,1234};{Device,0};PROP_PRESENT_VALUE", obj.DataValues.Single().Identifier);
+            Assert.Equal("{Device,1234};{ANALOG_VALUE,1}", value.Identifier);
         }
 
         [Fact]

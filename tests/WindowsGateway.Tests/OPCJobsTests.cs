@@ -220,13 +220,17 @@ namespace WindowsGateway.Tests
             var hum = new DataValueConfiguration() { Identifier = DaUrl2 + ";Plant;Plant.Hum" };
             hum.ConversionRules.Add(new ConversionRuleConfiguration() { Operator = EConversionRuleOperator.Multiply, ConversionArgument = 10 });
             config.SourceProtocols[0].Devices.Add(new DeviceConfiguration() { Identifier = DaUrl2, Objects = { new ObjectConfiguration() { Identifier = DaUrl2 + ";Plant", DataValues = { hum } } } });
+            var ua = new ProtocolConfiguration() { ProtocolType = EWindowsGatewayProtocol.OPCUAClient };
+            ua.Devices.Add(new DeviceConfiguration() { Identifier = UaUrl, Objects = { new ObjectConfiguration() { Identifier = UaUrl + ";Plant" } } });
+            config.SourceProtocols.Insert(0, ua);
             Assert.Equal(HttpStatusCode.Accepted, _gw.Get("startcommunication/" + config.Guid).StatusCode);
             try
             {
                 _daTemp.ValueChanged(new ValueQT(22.5, EnumQuality.GOOD, DateTime.Now));
                 _daHum.ValueChanged(new ValueQT(4, EnumQuality.GOOD, DateTime.Now));
-                Assert.Equal("22.5", ValueOf(config, config.SourceProtocols[0], DaUrl + ";Plant;Plant.Temp"));
-                Assert.Equal("40", ValueOf(config, config.SourceProtocols[0], hum.Identifier));
+                Assert.Equal("22.5", ValueOf(config, config.SourceProtocols[1], DaUrl + ";Plant;Plant.Temp"));
+                Assert.Equal("40", ValueOf(config, config.SourceProtocols[1], hum.Identifier));
+                Assert.Equal("22.5", ValueOf(config, config.DestinationProtocols[0], "{Device,0};{AnalogValue,1};Plant.Temp"));
             }
             finally
             {
