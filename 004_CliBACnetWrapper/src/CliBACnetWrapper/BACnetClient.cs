@@ -21,8 +21,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 		{
 			get
 			{
-				BACnetClient tmp = _theClient;
-				return tmp;
+				return _theClient;
 			}
 			internal set
 			{
@@ -38,8 +37,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				{
 					int iReportOnlyOnValuesChanges = ReportOnlyOnValueChanges == true ? 1 : 0;
 					_theClient._customerHandle = new IntPtr(Module1.BACnetOpenClientCustomer((byte)iReportOnlyOnValuesChanges)); //dwReportOnlyOnValuesChanges
-					BACnetClientGlobalCommTimingParameters tmp = ClientGlobalTimingParameters;
-					_theClient.SetGlobalTimingParameters(tmp);
+					_theClient.SetGlobalTimingParameters(ClientGlobalTimingParameters);
 					Module1.BACnetRegisterClientCommunicationStateCallback(_theClient._customerHandle.ToPointer(), _pCliInit->readWriteCommManagement.communicationStateReportInterval, 0);
 					_theClient._isClosing = false;
 				}
@@ -252,8 +250,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			}
 
 
-			tagBACNET_CB_STATUS ret = tagBACNET_CB_STATUS.BACNET_CB_SEND_SRVC_RESP;
-			return ret;
+			return tagBACNET_CB_STATUS.BACNET_CB_SEND_SRVC_RESP;
 		}
 
 		internal unsafe tagBACNET_CB_STATUS ProcHookIHaveReply(void* pTr, tagBACNET_ADDRESS* pSrcAddr, tagBACNET_ADDRESS* pDestAddr, tagBACNET_I_HAVE_INFO* pIhave)
@@ -284,8 +281,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 					}
 				} // end: foreach (IBACnetClientCaller target in registeredTargets)
 			}
-			tagBACNET_CB_STATUS ret = tagBACNET_CB_STATUS.BACNET_CB_SEND_SRVC_RESP;
-			return ret;
+			return tagBACNET_CB_STATUS.BACNET_CB_SEND_SRVC_RESP;
 		}
 
 		internal unsafe tagBACNET_CB_STATUS ProcHookUnconfEventNotification(void* phTransaction, tagBACNET_ADDRESS* sourceAddress, tagBACNET_ADDRESS* destinationAddress, tagBACNET_EVENT_NOTIF_INFO* pServiceInfo)
@@ -340,8 +336,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				}
 			}
 
-			tagBACNET_CB_STATUS ret = tagBACNET_CB_STATUS.BACNET_CB_SEND_SRVC_RESP;
-			return ret;
+			return tagBACNET_CB_STATUS.BACNET_CB_SEND_SRVC_RESP;
 		}
 		#region SetResultData functions
 		internal unsafe void SetReadPropertyCallsData(List<ReadPropertyCall> readPropertyCalls, tagBACNET_READ_RAW_RESULT_LIST* pRequestInfo)
@@ -439,8 +434,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				if (bGotIt)
 					break;
 			}
-			tagBACNET_PROPERTY_CONTENTS* ret = retContent;
-			return ret;
+			return retContent;
 		}
 		#endregion SetResultData functions
 		internal unsafe void ProcClientUnsubscribeComplete(uint devId, tagBACNET_OBJECT_ID* pObjId, byte bIsUnsubscribeFromEventNotif, tagBACNET_PROPERTY_ID propId, uint index, tagBACNET_STATUS status, void* pUserArg)
@@ -471,8 +465,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				}
 			}
 
-			nint ret = tmp;
-			return ret;
+			return tmp;
 		}
 		private nint SetInvoke(IBACnetClientCaller caller)
 		{
@@ -497,8 +490,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				}
 			}
 
-			nint ret = tmp;
-			return ret;
+			return tmp;
 		}
 		private void RemoveInvoke(nint key)
 		{
@@ -1027,8 +1019,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				Monitor.Exit(_lockObjectRegisteredTargets);
 			}
 
-			List<IBACnetClientCaller> ret = retTarget;
-			return ret;
+			return retTarget;
 		}
 
 		private IBACnetClientCaller GetCaller(IntPtr key)
@@ -1053,8 +1044,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				}
 			}
 
-			IBACnetClientCaller ret = retCaller;
-			return ret;
+			return retCaller;
 		}
 		#endregion Object methods
 

@@ -111,8 +111,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
                 retVal.Sequence = (uint)record->Sequence;
                 returnValue.Add(retVal);
             }
-            List<object> result = returnValue;
-            return result;
+            return returnValue;
 
         }
 
