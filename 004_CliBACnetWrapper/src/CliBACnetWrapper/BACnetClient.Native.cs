@@ -79,7 +79,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			SlotDeviceCommControl = 22, SlotReadPropertyMultiple = 23, SlotReadRange = 24, SlotLifeSafety = 25, SlotAcknowledgeAlarm = 26,
 			SlotCreateObject = 27, SlotDeleteObject = 28, SlotNetworkEvent = 29, SlotCount = 30;
 
-		private static readonly unsafe NativeCallbackHolder* gt = NewHolder();
+		private static readonly unsafe NativeCallbackHolder* _callbackHolder = NewHolder();
 		private static unsafe tagBACNET_CLI_INIT* _pCliInit;
 		private static readonly List<IntPtr> _cliInitStrings = new List<IntPtr>();
 
@@ -92,7 +92,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 
 		private static unsafe void* Fn(int slot)
 		{
-			return (void*)gt->slots[2 * slot + 1];
+			return (void*)_callbackHolder->slots[2 * slot + 1];
 		}
 
 		/// <summary>
@@ -293,7 +293,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				CloseClient();
 			BACnetConverter.InitializeApi();
 			BACnetClient client = new BACnetClient();
-			BindCallbacks(gt, client);
+			BindCallbacks(_callbackHolder, client);
 			_pCliInit = (tagBACNET_CLI_INIT*)Module1.@new((uint)sizeof(tagBACNET_CLI_INIT));
 			_pCliInit->deviceInstance = deviceInstance;
 			_pCliInit->vendorId = vendorId;
@@ -319,9 +319,9 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 			_pCliInit->pfnUnconfEvent = Fn(SlotUnconfEvent);
 			_pCliInit->pfnConfEvent = Fn(SlotConfEvent);
 			_pCliInit->pfnNetworkEvent = Fn(SlotNetworkEvent);
-			if (!Ok(Module1.BACnetClientInit(_pCliInit, gt), "InitializeClient"))
+			if (!Ok(Module1.BACnetClientInit(_pCliInit, _callbackHolder), "InitializeClient"))
 			{
-				BindCallbacks(gt, null);
+				BindCallbacks(_callbackHolder, null);
 				FreeCliInit();
 				return false;
 			}

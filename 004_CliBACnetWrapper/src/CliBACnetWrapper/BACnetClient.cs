@@ -132,7 +132,7 @@ namespace SolreZo.BACnet.CliBACnetWrapper
 				_registeredTargets = null;
 				CleanupInvokes();
 			}
-			BindCallbacks(gt, null);
+			BindCallbacks(_callbackHolder, null);
 		}
 		#endregion Constructor management
 
