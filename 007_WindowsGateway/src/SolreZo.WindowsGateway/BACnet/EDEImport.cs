@@ -113,12 +113,12 @@ namespace SolreZo.WindowsGateway
                     deviceObj.Name = device.ObjectName;
                     deviceConf.Objects.Add(deviceObj);
 
-                    foreach (var obect in deviceCol.ToList().Where(o => o != device))
+                    foreach (var entry in deviceCol.ToList().Where(o => o != device))
                     {
-                        var objType = (eBACnetObjectType)obect.ObjType;
+                        var objType = (eBACnetObjectType)entry.ObjType;
                         var objConfig = new ObjectConfiguration();
-                        objConfig.Identifier = deviceConf.Identifier + ";{" + String.Format("{0},{1}", objType.ToString(), obect.ObjInstNr) + "}";
-                        objConfig.Name = obect.ObjectName;
+                        objConfig.Identifier = deviceConf.Identifier + ";{" + String.Format("{0},{1}", objType.ToString(), entry.ObjInstNr) + "}";
+                        objConfig.Name = entry.ObjectName;
                         deviceConf.Objects.Add(objConfig);
                     }
 
@@ -126,8 +126,8 @@ namespace SolreZo.WindowsGateway
                 }
                 else
                 {
-                    var deviveNr = deviceCol.Count() > 0 ? deviceCol.ToList().FirstOrDefault().DeviceObjInstNr.ToString() : String.Empty;
-                    report = report + String.Format("Device {0} ignored because of missing device object.", deviveNr); ;
+                    var deviceNr = deviceCol.Count() > 0 ? deviceCol.ToList().FirstOrDefault().DeviceObjInstNr.ToString() : String.Empty;
+                    report = report + String.Format("Device {0} ignored because of missing device object.", deviceNr); ;
                 }
             }
             #endregion

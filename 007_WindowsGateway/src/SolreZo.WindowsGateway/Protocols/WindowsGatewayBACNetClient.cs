@@ -501,15 +501,15 @@ namespace SolreZo.WindowsGateway
                         WindowsGateway.ScanDeviceProgressText = string.Format("Creating object information for {0} ({1}/{2})", objId, i + 1, objIDs.Count());
                         WindowsGateway.ScanDeviceProgressPercentage = Convert.ToInt32(Convert.ToDouble(i + 1) / Convert.ToDouble(objIDs.Count()) * 100);
 
-                        var test = device[objId];
-                        if (test != null)
+                        var loadedObject = device[objId];
+                        if (loadedObject != null)
                         {
                             var obj = devModel != null
-                                ? devModel.Objects.FirstOrDefault(o => o.Object != null && o.Object.ObjectId.ToString().Equals(test.ObjectId.ToString()))
+                                ? devModel.Objects.FirstOrDefault(o => o.Object != null && o.Object.ObjectId.ToString().Equals(loadedObject.ObjectId.ToString()))
                                 : null;
                             if (obj == null)
                             {
-                                devModel?.Objects.Add(new BACnetObjectModel() { Object = test as BACnetObject });
+                                devModel?.Objects.Add(new BACnetObjectModel() { Object = loadedObject as BACnetObject });
                             }
                             else
                             {
