@@ -2336,7 +2336,7 @@ namespace SolreZo.WindowsGateway
                 List<string> configuredDevices = newDevices.Select(d => d.Identifier).ToList();
                 if (!AllDevicesFound(configuredDevices))
                 {
-                    StartSearchDevices(0, 0x3FFFFF);
+                    StartSearchDevices(BACnetConstants.BACnetMinInstanceNumber, BACnetConstants.BACnetMaxInstanceNumber);
                     Thread.Sleep(3000);
                 }
                 int to = 0;

@@ -7,6 +7,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading;
 using System.Xml.Linq;
+using SolreZo.BACnet.BACnetBaseLibrary;
 
 namespace SolreZo.WindowsGateway
 {
@@ -343,7 +344,7 @@ namespace SolreZo.WindowsGateway
             {
                 PerformProgress(EWindowsGatewayProtocol.BACnetClient.ToString(), 0);
                 WindowsGateway.GlobalProgressInformation = "Creating BAcnetClient";
-                var bacnetClient = CreateBACnetClient(protConfig, 0, 4194303) as WindowsGatewayBACNetClient;
+                var bacnetClient = CreateBACnetClient(protConfig, BACnetConstants.BACnetMinInstanceNumber, BACnetConstants.BACnetMaxInstanceNumber) as WindowsGatewayBACNetClient;
                 bacnetClient.IsInitialized = false;
                 PerformProgress(EWindowsGatewayProtocol.BACnetClient.ToString(), 10);
 
