@@ -50,6 +50,10 @@ namespace OPCLib.Tests
             _client.DeleteMonitoredItem(Url, "Plant.Temp");
             _temp.ValueChanged(new ValueQT(22.0, EnumQuality.GOOD, DateTime.Now));
             Assert.Equal(2, changes.Count);
+
+            _client.DisconnectSession(Url, true);
+            _client.ConnectSession(Url, true);
+            Assert.True(_client.IsConnected(Url));
         }
 
         [Fact]

@@ -361,6 +361,8 @@ namespace SolreZo.OPCLib
                 var result = session.Disconnect(new ExecutionOptions());
                 if (ResultCode.FAILED(result))
                     throw new ApplicationException("Session disconnect failed!");
+
+                _daSessions.Remove(session);
             }
             else
             {
