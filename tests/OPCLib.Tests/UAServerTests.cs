@@ -132,6 +132,38 @@ namespace OPCLib.Tests
         }
 
         [Fact]
+        public void Server_WithoutDevices_CarriesItsStateNode()
+        {
+            _server = new UAServer(false);
+            _server.AddStateNode(null, "Licence", "Licence");
+            StartBehindLicence();
+
+            _server.UpdateStateNode("Licence", "Demo");
+            _server.UpdateStateNode("Licence", "Licensed");
+            Assert.Equal("Licensed", Read(Child(Child(ObjectIds.ObjectsFolder, "SELLARIO OPC UA Server"), "Licence")).Value);
+        }
+
+        [Fact]
+        public void Server_PlacesStatesAndVariablesInTheirDeviceFolder_AndReportsWritesToThem()
+        {
+            AddGatewayTree(false);
+            _server.AddStateNode("1", "Device state", "1;State");
+            var direct = _server.AddVariableNode("1", "Direct", "1;Direct");
+            var written = new List<string>();
+            direct.NodeValueChangedEvent += (s, e) => written.Add(((NodeValueChangedEventArgs)e).NodeName);
+            StartBehindLicence();
+            _server.AddVariableNode("1", "Late", "1;Late");
+
+            NodeId device = Child(Child(ObjectIds.ObjectsFolder, "SELLARIO OPC UA Server"), "Device 1");
+            Assert.Superset(new HashSet<string> { "Device state", "Direct", "Late" }, new HashSet<string>(Browse(device).Select(r => r.DisplayName.Text)));
+            _server.UpdateNodeValue("1;Direct", 1.0, 0);
+            StatusCodeCollection results;
+            DiagnosticInfoCollection diagnostics;
+            _instance.CurrentInstance.NodeManager.Write(null, new WriteValueCollection { new WriteValue { NodeId = Child(device, "Direct"), AttributeId = Attributes.Value, Value = new DataValue(new Variant(7.0)) } }, out results, out diagnostics);
+            Assert.Equal(new[] { "1;Direct" }, written);
+        }
+
+        [Fact]
         public void Server_RemovesDeletedNodesFromItsAddressSpace()
         {
             AddGatewayTree(false);

@@ -159,16 +159,6 @@ namespace SolreZo.OPCLib
 
         private void AddNodes()
         {
-            if (_stateInfos != null)
-            {
-                foreach (var stateInfo in _stateInfos)
-                {
-                    var parent = string.IsNullOrWhiteSpace(stateInfo.ParentNodeIdentifier) ? RootFolder :  _nodeStates.FirstOrDefault(n => n.BrowseName.Name.Equals(stateInfo.ParentNodeIdentifier));
-                    this.AddVariable(parent, stateInfo.NodeName, stateInfo.Identifier, BuiltInType.Variant, ValueRanks.Scalar);
-                }
-            }
-     
-
             if (_folderInfos != null)
             {
                 foreach (var folderInfo in _folderInfos)
@@ -176,6 +166,15 @@ namespace SolreZo.OPCLib
                     var parent = string.IsNullOrWhiteSpace(folderInfo.ParentNodeIdentifier) ? RootFolder : _nodeStates.FirstOrDefault(n => n.BrowseName.Name.Equals(folderInfo.ParentNodeIdentifier));
                     this.AddFolder(parent, folderInfo.NodeName,folderInfo.Identifier);
                     this.AddSubNodes(folderInfo.Nodes);
+                }
+            }
+
+            if (_stateInfos != null)
+            {
+                foreach (var stateInfo in _stateInfos)
+                {
+                    var parent = string.IsNullOrWhiteSpace(stateInfo.ParentNodeIdentifier) ? RootFolder :  _nodeStates.FirstOrDefault(n => n.BrowseName.Name.Equals(stateInfo.ParentNodeIdentifier));
+                    this.AddVariable(parent, stateInfo.NodeName, stateInfo.Identifier, BuiltInType.Variant, ValueRanks.Scalar);
                 }
             }
         }
@@ -327,7 +326,7 @@ namespace SolreZo.OPCLib
 
         private void Variable_StateChanged(ISystemContext context, NodeState node, NodeStateChangeMasks changes)
         {
-            if (changes == NodeStateChangeMasks.Value)
+            if ((changes & NodeStateChangeMasks.Value) != 0)
             {              
                 VariableInformationModel model = GetVariableModel(node.BrowseName.Name);
                 BaseDataVariableState variable = node as BaseDataVariableState;
@@ -349,20 +348,27 @@ namespace SolreZo.OPCLib
 
         private VariableInformationModel GetVariableModel(string identifier)
         {
-            foreach (var folderInfo in _folderInfos)
+            foreach (var folderInfo in _folderInfos ?? new List<FolderInformationModel>())
             {
-                foreach (var objectInfo in folderInfo.Nodes)
-                {
-                    if(objectInfo is ObjectInformationModel)
-                    {
-                        var match = ((ObjectInformationModel)objectInfo).Nodes.FirstOrDefault(n => n.Identifier != null && n.Identifier.Equals(identifier));
-                        
-                        if(match != null)
-                        {
-                            return (VariableInformationModel)match;
-                        }
-                    }
+                var match = GetVariableModel(folderInfo.Nodes, identifier);
 
+                if(match != null)
+                {
+                    return match;
+                }
+            }
+            return GetVariableModel(_stateInfos ?? new List<VariableInformationModel>(), identifier);
+        }
+
+        private VariableInformationModel GetVariableModel(IEnumerable<NodeInformationModel> nodes, string identifier)
+        {
+            foreach (var node in nodes)
+            {
+                var match = node is ObjectInformationModel ? GetVariableModel(((ObjectInformationModel)node).Nodes, identifier) : node as VariableInformationModel;
+
+                if(match != null && match.Identifier != null && match.Identifier.Equals(identifier))
+                {
+                    return match;
                 }
             }
             return null;
@@ -586,6 +592,10 @@ namespace SolreZo.OPCLib
 
             if (node != null && node is BaseDataVariableState)
             {
+              VariableInformationModel model = GetVariableModel(identifier);
+              if (model != null)
+                  model.ChangedBySource = true;
+
               BaseDataVariableState variable = (BaseDataVariableState)node;
               variable.Value = value;
               variable.Timestamp = DateTime.Now;

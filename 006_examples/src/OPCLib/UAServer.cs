@@ -288,7 +288,7 @@ namespace SolreZo.OPCLib
                     };
 
                     folder.Nodes.Add(newItem);
-                    _nodeManager?.AddVariableNode(folder.NodeName, newItem.NodeName, newItem.Identifier, "Variant", -1);
+                    _nodeManager?.AddVariableNode(folder.Identifier, newItem.NodeName, newItem.Identifier, "Variant", -1);
                     return newItem;
                 }
                 return null;
@@ -483,7 +483,7 @@ namespace SolreZo.OPCLib
             {
                 Identifier = identifier,
                 NodeName = name,
-
+                ParentNodeIdentifier = parentNode
             };
             _serverInstance.StateInfos.Add((VariableInformationModel)nInfo);
 
