@@ -162,7 +162,7 @@ namespace WindowsGateway.Tests
         {
             Assert.Single(Running().SourceProtocols[0].Devices.Single().Objects, o => o.Identifier == Device + ";{OBJECT_ANALOG_VALUE,1}");
             Assert.Equal("21.5", Value(RoomTemperature));
-            Assert.True(DateTime.TryParse(JsonConvert.DeserializeObject<string>(GatewayFixture.Body(_gw.Get("getcommunicationstarttime/" + ChannelGuid))), out _));
+            Assert.True(DateTime.TryParseExact(JsonConvert.DeserializeObject<string>(GatewayFixture.Body(_gw.Get("getcommunicationstarttime/" + ChannelGuid))), "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _));
             var flags = GatewayFixture.Pairs(_gw.Post("getstatusflags", "channelguid", ChannelGuid, "protocolguid", ClientGuid, "identifier", "{Device,1001};{OBJECT_ANALOG_INPUT,1}"));
             Assert.Equal("F;F;F;F", flags.Single().Value);
             Assert.Empty(GatewayFixture.Pairs(_gw.Get("getdeviceerrors/" + _gw.Gateway.Channels.IndexOf(Channel))));
